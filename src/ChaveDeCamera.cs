@@ -34,3 +34,15 @@ public sealed class ChaveDeCamera
     /// </summary>
     public ChaveDeCamera Copia() => (ChaveDeCamera)MemberwiseClone();
 }
+
+/// <summary>Onde o jogador id estava no tempo t (da partida).</summary>
+public delegate bool PosicaoDe(int id, float t, out float x, out float y);
+
+/// <summary>Um quadro da câmera avaliado das chaves: a chave da vez, a visão de alguém ou um
+/// enquadramento livre.</summary>
+public struct QuadroDeCamera
+{
+    public int Indice, Pov;
+    public bool Visao, Hud;
+    public float X, Y, Zoom;
+}

@@ -183,7 +183,7 @@ public static class PainelJogadores
         _titulo.Por(new Rect(cabeca.x + 18f, cabeca.y, cabeca.width - 70f, cabeca.height),
             _tituloTxt, 26f, Color.white, TextAlignmentOptions.Left);
         _seta.Por(new Rect(cabeca.xMax - 44, cabeca.y + 12f, 26f, 26f),
-            Nativo.SpriteDe(Aberto ? Nativo.Glifo.Cima : Nativo.Glifo.Baixo),
+            Nativo.SpriteDe(Aberto ? Nativo.Glifo.SetaCima : Nativo.Glifo.SetaBaixo),
             new Color(1f, 1f, 1f, hover ? 1f : 0.75f));
 
         // Logged once per recording; Esquecer lets it log again.
@@ -211,9 +211,9 @@ public static class PainelJogadores
             _lR[i] = r; _lId[i] = a.Id;
             bool sel = Olhos.Selecionado == a.Id;
             bool pov = !Olhos.Livre && Olhos.Pov == a.Id;
-            bool hover = Toque.Celular ? Toque.TemPonteiro && r.Contains(mouse) : r.Contains(mouse);
+            bool emCima = Toque.Celular ? Toque.TemPonteiro && r.Contains(mouse) : r.Contains(mouse);
             if (Toque.Celular) ToqueNaUi.Registrar(r, _cam);
-            _lFundo[i].Por(r, sel ? Nativo.Selecao : hover ? Nativo.LinhaHover : Nativo.Linha);
+            _lFundo[i].Por(r, sel ? Nativo.Selecao : emCima ? Nativo.LinhaHover : Nativo.Linha);
             _lPov[i].Por(new Rect(r.x, r.y + 6f, 5f, r.height - 12f), Nativo.Verde, pov);
 
             // Boneco: 34px à esquerda, centralizado na linha; sem ele, o ponto da cor.

@@ -306,7 +306,7 @@ public static class PartidasDoServidor
         var p = MandarPartida.Preparar(idDoServidor, ValidadeDoBelrerenBr.InicioDe(pastaDaPartida, agora), agora, PastaBaixando, Get);
         // Espere hands its wait to Tick; other situations leave _mandarIndisponivel unchanged.
         if (p.Situacao == MandarPartida.Situacao.AindaNaoDisponivel) _mandarIndisponivel = true;
-        else if (p.Situacao == MandarPartida.Situacao.Ok) _mandarIndisponivel = false;
+        else if (p.Situacao == MandarPartida.Situacao.Pronto) _mandarIndisponivel = false;
         else if (p.Situacao == MandarPartida.Situacao.Espere) _esperarSeg = p.EsperarSeg;
         Log("[belreren-br] mandar " + idDoServidor + ": " + p.Situacao);
         return p;

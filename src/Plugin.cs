@@ -322,6 +322,9 @@ namespace PribeTia
         /// Explicit values so the stages keep fixed numbers.
         /// </summary>
         public enum Etapa { Nada = 0, Ajustar = 1, Gravando = 2, Camera = 3 }
+
+        /// <summary>Os modos das chaves de câmera, com os números de ChaveDeCamera.</summary>
+        enum Modo { Livre = ChaveDeCamera.LIVRE, Ancorada = ChaveDeCamera.VISAO, Seguir = ChaveDeCamera.SEGUIR }
     }
 
     public static class Configuracao

@@ -16,7 +16,7 @@ public sealed class Pessoa {
 	public string Papel = "Crewmate";
 }
 
-public enum TipoAto { Mover, Flip, Acao, Botao, Mortal, Stun, Ejetado, Papel, Lanca }
+public enum TipoAto { Kill, Metamorfo, ReuniaoOn, ReuniaoOff, Voto, Ejetado, Fala, Morte = Kill, Caca = Kill }
 
 public sealed class Ato {
 	public float T;

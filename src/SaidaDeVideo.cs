@@ -6,6 +6,9 @@ using UnityEngine;
 
 namespace PribeTia
 {
+    /// <summary>As etapas do exportar, as mesmas do lado Java; Nada é o zero.</summary>
+    public enum EtapaDaSaida { Nada, Esperando, Pronta, Gravando, Fechando, Salvo, Falhou }
+
     /// <summary>
     /// A ponta do exportar, só. Não sabe da edição nem do jogo.
     /// No computador, a janela que já desenhava o projeto grava direto no arquivo.

@@ -239,8 +239,8 @@ public static partial class Salvar
         // Sair com uma pega aberta no meio do arrasto não grava o que ficou pela
         // metade.
         CancelarArrastoDaPega("fechou");
-        PararAssistir(retorno: false);
-        SairEdicaoCapa(grava: true);
+        PararAssistir(false);
+        SairEdicaoCapa(true);
         if (E == Etapa.Camera) SairDoEditorDeCamera("fechou");
         if (E == Etapa.Gravando) CancelarGravacao("fechou");
         E = Etapa.Nada;
@@ -340,8 +340,8 @@ public static partial class Salvar
         // PRONTO no meio do arrasto da borda não pode trazer as arestas pela
         // metade.
         CancelarArrastoDaPega("PRONTO");
-        PararAssistir(retorno: false);
-        SairEdicaoCapa(grava: true);
+        PararAssistir(false);
+        SairEdicaoCapa(true);
         ConfirmarCamposAbertos();
         if (!Mudou) { FecharAjustar(porque + ", sem mudança"); return; }
 
@@ -386,7 +386,7 @@ public static partial class Salvar
         {
             _capaDoPronto = porque;
             Plugin.Registro.LogInfo("[salvar] PRONTO (" + porque + "): os cortes mudaram — capa AUTOMÁTICA nova antes de gravar");
-            ComecarCapaAutomatica(cortes, desentupirFilmagem: false);
+            ComecarCapaAutomatica(cortes, salvar: false);
             // Return only if measuring actually started. Otherwise saving continues without a new
             // cover.
             if (_capaAutoQuadros > 0) return;
@@ -450,8 +450,8 @@ public static partial class Salvar
                 // EDITAR de partida inteira cujo trecho continua inteiro continua inteiro.
                 _inteira || (_editar && _alvo.PartidaInteira && Cobre(cortes, _cortesDoAlvo)),
                 capa, semNomes, _travar,
-                ancorarFim: inicio);
-            Salvos.Herdar(novo, _alvo, mesmoAutor: true);
+                comecaNoComeco: inicio);
+            Salvos.Herdar(novo, _alvo, mesmoLugarNaLista: true);
         }
         catch (Exception ex)
         {
@@ -562,8 +562,8 @@ public static partial class Salvar
             bool? inicio = JanelaAutomatica.ComecaNoComeco(!g.EhTrecho && g.Cortes.Count == 0, UsouInteira, Origem, cortes, _cortesDoAlvo, ComecaDoAlvo());
             novo = GravarSalvo(g, cortes, _chaves, temCam ? cam : null,
                 Salvos.NomeUnico(nome, Salvos.Listar()), _nomesVermelhos, _inteira, capa, semNomes, _travar,
-                ancorarFim: inicio);
-            Salvos.Herdar(novo, _alvo, mesmoAutor: false);
+                comecaNoComeco: inicio);
+            Salvos.Herdar(novo, _alvo, mesmoLugarNaLista: false);
         }
         catch (Exception ex)
         {

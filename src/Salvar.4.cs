@@ -517,7 +517,7 @@ namespace PribeTia
             if (E == Etapa.Ajustar && _assistindo) { TickAssistir(); return; }
             Salvo editando = Palco.Editando;
             // _abrirEditarDe makes each edited save open the adjust stage only once.
-            if (E == Etapa.Nenhuma && editando != null && !ReferenceEquals(editando, _abrirEditarDe) && Palco.Montado && G != null && !Carregando.Visivel && !GravarTela.Ativo)
+            if (E == Etapa.Nada && editando != null && !ReferenceEquals(editando, _abrirEditarDe) && Palco.Montado && G != null && !Carregando.Visivel && !GravarTela.Ativo)
             {
                 _abrirEditarDe = editando;
                 AbrirAjustar(editando, Origem, true);

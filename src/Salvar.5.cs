@@ -320,11 +320,11 @@ namespace PribeTia {
                 cortes = _cortes;
                 cor = new Color(1f, 1f, 1f, 0.16f);
                 corSel = new Color(0.3f, 0.9f, 0.78f, 0.34f);
-            } else if (E == Etapa.Painel && PrevisaoNaTela) {
+            } else if (E == Etapa.Nada && PrevisaoNaTela) {
                 cortes = _previsao.Cortes;
                 corSel = new Color(1f, 0.72f, 0.2f, 0.42f);
                 cor = corSel;
-            } else if (E == Etapa.Painel && _cartao != null && _cartao.Faixa != null) {
+            } else if (E == Etapa.Nada && _cartao != null && _cartao.Faixa != null) {
                 cortes = _cartao.Faixa;
                 corSel = new Color(0.3f, 0.9f, 0.45f, 0.4f);
                 cor = corSel;

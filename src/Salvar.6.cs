@@ -111,7 +111,7 @@ namespace PribeTia
             // The camera chooser sits in the title row only on desktop when a camera exists.
             // Otherwise MUDAR and its text are hidden and the title takes the full width.
             float largQuem = !cel && temCam ? 470f * esc : 0f;
-            _titulo.Por(new Rect(x, y, lar - 40f - largQuem, 40f), t, 22f * Mathf.Max(0.85f, esc));
+            _titulo.Por(new Rect(x, y, lar - 40f - largQuem, 40f), t, 22f * Mathf.Max(0.85f, esc), Color.white);
             if (largQuem > 0f)
             {
                 Rect qr = new Rect(P.xMax - 20f - 110f * esc, y, 110f * esc, 40f);
@@ -243,7 +243,7 @@ namespace PribeTia
             {
                 float yd = y;
                 _dica.Por(new Rect(P.x + 20f, yd, lar - 40f - largEd - largDez - (largDez > 0f ? 8f : 0f), 30f),
-                         txtDica, cel ? 17f : 15f);
+                         txtDica, cel ? 17f : 15f, Color.white);
                 if (largDez > 0f)
                     _bDesfazerAviso.Por(new Rect(P.x + 20f + (lar - 40f - largEd - largDez), yd, largDez, 30f),
                                        "DESFAZER", false, true, px - 3f);
@@ -488,7 +488,7 @@ namespace PribeTia
             float yt = L.yMax + 2f;
             // Slots 0 and 3 show the zoom window ends. Slots 1 and 2 show the selected cut's
             // edges.
-            _lupaTempo[0].Por(new Rect(L.x, yt, 120f, 24f), "<color=#8a90a0>" + Gravacao.Relogio(_lupaIni) + "</color>", 15f);
+            _lupaTempo[0].Por(new Rect(L.x, yt, 120f, 24f), "<color=#8a90a0>" + Gravacao.Relogio(_lupaIni) + "</color>", 15f, Color.white);
             _lupaTempo[3].Por(new Rect(L.xMax - 120f, yt, 120f, 24f), "<color=#8a90a0>" + Gravacao.Relogio(_lupaFim) + "</color>",
                              15f, Color.white, TextAlignmentOptions.MidlineRight);
             if (temSel)

@@ -22,31 +22,6 @@ namespace PribeTia
         // Some sozinho daqui a pouco
         private static Cartao _cartao;
 
-        /// <summary>Uma confirmacao que sobe em cima do botao SALVAR: o salvo recem-feito, ou o
-        /// aviso de que o trecho ja estava salvo.</summary>
-        private sealed class Cartao
-        {
-            public string Titulo;          // a linha de cima (ex.: "SALVO" ou "JA ESTAVA SALVO")
-            public string Linha2;          // duracao e o que pegou
-            public string Linha3;          // onde o salvo ficou, ou a frase de aviso
-            public Rotulo Etiqueta3;
-            public bool Borda;
-            public Salvo Salvo;            // o salvo de verdade
-            public bool Ajustar;           // tem o botao "Ajustar certinho"?
-            public bool Publicar;          // tem o PUBLICAR?
-            public bool Desfazer;          // tem o DESFAZER (apaga de novo o salvo recem-criado)
-            public string DesfazerTitulo;
-            public Salvo Antes;            // o salvo como era antes, pra voltar
-            public List<float[]> CortesAntes; // os trechos do salvo de antes
-            public float Ate;              // hora (tempo sem pausa) em que some
-            public float Fade;
-            public List<float[]> Cortes;   // os trechos que sairam
-            public List<float[]> Faixa;
-            public byte[] FotoPadrao;
-            public string SemNicks;        // o titulo sem nomes, pro PUBLICAR
-            public float Altura;
-        }
-
         private static Pedido _pedido;
         private static KeyValuePair<List<ChaveDeCamera>, KeyValuePair<List<float[]>, bool>> _ultimoGravado;
         private static Salvo _ultimo;

@@ -12,6 +12,9 @@ using UnityEngine;
 
 namespace PribeTia
 {
+    /// <summary>O efeito na nave que uma tarefa concluída dispara.</summary>
+    public enum EfeitoDeTarefa { Escudos, Arma, Escotilha }
+
     public sealed class DisparoVisual
     {
         public float T;

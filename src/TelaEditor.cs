@@ -290,7 +290,7 @@ public static class TelaEditor
         {
             _exportando = false;
             // An export in progress is ended first, because recording does not stop by itself.
-            SaidaDeVideo.Terminar(sair: false);          // o ffmpeg não continua sozinho
+            SaidaDeVideo.Terminar(guardar: false);          // o ffmpeg não continua sozinho
             SaidaDeVideo.Esquecer();
             Controle.Status = "Exportação do vídeo cancelada: o replay fechou.";
         }
@@ -752,7 +752,7 @@ public static class TelaEditor
         // Back, or the game menu, stops recording without the final step.
         if (Entrada.Voltar || Tocador.MenuDoJogoAberto())
         {
-            SaidaDeVideo.Terminar(sair: false);
+            SaidaDeVideo.Terminar(guardar: false);
             return;
         }
         // Recording starts only EXPORT_ASSENTAR seconds after the request, matching the settle
@@ -782,7 +782,7 @@ public static class TelaEditor
         ProjetoEd p = _e.P;
         // As a safeguard, recording is ended after 1.5× the project length plus 60 s of real time.
         // For example, a 120 s project gets 240 s.
-        if (Time.unscaledTime - _exportTocouEm > p.Duracao * 1.5f + 60f) { SaidaDeVideo.Terminar(sair: true); return; }
+        if (Time.unscaledTime - _exportTocouEm > p.Duracao * 1.5f + 60f) { SaidaDeVideo.Terminar(guardar: true); return; }
         // While playing, Tocar does the clip hops. What follows runs only once the player has
         // stopped.
         if (Tocador.Tocando) { Tocar(); return; }
@@ -792,7 +792,7 @@ public static class TelaEditor
         // If playback stopped more than 0.06 s before the clip or the match ends, it resumes.
         // Otherwise it hops to the next clip, or finishes after the last one.
         if (Tocador.T < clip.Fim - 0.06f && Tocador.T < Tocador.Fim - 0.06f) { Tocador.AlternarPlay(); return; }
-        if (c + 1 >= p.Clipes.Count) { SaidaDeVideo.Terminar(sair: true); return; }
+        if (c + 1 >= p.Clipes.Count) { SaidaDeVideo.Terminar(guardar: true); return; }
         _clipeTocando = c + 1;
         // Atravessa pulando o que não foi gravado (v1.18.0).
         ClipeEd prox = p.Clipes[c + 1];
@@ -1312,7 +1312,7 @@ public static class TelaEditor
         return (x / 60) + ":" + (x % 60).ToString("00");
     }
 
-    private static void PorFerr(Ferr f, Rect r, string icone, string texto, bool ativo = false, bool visivel = true,
+    private static void PorFerr(Ferr f, Rect r, string icone, string texto = null, bool ativo = false, bool visivel = true,
                                  Sprite desenho = null, float corpo = 17f)
     {
         f.B.Por(r, "", ativo, visivel, 16f);

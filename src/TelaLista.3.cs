@@ -131,7 +131,7 @@ public static partial class TelaLista
         // The index is checked against the list of the current tab, since that list can shrink
         // while the cursor stays put.
         bool temDica = _aba == Aba.Historico && _dicaIdx < _hist.Count || _aba == Aba.Salvos && _dicaIdx < _salvos.Count;
-        bool mostrar = !Toque.Celular && !_modal && _pop == Pop.Nenhum && !_discoAberto && _dicaIdx >= 0 && temDica && Time.unscaledTime - _dicaDesde >= 0.6f;
+        bool mostrar = !Toque.Celular && !_modal && _pop == Pop.Nada && !_discoAberto && _dicaIdx >= 0 && temDica && Time.unscaledTime - _dicaDesde >= 0.6f;
         if (!mostrar) { _dicaFundo.Esconder(); _dicaTxt.Esconder(); return; }
         var par = _aba == Aba.Historico ? TextoDica(_hist[_dicaIdx]) : TextoDicaSalvo(_salvos[_dicaIdx]);   // texto rico / liso (medir não leva tag)
         var texto = par.Key;

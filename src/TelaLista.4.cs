@@ -93,9 +93,9 @@ public static partial class TelaLista
             bool ligadaOk = _trabalho == null;
             _bLimpeza.Por(new Rect(x, y, largura, 46f), _trabalho == T_LIMPAR ? "APAGANDO…" : ligada ? "LIMPEZA: LIGADA" : "LIMPEZA: DESLIGADA", ligada, true, PX_CHIP);
             y += 58f;
-            _bMenos.Por(new Rect(x, y, 46f, 44f), "-", liberado: ligada, px: 24f);
+            _bMenos.Por(new Rect(x, y, 46f, 44f), "-", visivel: ligada, px: 24f);
             _lManter.Por(new Rect(x + 54f, y, largura - 108f, 44f), _limpTxtManterRot, 19f, Color.white, TextAlignmentOptions.Center, ligada);
-            _bMais.Por(new Rect(x + largura - 46f, y, 46f, 44f), "+", liberado: ligada, px: 24f);
+            _bMais.Por(new Rect(x + largura - 46f, y, 46f, 44f), "+", visivel: ligada, px: 24f);
             if (ligada) y += 56f;
             // The button sits 16 px above the panel bottom and is 46 px tall.
             float botaoY = painel.yMax - 16f - 46f;
@@ -539,7 +539,7 @@ public static partial class TelaLista
             else
                 Confirmar("GRAVAR TELA?",
                     Textos.Limpo(s.Titulo, 60) + " · " + Gravacao.Relogio(s.Duracao) + "\n"
-                    + GravarTela.TextoDaCaixaPara(s.Duracao) + (podeRefazerVideo
+                    + GravarTela.TextoDaCaixaPara(s.Duracao, false) + (podeRefazerVideo
                         ? "\n\nEste momento está na Comunidade. Com MANDAR PRA COMUNIDADE: SIM eu REFAÇO o vídeo de lá\n"
                         + "(gravo a cópia publicada, não esta, e o vídeo novo cobre o que está no site)."
                         : ""),
@@ -551,7 +551,7 @@ public static partial class TelaLista
                             PedirRefazerVideo(s);
                         else
                         {
-                            GravarTela.PedirVideo(GravadorDeVideo.ArquivoPara(s.Titulo));
+                            GravarTela.PedirVideo(GravadorDeVideo.ArquivoPara(s.Titulo), null);
                             Controle.AbrirArquivo(s.ArquivoTrecho, s.Titulo, true, null, s);
                         }
                     });

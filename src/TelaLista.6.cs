@@ -83,7 +83,7 @@ public static partial class TelaLista
     private static void DesenharLinhas()
     {
         Vector2 mouse = Camada.Mouse;
-        bool livre = !_modal && _pop == Pop.Nenhum && !_discoAberto;
+        bool livre = !_modal && _pop == Pop.Nada && !_discoAberto;
         int total = ContagemDaAba();
         // This is the first row index visible at the current scroll. For example, _rolagem 250
         // with Passo 100 gives row 2.
@@ -515,7 +515,7 @@ public static partial class TelaLista
     {
         // Options are capped at OPCOES, the size of the button pool.
         int quantas = Math.Min(_popOpcoes.Count, OPCOES);
-        if (_pop == Pop.Nenhum || _modal || quantas == 0)
+        if (_pop == Pop.Nada || _modal || quantas == 0)
         {
             EsconderPop();
             return;

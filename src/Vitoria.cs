@@ -67,12 +67,12 @@ namespace PribeTia
             // a partir daqui é o caminho de sempre, sobre a partida INTEIRA
             if (trecho) { porque = "momento salvo sem o resultado do jogo (não sei como a partida acabou)"; return null; }
             if (e == null) { porque = "estatísticas ainda calculando"; return null; }
-            if (e.Vencedor != Estatisticas.IMPOSTORES && e.Vencedor != Estatisticas.TRIPULACAO)
+            if (e.Vencedor != QuemVenceu.IMPOSTORES && e.Vencedor != QuemVenceu.TRIPULACAO)
             { porque = $"vencedor desconhecido ({e.MotivoDaVitoria ?? "?"})"; return null; }
 
             var x = new Vitoria
             {
-                Impostores = e.Vencedor == Estatisticas.IMPOSTORES,
+                Impostores = e.Vencedor == QuemVenceu.IMPOSTORES,
                 Motivo = e.MotivoDaVitoria ?? "",
                 Deduzido = true, PorLado = true,
             };

@@ -1,0 +1,383 @@
+// O laço de quadros do stand-in, e o estado que o anfitrião escreve (tela, entrada, cena).
+// Não vem de nenhum assembly do jogo: é a parte do motor que o exemplo e os testes dirigem.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Anfitriao
+{
+    // Os objetos vivos da cena, a destruição no fim do quadro e o ciclo de vida dos componentes.
+    public static class Cena
+    {
+        static readonly List<GameObject> _objetos = new List<GameObject>();
+        static readonly List<Object> _aDestruir = new List<Object>();
+        static readonly HashSet<Component> _iniciados = new HashSet<Component>();
+        public static string Nome { get; private set; } = "";
+
+        internal static void Registrar(GameObject go) => _objetos.Add(go);
+        public static IReadOnlyList<GameObject> Objetos => _objetos;
+        public static IEnumerable<GameObject> Raizes => _objetos.Where(g => g && g.transform.parent == null);
+
+        public static IEnumerable<T> Todos<T>(bool inativos) where T : Object
+        {
+            foreach (var go in _objetos.ToArray())
+            {
+                if (!go || (!inativos && !go.activeInHierarchy)) continue;
+                if (go is T t) yield return t;
+                foreach (var c in go.Componentes.ToArray())
+                    if (c is T tc && c && (inativos || !(c is Behaviour b) || b.enabled)) yield return tc;
+            }
+        }
+
+        // Troca de cena: tudo que não foi marcado com DontDestroyOnLoad some, e a nova cena é montada.
+        public static void Carregar(string nome, Action montar)
+        {
+            foreach (var go in Raizes.Where(g => !g.Persistente).ToArray()) DestruirJa(go);
+            Nome = nome;
+            montar?.Invoke();
+        }
+
+        internal static Component Criar(Type tipo)
+        {
+            var vazio = tipo.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+            if (vazio != null) return (Component)vazio.Invoke(null);
+            // Tipo injetado pelo mod: só com o ClassInjector, e nasce pelo construtor (IntPtr).
+            if (!Il2CppInterop.Runtime.Injection.ClassInjector.Registrado(tipo))
+                throw new InvalidOperationException("o tipo " + tipo.FullName + " não foi registrado no IL2CPP (ClassInjector)");
+            return (Component)Activator.CreateInstance(tipo, Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.NovoPonteiro());
+        }
+
+        internal static void Acordar(Component c)
+        {
+            if (c.gameObject.activeInHierarchy) Mensagem(c, "Awake");
+        }
+
+        public static void Destruir(Object o)
+        {
+            if (o is null || o.Morto) return;
+            lock (_aDestruir) _aDestruir.Add(o);
+        }
+
+        public static void DestruirJa(Object o)
+        {
+            if (o is null || o.Morto) return;
+            switch (o)
+            {
+                case GameObject go:
+                    foreach (var f in go.transform.Filhos.ToArray()) DestruirJa(f.gameObject);
+                    foreach (var c in go.Componentes.ToArray()) DestruirJa(c);
+                    go.transform.Soltar();
+                    go.Morto = true;
+                    _objetos.Remove(go);
+                    break;
+                case Transform t:
+                    DestruirJa(t.gameObject);
+                    break;
+                case Component c:
+                    if (c.gameObject != null && !c.gameObject.Morto && c is MonoBehaviour) Mensagem(c, "OnDestroy");
+                    Corrotinas.Parar(c as MonoBehaviour);
+                    c.Morto = true;
+                    c.gameObject?.Componentes.Remove(c);
+                    _iniciados.Remove(c);
+                    if (c is Camera cam) Camera.Todas.Remove(cam);
+                    break;
+                default:
+                    o.Morto = true;
+                    break;
+            }
+        }
+
+        internal static void DestruirPendentes()
+        {
+            Object[] lista;
+            lock (_aDestruir) { lista = _aDestruir.ToArray(); _aDestruir.Clear(); }
+            foreach (var o in lista) DestruirJa(o);
+        }
+
+        // Instantiate: copia a árvore do objeto e aponta as referências internas para as cópias.
+        internal static T Clonar<T>(T original) where T : Object
+        {
+            if (!original) throw new ArgumentException("Instantiate de um objeto nulo");
+            var go = original as GameObject ?? (original as Component)?.gameObject;
+            if (go == null) return (T)ClonarRaso(original);
+            var mapa = new Dictionary<Object, Object>();
+            var novo = ClonarArvore(go, null, mapa);
+            foreach (var par in mapa.ToArray())
+                if (par.Value is Component c) Reapontar(c, mapa);
+            foreach (var par in mapa) if (par.Value is Component c && !(c is Transform)) Acordar(c);
+            return (T)mapa[original];
+        }
+
+        static GameObject ClonarArvore(GameObject go, Transform pai, Dictionary<Object, Object> mapa)
+        {
+            var novo = new GameObject(pai == null ? go.name + "(Clone)" : go.name) { layer = go.layer, tag = go.tag };
+            novo.SetActive(go.activeSelf);
+            mapa[go] = novo;
+            mapa[go.transform] = novo.transform;
+            novo.transform.localPosition = go.transform.localPosition;
+            novo.transform.localScale = go.transform.localScale;
+            if (pai != null) novo.transform.SetParent(pai, false);
+            foreach (var c in go.Componentes)
+            {
+                if (c is Transform) continue;
+                var copia = (Component)ClonarRaso(c);
+                copia.Prender(novo);
+                novo.Componentes.Add(copia);
+                if (copia is Camera cam) Camera.Todas.Add(cam);
+                mapa[c] = copia;
+            }
+            foreach (var f in go.transform.Filhos) ClonarArvore(f.gameObject, novo.transform, mapa);
+            return novo;
+        }
+
+        static readonly MethodInfo _clonarMembros = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo _ponteiro = typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)
+            .GetField("<Pointer>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
+        static Object ClonarRaso(Object o)
+        {
+            var copia = (Object)_clonarMembros.Invoke(o, null);
+            _ponteiro.SetValue(copia, Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.NovoPonteiro());
+            return copia;
+        }
+
+        static void Reapontar(Component c, Dictionary<Object, Object> mapa)
+        {
+            for (var t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly && f.FieldType.IsValueType) continue;
+                    var v = f.GetValue(c);
+                    if (v is Object u && mapa.TryGetValue(u, out var novo)) f.SetValue(c, novo);
+                    else if (v is Il2CppSystem.Object && !(v is Object) && f.FieldType.IsClass && !f.FieldType.IsArray && v.GetType().Namespace == null)
+                    {
+                        // Dados do jogo (NetworkedPlayerInfo, PlayerPhysics…) presos ao objeto: cada cópia tem os seus.
+                        if (v.GetType().GetConstructor(Type.EmptyTypes) == null) continue;
+                        var dado = _clonarMembros.Invoke(v, null);
+                        _ponteiro.SetValue(dado, Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.NovoPonteiro());
+                        f.SetValue(c, dado);
+                    }
+                }
+        }
+
+        // Awake/Start/Update/LateUpdate/OnDestroy achados pelo nome, como a Unity faz.
+        static readonly Dictionary<(Type, string), MethodInfo> _mensagens = new Dictionary<(Type, string), MethodInfo>();
+        static MethodInfo Achar(Type tipo, string nome)
+        {
+            if (_mensagens.TryGetValue((tipo, nome), out var m)) return m;
+            for (var t = tipo; t != null && m == null && t != typeof(MonoBehaviour); t = t.BaseType)
+                m = t.GetMethod(nome, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            return _mensagens[(tipo, nome)] = m;
+        }
+        internal static void Mensagem(Component c, string nome)
+        {
+            var m = Achar(c.GetType(), nome);
+            if (m == null) return;
+            try { m.Invoke(c, null); }
+            catch (TargetInvocationException e) { Console.Error.WriteLine($"[anfitrião] {c.GetType().Name}.{nome}: {e.InnerException}"); }
+        }
+
+        internal static IEnumerable<MonoBehaviour> Ativos()
+            => Todos<MonoBehaviour>(false).Where(m => m.enabled).ToArray();
+
+        internal static void Atualizar(string nome)
+        {
+            foreach (var m in Ativos())
+            {
+                if (!m || !m.isActiveAndEnabled) continue;
+                if (_iniciados.Add(m)) Mensagem(m, "Start");
+                Mensagem(m, nome);
+            }
+        }
+    }
+
+    // Corrotinas de um MonoBehaviour: yield null volta depois do Update, WaitForEndOfFrame no fim do quadro.
+    public static class Corrotinas
+    {
+        sealed class Rotina
+        {
+            public MonoBehaviour Dono;
+            public readonly Stack<IEnumerator> Pilha = new Stack<IEnumerator>();
+            public object Esperando;
+            public Coroutine Marca = new Coroutine();
+        }
+        static readonly List<Rotina> _rotinas = new List<Rotina>();
+
+        internal static Coroutine Comecar(MonoBehaviour dono, IEnumerator e)
+        {
+            var r = new Rotina { Dono = dono };
+            if (e == null) { r.Marca.Acabou = true; return r.Marca; }
+            r.Pilha.Push(e);
+            _rotinas.Add(r);
+            Passo(r);
+            return r.Marca;
+        }
+
+        internal static void Parar(MonoBehaviour dono)
+        {
+            if (dono is null) return;
+            foreach (var r in _rotinas.Where(r => ReferenceEquals(r.Dono, dono)).ToArray()) { r.Marca.Acabou = true; _rotinas.Remove(r); }
+        }
+
+        static void Passo(Rotina r)
+        {
+            while (r.Pilha.Count > 0)
+            {
+                bool seguiu;
+                try { seguiu = r.Pilha.Peek().MoveNext(); }
+                catch (Exception e) { Console.Error.WriteLine("[anfitrião] corrotina: " + e); seguiu = false; r.Pilha.Clear(); }
+                if (!seguiu) { r.Pilha.Pop(); continue; }
+                object atual = r.Pilha.Peek().Current;
+                if (atual is Il2CppSystem.Collections.IEnumerator il) atual = il.Gerenciado;
+                if (atual is IEnumerator filho) { r.Pilha.Push(filho); continue; }
+                r.Esperando = atual;
+                return;
+            }
+            r.Marca.Acabou = true;
+            _rotinas.Remove(r);
+        }
+
+        // fimDoQuadro: só as que esperam WaitForEndOfFrame; senão, as que esperam um quadro.
+        internal static void Rodar(bool fimDoQuadro)
+        {
+            foreach (var r in _rotinas.ToArray())
+            {
+                if (!_rotinas.Contains(r)) continue;
+                if (!r.Dono) { _rotinas.Remove(r); continue; }
+                bool fim = r.Esperando is WaitForEndOfFrame;
+                if (fim != fimDoQuadro) continue;
+                if (r.Esperando is Coroutine c && !c.Acabou) continue;
+                Passo(r);
+            }
+        }
+    }
+
+    // A entrada do quadro: o anfitrião escreve, o Input lê; o que "desceu" vale um quadro.
+    public static class Entrada
+    {
+        internal static Vector3 Mouse;
+        internal static Vector2 Roda;
+        internal static string Digitado = "";
+        internal static readonly List<Touch> Toques = new List<Touch>();
+        static readonly HashSet<KeyCode> _seguradas = new HashSet<KeyCode>(), _desceram = new HashSet<KeyCode>(), _subiram = new HashSet<KeyCode>();
+        static readonly bool[] _botoes = new bool[3], _botoesDesceram = new bool[3], _botoesSubiram = new bool[3];
+        // Pedidos entre quadros, cada um com o que ele mexe (a tecla, o botão, os toques…).
+        static readonly List<(object Chave, Action Fazer)> _fila = new List<(object, Action)>();
+        static void Pedir(object chave, Action a) { lock (_fila) _fila.Add((chave, a)); }
+
+        public static void MoverMouse(float x, float y) => Pedir("mouse", () => Mouse = new Vector3(x, y, 0));
+        public static void Rolar(float dy) => Pedir("roda", () => Roda = new Vector2(0, dy));
+        public static void Digitar(string texto) => Pedir("texto", () => Digitado += texto);
+        public static void ApertarTecla(KeyCode k) => Pedir(k, () => { if (_seguradas.Add(k)) _desceram.Add(k); });
+        public static void SoltarTecla(KeyCode k) => Pedir(k, () => { if (_seguradas.Remove(k)) _subiram.Add(k); });
+        public static void ApertarBotao(int b) => Pedir("botão" + b, () => { if (!_botoes[b]) { _botoes[b] = true; _botoesDesceram[b] = true; } });
+        public static void SoltarBotao(int b) => Pedir("botão" + b, () => { if (_botoes[b]) { _botoes[b] = false; _botoesSubiram[b] = true; } });
+        public static void PorToques(IEnumerable<Touch> toques) { var l = toques.ToList(); Pedir("toques", () => { Toques.Clear(); Toques.AddRange(l); }); }
+
+        internal static bool Segura(KeyCode k) => _seguradas.Contains(k);
+        internal static bool Desceu(KeyCode k) => _desceram.Contains(k);
+        internal static bool Subiu(KeyCode k) => _subiram.Contains(k);
+        internal static bool BotaoSegurado(int b) => b >= 0 && b < 3 && _botoes[b];
+        internal static bool BotaoDesceu(int b) => b >= 0 && b < 3 && _botoesDesceram[b];
+        internal static bool BotaoSubiu(int b) => b >= 0 && b < 3 && _botoesSubiram[b];
+        public static bool TemPendente { get { lock (_fila) return _fila.Count > 0; } }
+
+        // No começo do quadro os pedidos passam a valer, em ordem, até um que mexe de novo no que
+        // este quadro já mexeu: apertar e soltar a mesma tecla viram dois quadros.
+        internal static void ComecarQuadro()
+        {
+            _desceram.Clear(); _subiram.Clear(); Roda = Vector2.zero; Digitado = "";
+            for (int i = 0; i < 3; i++) { _botoesDesceram[i] = false; _botoesSubiram[i] = false; }
+            Toques.RemoveAll(t => t.phase == TouchPhase.Ended || t.phase == TouchPhase.Canceled);
+            var usadas = new HashSet<object>();
+            lock (_fila)
+            {
+                int n = 0;
+                while (n < _fila.Count && usadas.Add(_fila[n].Chave)) n++;
+                var agora = _fila.GetRange(0, n);
+                _fila.RemoveRange(0, n);
+                foreach (var p in agora) p.Fazer();
+            }
+        }
+    }
+
+    // A imagem da tela, para ReadPixels sem alvo e capturas: a cor de fundo da câmera principal.
+    public static class Tela
+    {
+        static RenderTexture _rt;
+        internal static RenderTexture Atual
+        {
+            get
+            {
+                if (_rt == null || _rt.width != Screen.width || _rt.height != Screen.height) _rt = new RenderTexture(Screen.width, Screen.height, 0);
+                var cam = Camera.main;
+                var fundo = cam != null ? cam.backgroundColor : Color.black;
+                fundo.a = 1f;
+                _rt.Pintar(fundo);
+                return _rt;
+            }
+        }
+        public static void Tamanho(int largura, int altura) { Screen.width = largura; Screen.height = altura; }
+        public static void Dpi(float dpi) => Screen.dpi = dpi;
+        public static void AreaSegura(Rect? r) => Screen.Seguro = r;
+    }
+
+    // O laço: tempo, entrada, Update, corrotinas, LateUpdate, fim do quadro, destruições.
+    public static class Motor
+    {
+        public static float PassoDoQuadro = 1f / 60f;
+        public static event Action AntesDoQuadro;
+        public static event Action DepoisDoQuadro;
+        public static bool SaidaPedida { get; private set; }
+        internal static void PedirSaida() => SaidaPedida = true;
+
+        public static void Quadro()
+        {
+            Time.frameCount++;
+            Time.unscaledDeltaTime = PassoDoQuadro;
+            Time.unscaledTime += PassoDoQuadro;
+            Time.time += PassoDoQuadro * Time.timeScale;
+            Entrada.ComecarQuadro();
+            AntesDoQuadro?.Invoke();
+            Cena.Atualizar("Update");
+            Corrotinas.Rodar(false);
+            Cena.Atualizar("LateUpdate");
+            Corrotinas.Rodar(true);
+            Cena.DestruirPendentes();
+            DepoisDoQuadro?.Invoke();
+        }
+
+        public static void Quadros(int n) { for (int i = 0; i < n; i++) Quadro(); }
+        public static void Segundos(float s) => Quadros(Math.Max(1, (int)Math.Round(s / PassoDoQuadro)));
+    }
+
+    // O aparelho Android simulado responde às chamadas JNI; sem aparelho, todas devolvem vazio.
+    public static class Java
+    {
+        public interface IAparelho
+        {
+            IntPtr Classe(string nome);
+            IntPtr ClasseDe(IntPtr obj);
+            IntPtr Metodo(IntPtr classe, string nome, string assinatura, bool estatico);
+            IntPtr Campo(IntPtr classe, string nome, string assinatura);
+            object LerCampo(IntPtr classe, IntPtr campo);
+            object Chamar(IntPtr alvo, IntPtr metodo, jvalue[] args);
+            IntPtr NovoTexto(string s);
+            string Texto(IntPtr s);
+        }
+        public static IAparelho Aparelho;
+        internal static IntPtr Excecao;
+        internal static IntPtr Classe(string n) => Aparelho?.Classe(n) ?? IntPtr.Zero;
+        internal static IntPtr ClasseDe(IntPtr o) => Aparelho?.ClasseDe(o) ?? IntPtr.Zero;
+        internal static IntPtr Metodo(IntPtr c, string n, string s, bool e) => Aparelho?.Metodo(c, n, s, e) ?? IntPtr.Zero;
+        internal static IntPtr Campo(IntPtr c, string n, string s) => Aparelho?.Campo(c, n, s) ?? IntPtr.Zero;
+        internal static object LerCampo(IntPtr c, IntPtr f) => Aparelho?.LerCampo(c, f);
+        internal static object Chamar(IntPtr a, IntPtr m, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<jvalue> args)
+            => Aparelho?.Chamar(a, m, args == null ? new jvalue[0] : (jvalue[])args);
+        internal static IntPtr NovoTexto(string s) => Aparelho?.NovoTexto(s) ?? IntPtr.Zero;
+        internal static string Texto(IntPtr s) => Aparelho?.Texto(s);
+    }
+}
