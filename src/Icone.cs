@@ -74,4 +74,33 @@ public sealed class Icone : Elemento
     }
 
     internal override void Nascer() { Esconder(); } // ícone nasce invisível
+
+    /// <summary>
+    /// Desenha o sprite inteiro dentro de r (sem deformar), na cor pedida. Sem sprite, some.
+    /// </summary>
+    public void Por(Rect r, Sprite sprite, Color cor, bool visivel = true)
+    {
+        try
+        {
+            if (!Garantir()) return;
+            bool ver = visivel && sprite != null;
+            if (ver != _visivel) { _go.SetActive(ver); _visivel = ver; }
+            if (!ver) return;
+            Visto = Time.frameCount;
+            bool trocou = !ReferenceEquals(sprite, _sprite);
+            if (trocou) { _sr.sprite = sprite; _sprite = sprite; }
+            if (trocou || r != _r)
+            {
+                _go.transform.localPosition = Local(r, -0.005f);
+                // The sprite's own size in units, whatever its pixels per unit: the smaller of the
+                // two ratios keeps it whole inside r.
+                var tam = sprite.bounds.size;
+                float k = Mathf.Min(r.width / Mathf.Max(0.0001f, tam.x), r.height / Mathf.Max(0.0001f, tam.y));
+                _go.transform.localScale = new Vector3(k, k, 1f);
+                _r = r;
+            }
+            if (cor != _cor) { _sr.color = cor; _cor = cor; }
+        }
+        catch (System.Exception e) { Plugin.Avisar("[replay] ícone: " + e.Message); }
+    }
 }

@@ -5,102 +5,8 @@ using System.Collections.Generic;
 
 namespace PribeTia;
 
-public class Plugin
-{
-    public static BepInEx.Logging.ManualLogSource Registro { get => throw new NotImplementedException("issue 3"); }
-    public static void Avisar(string texto) => throw new NotImplementedException("issue 3");
-    public static UnityEngine.MonoBehaviour Pulso { get => throw new NotImplementedException("issue 3"); }
-    public static string TokenDaConta { get => throw new NotImplementedException("issue 3"); }
-    public static string NomeDaConta { get => throw new NotImplementedException("issue 3"); }
-    public static string MeuArquivo { get => throw new NotImplementedException("issue 3"); }
-    public static void AnotarCamposDoToken() => throw new NotImplementedException("issue 3");
-    public static void LigarGravadorNoCfg() => throw new NotImplementedException("issue 3");
-}
-public static class Textos
-{
-    public static string Limpo(string s, int max) => throw new NotImplementedException("issue 3");
-    public static string NomeDoPapel(string papel) => throw new NotImplementedException("issue 3");
-    public static UnityEngine.Color CorDoJogador(int cor) => throw new NotImplementedException("issue 3");
-    public static string Hex(UnityEngine.Color c) => throw new NotImplementedException("issue 3");
-    public static string NomeDaSabotagem(string sis) => throw new NotImplementedException("issue 3");
-}
-public static class Plataforma
-{
-    public static bool Android { get => throw new NotImplementedException("issue 3"); }
-    public static bool Windows { get => throw new NotImplementedException("issue 3"); }
-    public static bool TemExplorer { get => throw new NotImplementedException("issue 3"); }
-    public static bool TemVideo { get => throw new NotImplementedException("issue 3"); }
-    public static bool TemPastaGravavel { get => throw new NotImplementedException("issue 3"); }
-    public static string PastaDoUsuario { get => throw new NotImplementedException("issue 3"); }
-    public static string Origem { get => throw new NotImplementedException("issue 3"); }
-}
-public static class BotaoMenu
-{
-    public static bool NoMenu { get => throw new NotImplementedException("issue 3"); }
-    public static string TextoVersao { get => throw new NotImplementedException("issue 3"); }
-    public static void MostrarAtualizacao(string nova) => throw new NotImplementedException("issue 3");
-    public static bool AbrirFreeplay(int mapId) => throw new NotImplementedException("issue 3");
-    public static string RedePresaNoUltimoAbrir { get => throw new NotImplementedException("issue 3"); }
-    public static void ProcurarMenuSemGancho() => throw new NotImplementedException("issue 3");
-    public static void TickTexto() => throw new NotImplementedException("issue 3");
-    public static void TickVisibilidade() => throw new NotImplementedException("issue 3");
-    public static bool ReservaVisivel { get => throw new NotImplementedException("issue 3"); }
-    public static bool FicaLigado(PassiveButton botao) => throw new NotImplementedException("issue 3");
-    public static bool JanelaDoMenu(out UnityEngine.Rect janela) => throw new NotImplementedException("issue 3");
-}
 
-public static class Catalogo
-{
-    public static string Usuario { get => throw new NotImplementedException("issue 4"); }
-    public static string Pasta { get => throw new NotImplementedException("issue 4"); }
-    public static string PastaOlho { get => throw new NotImplementedException("issue 4"); }
-    public static List<ItemReplay> Todas { get => throw new NotImplementedException("issue 4"); }
-    public static int Versao { get => throw new NotImplementedException("issue 4"); }
-    public static bool Lendo { get => throw new NotImplementedException("issue 4"); }
-    public static bool Indexando { get => throw new NotImplementedException("issue 4"); }
-    public static int Lidas { get => throw new NotImplementedException("issue 4"); }
-    public static int Total { get => throw new NotImplementedException("issue 4"); }
-    public static int Leituras { get => throw new NotImplementedException("issue 4"); }
-    public static int UltimasNovas { get => throw new NotImplementedException("issue 4"); }
-    public static string UltimaLeitura { get => throw new NotImplementedException("issue 4"); }
-    public static EspacoEmDisco Espaco { get => throw new NotImplementedException("issue 4"); }
-    public static void Recarregar() => throw new NotImplementedException("issue 4");
-    public static List<ItemReplay> Filtrar(List<ItemReplay> todas, Filtro f) => throw new NotImplementedException("issue 4");
-    public static void Contar(List<ItemReplay> todas, Dictionary<string, int> contaPapel, Dictionary<string, bool> ladoPapel, Dictionary<int, int> contaMapa, int[] contaRoupa) => throw new NotImplementedException("issue 4");
-    public static string Megas(long bytes) => throw new NotImplementedException("issue 4");
-    public static MedidaDePasta MedirPasta(string dir) => throw new NotImplementedException("issue 4");
-    public static long TamanhoDaPasta(string dir) => throw new NotImplementedException("issue 4");
-    public static bool ExtensaoDePartida(string nomeDoArquivo) => throw new NotImplementedException("issue 4");
-    public sealed class MedidaDePasta { public bool Existe; public long Bytes; public bool Importada; public bool Estranha; public DateTime UltimaEscritaUtc; }
-    public sealed class EspacoEmDisco
-    {
-        public int Partidas, PartidasReplay, PartidasOlho, Salvos;
-        public long BytesPartidas, BytesReplay, BytesOlho, BytesSalvos;
-        public bool JaSalvaInteira(ItemReplay it) => throw new NotImplementedException("issue 4");
-    }
-    public sealed class Filtro
-    {
-        public string Busca = "";
-        public string Papel = "";
-        public int Mapa = -1;
-        public int Roupa = 0;
-        public bool Ativo => throw new NotImplementedException("issue 4");
-    }
-    public sealed class Busca
-    {
-        public Busca(string texto) => throw new NotImplementedException("issue 4");
-        public bool Vazia => throw new NotImplementedException("issue 4");
-        public bool CasaNome(ItemReplay it, int indiceDoNome) => throw new NotImplementedException("issue 4");
-    }
-}
 
-public static class ValidadeDoBelrerenBr
-{
-    public sealed class Varredura { public List<string> Mensagens = new List<string>(); public int Apagadas; }
-    public static bool Venceu(DateTime inicioUtc, DateTime agoraUtc) => throw new NotImplementedException("issue 4");
-    public static DateTime InicioDe(string pastaDaPartida, DateTime agoraUtc) => throw new NotImplementedException("issue 4");
-    public static Varredura Varrer(string pastaPartidas, string pastaBaixando, DateTime agoraUtc) => throw new NotImplementedException("issue 4");
-}
 public static class Tocador
 {
     public static Gravacao G { get => throw new NotImplementedException("issue 6"); }
@@ -304,13 +210,6 @@ public static class FotoDeBoneco
     }
 }
 
-public static class PendentesDaInterface
-{
-    extension(Camada c) { public bool Preparar() => throw new NotImplementedException("issue 3"); }
-    extension(Icone i) { public void Por(UnityEngine.Rect r, UnityEngine.Sprite sprite, UnityEngine.Color cor, bool visivel = true) => throw new NotImplementedException("issue 3"); }
-    extension(Imagem i) { public void Por(UnityEngine.Rect r, UnityEngine.Texture2D tex, bool visivel = true) => throw new NotImplementedException("issue 3"); }
-    extension(Ui) { public static float MedirLargura(TMPro.TMP_FontAsset fonte, string texto, float px) => throw new NotImplementedException("issue 3"); }
-}
 public static partial class Salvar
 {
     static string ValorDoCampo(bool entrada) => throw new NotImplementedException("issue 7");
@@ -318,9 +217,6 @@ public static partial class Salvar
 }
 public static partial class TelaLista
 {
-    static void AssistirSalvo(Salvo s) => throw new NotImplementedException("issue 4");
-    static void ApagarSalvo(Salvo s) => throw new NotImplementedException("issue 4");
-    static System.Threading.Tasks.Task<Comunidade.Resposta<ItemComunidade>> AcaoNaComunidade(ItemComunidade item) => throw new NotImplementedException("issue 4");
     static void DepoisDeBaixarParaMandar(MandarPartida.Preparo p) => throw new NotImplementedException("issue 12");
 }
 public static partial class Palco
@@ -340,10 +236,6 @@ public sealed partial class IconeDeJogador
 public static partial class BarraDeTarefas
 {
     static bool AcharBarra(HudManager hud) => throw new NotImplementedException("issue 6");
-}
-public static partial class Protecao
-{
-    static void ArrumarOpcoesAtuais(string onde) => throw new NotImplementedException("issue 3");
 }
 internal static partial class SaidaDeVideo
 {

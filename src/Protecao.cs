@@ -64,6 +64,22 @@ namespace PribeTia
             ArrumarOpcoesAtuais("menu abriu");
         }
 
+        /// <summary>As opções atuais voltam a ser as da sala (as do host), que a tela de criar sala usa.</summary>
+        private static void ArrumarOpcoesAtuais(string onde)
+        {
+            try
+            {
+                var m = GameOptionsManager.Instance;
+                var sala = m?.normalGameHostOptions?.Cast<AmongUs.GameOptions.IGameOptions>();
+                if (sala == null) return;
+                // Already the room's: nothing to write, nothing to log.
+                if (m.CurrentGameOptions != null && m.CurrentGameOptions.Pointer == sala.Pointer) return;
+                m.CurrentGameOptions = sala;
+                Plugin.Registro.LogInfo($"[proteção] {onde}: as opções atuais voltaram a ser as da sala ({Resumo(sala)})");
+            }
+            catch (Exception e) { Plugin.Registro.LogWarning($"[proteção] arrumar as opções ({onde}): {e.Message}"); }
+        }
+
         /// <summary>
         /// Each option is read in its own try, so one failing read drops only that field and keeps
         /// the rest of the summary.

@@ -198,7 +198,7 @@ public static partial class TelaLista
                         return;
                     // The continuation runs on the thread pool, not Unity's main thread, and only
                     // writes _msgCom when the answer is not Ok.
-                    _tAcao = Task.Run<Comunidade.Resposta<ItemComunidade>>(() => AcaoNaComunidade(item))
+                    _tAcao = Task.Run<Comunidade.Resposta<ItemComunidade>>(() => Comunidade.Curtir(item))
                         .ContinueWith((Task<Comunidade.Resposta<ItemComunidade>> x) =>
                         {
                             Comunidade.Resposta<ItemComunidade> r = Resultado<ItemComunidade>(x);

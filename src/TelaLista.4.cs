@@ -171,9 +171,9 @@ public static partial class TelaLista
             // With the invariant culture the '/' and ':' in the date patterns stay literal on any
             // system culture.
             System.Globalization.CultureInfo CI = System.Globalization.CultureInfo.InvariantCulture;
-            // Candidatas is non-empty here. The first entry is shown as the oldest and the last as
-            // the newest, so the message depends on Retencao's ordering.
-            Retencao.CandidataLimpeza maisVelha = lista[0], maisNova = lista[^1];
+            // Candidatas is non-empty here. Retencao lists the newest first, so the last entry is
+            // the oldest.
+            Retencao.CandidataLimpeza maisVelha = lista[^1], maisNova = lista[0];
             int n = lista.Count;
             string msg = n + (n == 1 ? " partida" : " partidas") + " de BelreRen Replay\\partidas · " + Catalogo.Megas(p.Bytes)
                 + "\nda " + maisNova.Quando.ToString("dd/MM/yy HH:mm", CI) + " até a " + maisVelha.Quando.ToString("dd/MM/yy HH:mm", CI)

@@ -338,11 +338,27 @@ public static partial class TelaLista
         if (s == null) return;
         string dica = TextoDicaSalvo(s).Key;
         AbrirFolha(s.PartidaInteira ? "PARTIDA SALVA" : "MOMENTO SALVO", dica);
-        OpcaoNaFolha("ASSISTIR", () => { if (EsperandoDisco() || AvisarSeOcupado()) return; Plugin.Registro.LogInfo("[replay] salvos (celular): ASSISTIR \"" + Textos.Limpo(s.Titulo, 60) + "\" — " + s.Pasta); Controle.AbrirArquivo(s.ArquivoTrecho, s.Titulo); });
+        OpcaoNaFolha("ASSISTIR", () => AssistirSalvo(s));
         // Deleting is refused while publishing. The confirmation says the Community copy stays
         // when PublicadoId is set. After deleting, the covers are freed, the list is reread and
         // the catalog reloads.
-        OpcaoNaFolha("APAGAR", () => { if (Publicando(s)) { Controle.Status = "Espere a publicação terminar pra apagar."; return; } if (EsperandoDisco()) return; Confirmar("APAGAR ESTE MOMENTO?", Textos.Limpo(s.Titulo, 60) + "\nApaga só deste aparelho" + (string.IsNullOrEmpty(s.PublicadoId) ? "." : " (o que está na Comunidade continua lá)."), "APAGAR", () => { Salvos.Apagar(s); LiberarCapasSalvos(); _salvos = Salvos.Listar(); Catalogo.Recarregar(); }); });
+        OpcaoNaFolha("APAGAR", () => { if (Publicando(s)) { Controle.Status = "Espere a publicação terminar pra apagar."; return; } if (EsperandoDisco()) return; Confirmar("APAGAR ESTE MOMENTO?", Textos.Limpo(s.Titulo, 60) + "\nApaga só deste aparelho" + (string.IsNullOrEmpty(s.PublicadoId) ? "." : " (o que está na Comunidade continua lá)."), "APAGAR", () => ApagarSalvo(s)); });
+    }
+
+    // ASSISTIR e APAGAR de um salvo, da folha do celular e da linha do PC.
+    private static void AssistirSalvo(Salvo s)
+    {
+        if (EsperandoDisco() || AvisarSeOcupado()) return;
+        Plugin.Registro.LogInfo("[replay] salvos: ASSISTIR \"" + Textos.Limpo(s.Titulo, 60) + "\" — " + s.Pasta);
+        Controle.AbrirArquivo(s.ArquivoTrecho, s.Titulo);
+    }
+
+    private static void ApagarSalvo(Salvo s)
+    {
+        Salvos.Apagar(s);
+        LiberarCapasSalvos();
+        _salvos = Salvos.Listar();
+        Catalogo.Recarregar();
     }
 
     // --------------------------------------------- a vez do dedo no celular

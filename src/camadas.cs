@@ -100,6 +100,43 @@ public sealed class Camada
         _hAplicada = h;
     }
 
+    /// <summary>
+    /// Deixa a raiz pronta para desenhar: presa à câmera (a própria ou a principal), na camada que
+    /// ela vê, na escala de H unidades por altura de tela. false sem câmera.
+    /// </summary>
+    public bool Preparar()
+    {
+        try
+        {
+            ConferirAlturaDoCelular();
+            Camera cam = _propria ? Ui.CameraPropria() : Camera.main;
+            if (cam == null) return false;
+            if (!Viva)
+            {
+                Destruir();
+                _raiz = new GameObject("PribeTia_" + Nome);
+                _raiz.layer = _propria ? Ui.CamadaInterface : Ui.CamadaVisivel(cam);
+                _raiz.transform.SetParent(cam.transform, false);
+                // In front of the camera, inside its clip range: 10 units past the near plane.
+                _raiz.transform.localPosition = new Vector3(0f, 0f, (_propria ? 0.1f : cam.nearClipPlane) + 10f);
+                _cam = cam;
+                _hAplicada = H;
+                _eAplicada = -1f;
+                _nascerPendente = NascerEmOrdem;
+            }
+            float e = E;
+            float escala = 2f * cam.orthographicSize / H * e;
+            // The scale is rewritten only when E or the camera's size changed.
+            if (Mathf.Abs(e - _eAplicada) > 0.0001f || Mathf.Abs(_raiz.transform.localScale.y - escala) > 0.000001f)
+            {
+                _raiz.transform.localScale = new Vector3(escala, escala, 1f);
+                _eAplicada = e;
+            }
+            return true;
+        }
+        catch (Exception ex) { Plugin.Avisar("[replay] camada " + Nome + ": " + ex.Message); return false; }
+    }
+
     // Mostra ou esconde a raiz e, se a camada tem câmera própria, a câmera
     // também.
     public void Mostrar(bool sim)

@@ -188,8 +188,7 @@ public class PassiveButton : Behaviour
     public Il2CppReferenceArray<Collider2D> Colliders = new Il2CppReferenceArray<Collider2D>(0);
     public AudioClip ClickSound;
     public AudioClip HoverSound;
-    public readonly List<Action> OnClick = new List<Action>();
-    public void Clicar() { foreach (var a in OnClick.ToArray()) a(); }
+    public UnityEngine.UI.Button.ButtonClickedEvent OnClick = new UnityEngine.UI.Button.ButtonClickedEvent();
 }
 
 public class TaskPanelBehaviour : MonoBehaviour { public TextMeshPro taskText; public SpriteRenderer background; public SpriteRenderer tab; }
@@ -232,6 +231,10 @@ public class MainMenuManager : MonoBehaviour
     public int Acordou;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => Acordou++;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start() { }
+    // O Freeplay do menu: abre no mapa de AmongUsClient.TutorialMapId.
+    public void PlayMap() => Jogo.PedirFreeplay();
 }
 
 public class MapBehaviour : MonoBehaviour { public static MapBehaviour Instance; public bool IsOpen; void Awake() => Instance = this; }

@@ -69,8 +69,9 @@ namespace Anfitriao
             {
                 case GameObject go:
                     foreach (var f in go.transform.Filhos.ToArray()) DestruirJa(f.gameObject);
-                    foreach (var c in go.Componentes.ToArray()) DestruirJa(c);
+                    foreach (var c in go.Componentes.ToArray()) if (!(c is Transform)) DestruirJa(c);
                     go.transform.Soltar();
+                    go.transform.Morto = true;
                     go.Morto = true;
                     _objetos.Remove(go);
                     break;
@@ -115,6 +116,7 @@ namespace Anfitriao
         static GameObject ClonarArvore(GameObject go, Transform pai, Dictionary<Object, Object> mapa)
         {
             var novo = new GameObject(pai == null ? go.name + "(Clone)" : go.name) { layer = go.layer, tag = go.tag };
+            if (go.transform is RectTransform rt) novo.AddComponent<RectTransform>().sizeDelta = rt.sizeDelta;
             novo.SetActive(go.activeSelf);
             mapa[go] = novo;
             mapa[go.transform] = novo.transform;
@@ -152,6 +154,14 @@ namespace Anfitriao
                     if (f.IsInitOnly && f.FieldType.IsValueType) continue;
                     var v = f.GetValue(c);
                     if (v is Object u && mapa.TryGetValue(u, out var novo)) f.SetValue(c, novo);
+                    else if (v != null && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<>))
+                    {
+                        // Uma lista de referências (os colisores de um botão): cada cópia aponta para as suas.
+                        var itens = (Array)f.FieldType.GetMethod("ToArray").Invoke(v, null);
+                        for (int i = 0; i < itens.Length; i++)
+                            if (itens.GetValue(i) is Object e && mapa.TryGetValue(e, out var ne)) itens.SetValue(ne, i);
+                        f.SetValue(c, Activator.CreateInstance(f.FieldType, itens));
+                    }
                     else if (v is Il2CppSystem.Object && !(v is Object) && f.FieldType.IsClass && !f.FieldType.IsArray && v.GetType().Namespace == null)
                     {
                         // Dados do jogo (NetworkedPlayerInfo, PlayerPhysics…) presos ao objeto: cada cópia tem os seus.
@@ -269,6 +279,8 @@ namespace Anfitriao
         static void Pedir(object chave, Action a) { lock (_fila) _fila.Add((chave, a)); }
 
         public static void MoverMouse(float x, float y) => Pedir("mouse", () => Mouse = new Vector3(x, y, 0));
+        // Em pixels com a origem em cima, como Tela.Descrever dá os retângulos.
+        public static void MoverMouseDeCima(float x, float y) => MoverMouse(x, Screen.height - y);
         public static void Rolar(float dy) => Pedir("roda", () => Roda = new Vector2(0, dy));
         public static void Digitar(string texto) => Pedir("texto", () => Digitado += texto);
         public static void ApertarTecla(KeyCode k) => Pedir(k, () => { if (_seguradas.Add(k)) _desceram.Add(k); });
@@ -321,6 +333,59 @@ namespace Anfitriao
             }
         }
         public static void Tamanho(int largura, int altura) { Screen.width = largura; Screen.height = altura; }
+
+        // A câmera ligada que desenha a camada (a de maior profundidade).
+        public static Camera CameraDe(int camada)
+            => Camera.Todas.Where(c => c && c.enabled && c.gameObject.activeInHierarchy && (c.cullingMask & (1 << camada)) != 0)
+                .OrderByDescending(c => c.depth).FirstOrDefault();
+
+        public sealed class Peca
+        {
+            public string Tipo, Texto, Nome;
+            public Rect Retangulo;       // em pixels da tela, origem no canto de cima à esquerda
+            public int Camada, Ordem;
+            public Color Cor;
+            public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                "{0} {1} [{2:0},{3:0} {4:0}x{5:0}] camada {6} ordem {7}", Tipo, Tipo == "texto" ? "\"" + Texto + "\"" : Nome,
+                Retangulo.x, Retangulo.y, Retangulo.width, Retangulo.height, Camada, Ordem);
+        }
+
+        // O "renderizador" do stand-in: cada texto e sprite visível, com o retângulo na tela.
+        public static List<Peca> Descrever()
+        {
+            var l = new List<Peca>();
+            foreach (var go in Cena.Objetos.ToArray())
+            {
+                if (!go || !go.activeInHierarchy) continue;
+                var cam = CameraDe(go.layer);
+                if (cam == null) continue;
+                foreach (var c in go.Componentes.ToArray())
+                {
+                    if (c is TMPro.TMP_Text t && t.enabled && !string.IsNullOrEmpty(t.text) && t.color.a > 0.01f)
+                    {
+                        var tam = t.rectTransform != null ? t.rectTransform.sizeDelta : Vector2.zero;
+                        var esc = t.transform.lossyScale;
+                        var b = new Bounds(t.transform.position, new Vector3(tam.x * Math.Abs(esc.x), tam.y * Math.Abs(esc.y), 0));
+                        var r = NaTela(cam, b);
+                        if (r.HasValue) l.Add(new Peca { Tipo = "texto", Texto = t.TextoSemMarcas(t.text), Nome = go.name, Retangulo = r.Value, Camada = go.layer, Ordem = (t as TMPro.TextMeshPro)?.sortingOrder ?? 0, Cor = t.color });
+                    }
+                    else if (c is SpriteRenderer sr && sr.enabled && sr.sprite != null && sr.color.a > 0.01f)
+                    {
+                        var r = NaTela(cam, sr.bounds);
+                        if (r.HasValue) l.Add(new Peca { Tipo = "sprite", Nome = go.name, Retangulo = r.Value, Camada = go.layer, Ordem = sr.sortingOrder, Cor = sr.color });
+                    }
+                }
+            }
+            return l.OrderBy(p => p.Camada).ThenBy(p => p.Ordem).ToList();
+        }
+
+        static Rect? NaTela(Camera cam, Bounds b)
+        {
+            Vector3 a = cam.WorldToScreenPoint(b.min), z = cam.WorldToScreenPoint(b.max);
+            var r = Rect.MinMaxRect(Math.Min(a.x, z.x), Screen.height - Math.Max(a.y, z.y), Math.Max(a.x, z.x), Screen.height - Math.Min(a.y, z.y));
+            if (r.xMax < 0 || r.yMax < 0 || r.xMin > Screen.width || r.yMin > Screen.height) return null;
+            return r;
+        }
         public static void Dpi(float dpi) => Screen.dpi = dpi;
         public static void AreaSegura(Rect? r) => Screen.Seguro = r;
     }

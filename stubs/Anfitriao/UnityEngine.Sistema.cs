@@ -232,7 +232,20 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager { public static Scene GetActiveScene() => new Scene { name = Cena.Nome }; }
 }
 
-// UnityEngine.UI, EventSystems e Events: o mod só os importa.
-namespace UnityEngine.UI { internal static class Vazio { } }
+// UnityEngine.UI e UnityEngine.Events: o evento de clique dos botões. EventSystems o mod só importa.
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public class UnityEvent : Il2CppSystem.Object
+    {
+        readonly List<UnityAction> _ouvintes = new List<UnityAction>();
+        public void AddListener(UnityAction call) => _ouvintes.Add(call);
+        public void RemoveAllListeners() => _ouvintes.Clear();
+        public void Invoke() { foreach (var a in _ouvintes.ToArray()) a(); }
+    }
+}
+namespace UnityEngine.UI
+{
+    public class Button : Behaviour { public class ButtonClickedEvent : UnityEngine.Events.UnityEvent { } }
+}
 namespace UnityEngine.EventSystems { internal static class Vazio { } }
-namespace UnityEngine.Events { internal static class Vazio { } }

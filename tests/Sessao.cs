@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Anfitriao;
+using BepInEx.Logging;
+using BepInEx.Unity.IL2CPP;
+using UnityEngine;
+
+namespace PribeTia.Testes;
+
+// O jogo simulado com o mod carregado, como o anfitrião de exemplo faz; um por processo de teste,
+// porque o mod guarda o estado em classes estáticas.
+public static class Sessao
+{
+    static bool _ligada;
+    public static string PastaDoJogo, Usuario, RegistroDoExplorador;
+    public static readonly List<string> Log = new List<string>();
+
+    sealed class Ouvinte : ILogListener
+    {
+        public LogLevel LogLevelFilter => LogLevel.All;
+        public void LogEvent(object sender, LogEventArgs e) { lock (Log) Log.Add(e.Level + " " + e.Data); }
+        public void Dispose() { }
+    }
+
+    public static void Ligar()
+    {
+        if (_ligada) return;
+        _ligada = true;
+        string raiz = Path.Combine(Path.GetTempPath(), "pribetia-testes", "sessao-" + Guid.NewGuid().ToString("N"));
+        PastaDoJogo = Path.Combine(raiz, "jogo");
+        Usuario = Path.Combine(raiz, "usuario");
+        Directory.CreateDirectory(Usuario);
+        Environment.SetEnvironmentVariable("HOME", Usuario);
+        RegistroDoExplorador = Path.Combine(raiz, "explorador.txt");
+        Environment.SetEnvironmentVariable("EXPLORADOR_REGISTRO", RegistroDoExplorador);
+        string explorador = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/explorador"));
+        Environment.SetEnvironmentVariable("PATH", explorador + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        BepInEx.Logging.Logger.Listeners.Add(new Ouvinte());
+        Anfitriao.Tela.Tamanho(1920, 1080);
+        Jogo.Iniciar(PastaDoJogo, "Ana");
+        IL2CPPChainloader.Iniciar().Carregar(typeof(Plugin).Assembly);
+        Motor.Quadros(30);
+    }
+
+    public static string PastaDoMod => Path.Combine(Usuario, "BelreRen Replay");
+
+    public static List<Anfitriao.Tela.Peca> Textos() => Anfitriao.Tela.Descrever().Where(p => p.Tipo == "texto").ToList();
+    public static bool Mostra(string texto) => Textos().Any(t => t.Texto.Contains(texto, StringComparison.OrdinalIgnoreCase));
+
+    public static void Clicar(float x, float y)
+    {
+        Anfitriao.Entrada.MoverMouseDeCima(x, y);
+        Anfitriao.Entrada.ApertarBotao(0);
+        Anfitriao.Entrada.SoltarBotao(0);
+        Motor.Quadros(3);
+    }
+
+    public static void Clicar(string texto)
+    {
+        var t = Textos();
+        var alvo = t.LastOrDefault(p => string.Equals(p.Texto.Trim(), texto, StringComparison.OrdinalIgnoreCase))
+            ?? t.LastOrDefault(p => p.Texto.Contains(texto, StringComparison.OrdinalIgnoreCase))
+            ?? throw new InvalidOperationException("nenhum texto \"" + texto + "\" na tela: " + string.Join(" | ", t.Select(p => p.Texto)));
+        Clicar(alvo.Retangulo.center.x, alvo.Retangulo.center.y);
+    }
+
+    public static void Tecla(KeyCode k) { Anfitriao.Entrada.ApertarTecla(k); Anfitriao.Entrada.SoltarTecla(k); Motor.Quadros(2); }
+
+    // Espera (rodando quadros) até a condição valer, no máximo s segundos de jogo.
+    public static bool Esperar(Func<bool> condicao, float s = 10f)
+    {
+        for (int i = 0; i < s * 60; i++) { if (condicao()) return true; Motor.Quadro(); System.Threading.Thread.Sleep(1); }
+        return condicao();
+    }
+
+    public static bool NoLog(string trecho) { lock (Log) return Log.Any(l => l.Contains(trecho)); }
+}
