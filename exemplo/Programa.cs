@@ -95,6 +95,7 @@ static class Programa
     {
         var pecas = Tela.Descrever().Where(t => t.Tipo == "texto").ToList();
         var alvo = pecas.LastOrDefault(t => string.Equals(t.Texto.Trim(), texto, StringComparison.OrdinalIgnoreCase))
+            ?? pecas.LastOrDefault(t => t.Texto.Trim().StartsWith(texto, StringComparison.OrdinalIgnoreCase))
             ?? pecas.LastOrDefault(t => t.Texto.IndexOf(texto, StringComparison.OrdinalIgnoreCase) >= 0);
         if (alvo == null) { Console.WriteLine("[anfitrião] nenhum texto visível com \"" + texto + "\""); return; }
         var c = alvo.Retangulo.center;

@@ -34,15 +34,20 @@ public static class Catalogo
     static volatile List<ItemReplay> _todas = new List<ItemReplay>();
     /// <summary>As partidas, a mais nova primeiro. Uma foto: cada leitura põe uma lista nova.</summary>
     public static List<ItemReplay> Todas => _todas;
-    public static int Versao { get; private set; }
-    public static bool Lendo { get; private set; }
-    public static bool Indexando { get; private set; }
-    public static int Lidas { get; private set; }
-    public static int Total { get; private set; }
+    // Escritos pela leitura em segundo plano e lidos pela tela: campos voláteis, e a versão sobe
+    // depois da lista nova estar no lugar.
+    static volatile int _versao, _lidas, _total, _leituras, _ultimasNovas;
+    static volatile bool _lendo, _indexando;
+    static volatile string _ultimaLeitura = "";
+    public static int Versao => _versao;
+    public static bool Lendo => _lendo;
+    public static bool Indexando => _indexando;
+    public static int Lidas => _lidas;
+    public static int Total => _total;
     /// <summary>Leituras completas; 0 antes da primeira.</summary>
-    public static int Leituras { get; private set; }
-    public static int UltimasNovas { get; private set; }
-    public static string UltimaLeitura { get; private set; } = "";
+    public static int Leituras => _leituras;
+    public static int UltimasNovas => _ultimasNovas;
+    public static string UltimaLeitura => _ultimaLeitura;
     static volatile EspacoEmDisco _espaco;
     /// <summary>O disco medido na última leitura; null até medir.</summary>
     public static EspacoEmDisco Espaco => _espaco;
@@ -64,7 +69,7 @@ public static class Catalogo
     static void Ler()
     {
         var relogio = Stopwatch.StartNew();
-        Lendo = true;
+        _lendo = true;
         try
         {
             var medidas = new Dictionary<string, MedidaDePasta>(StringComparer.Ordinal);
@@ -85,11 +90,11 @@ public static class Catalogo
                     novas.Add((d, quando, olho, m));
                 }
             }
-            Lendo = false;
+            _lendo = false;
             // As novas, da mais recente pra mais antiga, entram na lista aos poucos.
             novas.Sort((a, b) => b.Quando.CompareTo(a.Quando));
-            Total = novas.Count; Lidas = 0;
-            Indexando = novas.Count > 0;
+            _total = novas.Count; _lidas = 0;
+            _indexando = novas.Count > 0;
             var feitas = new List<ItemReplay>(velhas);
             var presentes = new HashSet<string>(velhas.Select(i => i.Pasta), StringComparer.Ordinal);
             Publicar(feitas);
@@ -99,12 +104,12 @@ public static class Catalogo
                 var it = LerItem(n.Dir, n.Quando, n.Olho, n.Medida);
                 lock (_cache) _cache[n.Dir] = (n.Medida.Bytes, n.Medida.UltimaEscritaUtc, it);
                 feitas.Add(it); presentes.Add(n.Dir);
-                Lidas++;
+                _lidas++;
                 if (ultima.ElapsedMilliseconds > 250) { Publicar(feitas); ultima.Restart(); }
             }
             lock (_cache) foreach (var k in _cache.Keys.Where(k => !presentes.Contains(k)).ToList()) _cache.Remove(k);
             Publicar(feitas);
-            Indexando = false;
+            _indexando = false;
 
             var inventario = Salvos.Inventariar();
             var e = new EspacoEmDisco(inventario);
@@ -121,16 +126,16 @@ public static class Catalogo
             try
             {
                 var previa = Retencao.CalcularPrevia(inventario, medidas);
-                previa.Leitura = Leituras + 1;
+                previa.Leitura = _leituras + 1;
                 Retencao.Publicar(previa);
             }
             catch (Exception ex) { Aviso("[replay] histórico: prévia da limpeza: " + ex.Message); }
-            UltimasNovas = novas.Count;
-            UltimaLeitura = feitas.Count + " partida(s), " + novas.Count + " lida(s) agora, " + velhas.Count + " do cache, em "
+            _ultimasNovas = novas.Count;
+            _ultimaLeitura = feitas.Count + " partida(s), " + novas.Count + " lida(s) agora, " + velhas.Count + " do cache, em "
                 + relogio.ElapsedMilliseconds + " ms";
-            Leituras++;
+            _leituras++;
         }
-        finally { Lendo = false; Indexando = false; }
+        finally { _lendo = false; _indexando = false; }
     }
 
     static void Publicar(List<ItemReplay> itens)
@@ -138,7 +143,7 @@ public static class Catalogo
         var l = new List<ItemReplay>(itens);
         l.Sort((a, b) => { int c = b.Quando.CompareTo(a.Quando); return c != 0 ? c : string.CompareOrdinal(a.Pasta, b.Pasta); });
         _todas = l;
-        Versao++;
+        System.Threading.Interlocked.Increment(ref _versao);
     }
 
     static void Aviso(string s) { try { Plugin.Avisar(s); } catch { } }

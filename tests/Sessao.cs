@@ -61,6 +61,7 @@ public static class Sessao
     {
         var t = Textos();
         var alvo = t.LastOrDefault(p => string.Equals(p.Texto.Trim(), texto, StringComparison.OrdinalIgnoreCase))
+            ?? t.LastOrDefault(p => p.Texto.Trim().StartsWith(texto, StringComparison.OrdinalIgnoreCase))
             ?? t.LastOrDefault(p => p.Texto.Contains(texto, StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidOperationException("nenhum texto \"" + texto + "\" na tela: " + string.Join(" | ", t.Select(p => p.Texto)));
         Clicar(alvo.Retangulo.center.x, alvo.Retangulo.center.y);
