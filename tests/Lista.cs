@@ -10,17 +10,6 @@ namespace PribeTia.Testes;
 
 public class Lista
 {
-    static void AbrirNaAba(string aba)
-    {
-        Sessao.Ligar();
-        if (TelaLista.Aberta) TelaLista.Fechar();
-        Motor.Quadros(2);
-        Sessao.Clicar("REPLAYS");
-        Motor.Quadros(5);
-        Sessao.Clicar(aba);
-        Motor.Quadros(5);
-    }
-
     static void PartidasDeExemplo()
     {
         Sessao.Ligar();
@@ -37,7 +26,7 @@ public class Lista
     public void HistoricoListaAsPartidasDaMaisNovaPraMaisVelha()
     {
         PartidasDeExemplo();
-        AbrirNaAba("HISTÓRICO");
+        Sessao.AbrirNaAba("HISTÓRICO");
         var todas = Catalogo.Todas;
         Assert.Equal(new[] { "2026-12-06_10-00-00", "2026-12-05_19-00-00", "2026-12-03_21-10-00", "2026-12-01_20-00-00" }, todas.Select(i => i.Id));
         var skeld = todas[2];
@@ -53,7 +42,7 @@ public class Lista
     public void ABuscaPeloNomeIgnoraAcentoECaixaEOsFiltrosEstreitam()
     {
         PartidasDeExemplo();
-        AbrirNaAba("HISTÓRICO");
+        Sessao.AbrirNaAba("HISTÓRICO");
         Sessao.Clicar("Buscar jogador");
         Anfitriao.Entrada.Digitar("JOSE avila");
         Motor.Quadros(5);
@@ -127,7 +116,7 @@ public class Lista
     {
         Sessao.Ligar();
         Partidas.Limpar();
-        AbrirNaAba("SALVOS");
+        Sessao.AbrirNaAba("SALVOS");
         Directory.CreateDirectory(Partidas.Importar);
         var velho = DateTime.UtcNow.AddMinutes(-5);
         void Velho(string f) => File.SetLastWriteTimeUtc(f, velho);
@@ -171,23 +160,12 @@ public class Lista
 
 public class ListaSalvosEDisco
 {
-    static void AbrirNaAba(string aba)
-    {
-        Sessao.Ligar();
-        if (TelaLista.Aberta) TelaLista.Fechar();
-        Motor.Quadros(2);
-        Sessao.Clicar("REPLAYS");
-        Motor.Quadros(5);
-        Sessao.Clicar(aba);
-        Motor.Quadros(5);
-    }
-
     [Fact]
     public void SalvosListaOMomentoEApagarTiraEle()
     {
         Sessao.Ligar();
         Partidas.Limpar();
-        AbrirNaAba("SALVOS");
+        Sessao.AbrirNaAba("SALVOS");
         Directory.CreateDirectory(Partidas.Importar);
         string m = Path.Combine(Partidas.Importar, "pra-apagar.belreren");
         File.WriteAllBytes(m, Partidas.Momento("2026-11-05_10-00-00", "Pra apagar", Partidas.Filme(0, Partidas.Skeld, 20, 1), 0, 10));
@@ -216,7 +194,7 @@ public class ListaSalvosEDisco
         var velho = DateTime.UtcNow.AddDays(-3);
         var ids = Enumerable.Range(1, 12).Select(d => "2026-11-" + d.ToString("00") + "_10-00-00").ToList();
         foreach (var id in ids) Partidas.Criar(id, Partidas.Filme(0, Partidas.Polus, 10, 0), null, velho);
-        AbrirNaAba("HISTÓRICO");
+        Sessao.AbrirNaAba("HISTÓRICO");
         Assert.True(Sessao.Esperar(() => Catalogo.Todas.Count == 12));
         Sessao.Clicar("DISCO");
         Assert.True(Sessao.Esperar(() => Sessao.Mostra("Partidas  12")));
@@ -242,7 +220,7 @@ public class ListaSalvosEDisco
     [Fact]
     public void OBotaoDaPastaAbreOExplorador()
     {
-        AbrirNaAba("HISTÓRICO");
+        Sessao.AbrirNaAba("HISTÓRICO");
         if (File.Exists(Sessao.RegistroDoExplorador)) File.Delete(Sessao.RegistroDoExplorador);
         Sessao.Clicar("ABRIR PASTA");
         Assert.True(Sessao.Esperar(() => File.Exists(Sessao.RegistroDoExplorador)));

@@ -67,6 +67,18 @@ public static class Sessao
         Clicar(alvo.Retangulo.center.x, alvo.Retangulo.center.y);
     }
 
+    // A lista de replays aberta do zero, na aba pedida.
+    public static void AbrirNaAba(string aba)
+    {
+        Ligar();
+        if (TelaLista.Aberta) TelaLista.Fechar();
+        Motor.Quadros(2);
+        Clicar("REPLAYS");
+        Motor.Quadros(5);
+        Clicar(aba);
+        Motor.Quadros(5);
+    }
+
     public static void Tecla(KeyCode k) { Anfitriao.Entrada.ApertarTecla(k); Anfitriao.Entrada.SoltarTecla(k); Motor.Quadros(2); }
 
     // Espera (rodando quadros) até a condição valer, no máximo s segundos de jogo.
