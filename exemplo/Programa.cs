@@ -20,7 +20,7 @@ static class Programa
         int largura = int.Parse(Opcao(args, "--largura") ?? "1920"), altura = int.Parse(Opcao(args, "--altura") ?? "1080");
         Tela.Tamanho(largura, altura);
 
-        Jogo.Iniciar(pasta, Opcao(args, "--nome") ?? "Você");
+        Jogo.Iniciar(pasta, Opcao(args, "--nome") ?? "Você", android: args.Contains("--android"));
         // O BepInEx: o plug-in fica em BepInEx/plugins e o carregador acha a classe [BepInPlugin].
         string dll = Path.Combine(BepInEx.Paths.PluginPath, "PribeTia.dll");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "PribeTia.dll"), dll, true);
@@ -75,6 +75,7 @@ static class Programa
             case "tela":
                 foreach (var peca in Tela.Descrever()) Console.WriteLine("  " + peca);
                 break;
+            case "partida": Jogo.JogarPartida(resto.Trim('"')); Motor.Quadros(2); break;
             case "sair": return false;
             default: Console.WriteLine("[anfitrião] comando desconhecido: " + cmd); break;
         }

@@ -37,6 +37,7 @@ public class AmongUsClient : MonoBehaviour
     public NetworkModes NetworkMode = NetworkModes.OnlineGame;
     public PlayerControl PlayerPrefab;
     public U_GameState GameState;
+    public int HostId = -1;
     void Awake() => Instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ExitGame(DisconnectReasons a) => Jogo.SairDoJogo(a);
@@ -89,6 +90,7 @@ public class CosmeticsLayer : MonoBehaviour
 
 public class PetBehaviour : MonoBehaviour { public Il2CppReferenceArray<SpriteRenderer> shadows = new Il2CppReferenceArray<SpriteRenderer>(0); }
 public class DeadBody : MonoBehaviour { public byte ParentId; }
+public class Vent : MonoBehaviour { public int Id; }
 public class ViperDeadBody : DeadBody { public AudioClip acidSplashSFX; }
 public class DummyBehaviour : MonoBehaviour { }
 public class IntroCutscene : MonoBehaviour { }
@@ -106,7 +108,13 @@ public class DialogueBox : MonoBehaviour
 }
 
 public class EOSManager : DestroyableSingleton<EOSManager> { public string UserIDToken; }
-public class ExileController : MonoBehaviour { public static ExileController Instance; void Awake() => Instance = this; }
+public class ExileController : MonoBehaviour
+{
+    public static ExileController Instance;
+    public byte Exiled = 255;
+    void Awake() => Instance = this;
+    void OnDestroy() { if (Instance == this) Instance = null; }
+}
 
 public class NetworkedPlayerInfo : Il2CppSystem.Object
 {
@@ -123,6 +131,7 @@ public class NetworkedPlayerInfo : Il2CppSystem.Object
     public string PlayerName = "";
     public uint PlayerLevel;
     public bool IsDead, Disconnected;
+    public readonly List<U_TaskInfo> Tasks = new List<U_TaskInfo>();
     public int Sujo;
     public void MarkDirty() => Sujo++;
 }
@@ -142,17 +151,27 @@ public class GameData : MonoBehaviour
     public void RemovePlayer(byte a) => AllPlayers.RemoveAll(p => p.PlayerId == a);
 }
 
+public class U_TaskInfo : Il2CppSystem.Object { public uint Id; public TaskTypes TaskType; public bool Complete; }
+
 public class LogicOptions : Il2CppSystem.Object { public IGameOptions currentGameOptions; }
 
 public class GameManager : MonoBehaviour
 {
     public static GameManager Instance;
     public bool ShouldCheckForGameEnd = true;
+    public string EndReason;
+    public byte[] Winners;
     public LogicOptions LogicOptions = new LogicOptions();
     public int Revividos;
     void Awake() => Instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckTaskCompletion() => Jogo.TarefasCompletas();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EndGame(string reason, byte[] winners)
+    {
+        EndReason = reason; Winners = winners;
+        if (AmongUsClient.Instance != null) AmongUsClient.Instance.GameState = U_GameState.Ended;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReviveEveryoneFreeplay() { Revividos++; foreach (var p in PlayerControl.AllPlayerControls) if (p.Data != null) p.Data.IsDead = false; }
 }
@@ -195,7 +214,13 @@ public class TaskPanelBehaviour : MonoBehaviour { public TextMeshPro taskText; p
 public class TextBoxTMP : Il2CppSystem.Object { public bool hasFocus; }
 public class U_FreeChatField : Il2CppSystem.Object { public TextBoxTMP textArea = new TextBoxTMP(); }
 public class U_GameMenu : Il2CppSystem.Object { public bool IsOpen; public void Close() => IsOpen = false; }
-public class U_HudChat : Il2CppSystem.Object { public bool IsOpenOrOpening; public U_FreeChatField freeChatField = new U_FreeChatField(); public Component chatButton; }
+public class U_HudChat : Il2CppSystem.Object
+{
+    public bool IsOpenOrOpening; public U_FreeChatField freeChatField = new U_FreeChatField(); public Component chatButton;
+    public readonly List<string> Linhas = new List<string>();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddChat(PlayerControl sourcePlayer, string chatText) => Linhas.Add((sourcePlayer != null ? sourcePlayer.Data?.PlayerName : "?") + ": " + chatText);
+}
 public class U_Notifier : Il2CppSystem.Object
 {
     public readonly List<string> Mensagens = new List<string>();
@@ -238,7 +263,23 @@ public class MainMenuManager : MonoBehaviour
 }
 
 public class MapBehaviour : MonoBehaviour { public static MapBehaviour Instance; public bool IsOpen; void Awake() => Instance = this; }
-public class MeetingHud : MonoBehaviour { public static MeetingHud Instance; void Awake() => Instance = this; }
+public class MeetingHud : MonoBehaviour
+{
+    public static MeetingHud Instance;
+    public byte Caller = 255, ReportedBody = 255;
+    public bool Emergency;
+    public readonly Dictionary<byte, byte> Votes = new Dictionary<byte, byte>();
+    public byte Exiled = 255;
+    public bool Tie, Concluded;
+    void Awake() => Instance = this;
+    void OnDestroy() { if (Instance == this) Instance = null; }
+    public const byte SKIP = 253;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CastVote(byte srcPlayerId, byte suspectPlayerId) => Votes[srcPlayerId] = suspectPlayerId;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Conclude(byte exiledPlayerId, bool tie) { Exiled = exiledPlayerId; Tie = tie; Concluded = true; }
+    public void Close() => UnityEngine.Object.Destroy(gameObject);
+}
 
 public class Minigame : MonoBehaviour
 {
@@ -298,6 +339,39 @@ public class PlayerControl : MonoBehaviour
     public AudioClip KillSfx;
     public Collider2D Collider;
     public bool Escaneando;
+    public float killTimer;
+    public int shapeshiftTargetId = -1;
+    public int ventId = -1;
+    public bool protectedByGuardian;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool KillTarget(PlayerControl target)
+    {
+        if (target == null || target.Data == null || target.Data.IsDead) return false;
+        if (target.protectedByGuardian) { BlockedKill(target); return false; }
+        target.Data.IsDead = true;
+        var corpo = new GameObject("DeadBody").AddComponent<DeadBody>();
+        corpo.ParentId = target.PlayerId;
+        corpo.transform.position = target.transform.position;
+        killTimer = GameOptionsManager.Instance.CurrentGameOptions.GetFloat(FloatOptionNames.KillCooldown);
+        return true;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BlockedKill(PlayerControl target) => target.protectedByGuardian = false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Shapeshift(PlayerControl target)
+    {
+        bool volta = target == null || target == this;
+        shapeshifting = !volta;
+        shapeshiftTargetId = volta ? -1 : target.PlayerId;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EnterVent(int id) { inVent = true; ventId = id; Visible = false; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ExitVent(int id) { inVent = false; ventId = -1; Visible = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CompleteTask(uint id) { if (Data != null) foreach (var t in Data.Tasks) if (t.Id == id) t.Complete = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HauntPlayer(PlayerControl target) { }
     void Awake() { if (!AllPlayerControls.Contains(this)) AllPlayerControls.Add(this); }
     void OnDestroy() { AllPlayerControls.Remove(this); if (LocalPlayer == this) LocalPlayer = null; }
     public Vector2 GetTruePosition() => (Vector2)transform.position;
@@ -319,6 +393,10 @@ public class RoleBehaviour : MonoBehaviour
     public RoleTypes Role;
     public AudioClip UseSound;
     public Sprite RoleIconColor, RoleIconSolid, RoleIconWhite;
+    public bool IsImpostor;
+    public float AbilityCooldown;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseAbility(PlayerControl user, PlayerControl target, string action) { }
 }
 public class PhantomRole : RoleBehaviour { public AudioClip appearSound; }
 
@@ -331,7 +409,8 @@ public class RoleManager : DestroyableSingleton<RoleManager>
     {
         if (a == null || a.Data == null) return;
         a.Data.RoleType = b;
-        a.Data.Role = AllRoles.FirstOrDefault(r => r != null && r.Role == b);
+        var modelo = AllRoles.FirstOrDefault(r => r != null && r.Role == b);
+        a.Data.Role = modelo;
     }
 }
 
@@ -356,6 +435,14 @@ public class ShipStatus : MonoBehaviour
     public Sprite ShieldBorderOn;
     public SpriteRenderer ShieldBorder;
     public int Comecou, Tiros, Escotilhas, Escudos;
+    public Il2CppReferenceArray<Vent> AllVents = new Il2CppReferenceArray<Vent>(0);
+    public readonly List<string> ActiveSabotages = new List<string>();
+    public readonly List<KeyValuePair<string, Rect>> Rooms = new List<KeyValuePair<string, Rect>>();
+    public string RoomAt(Vector2 p) { foreach (var r in Rooms) if (r.Value.Contains(p)) return r.Key; return null; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Sabotage(PlayerControl source, string system) { if (!ActiveSabotages.Contains(system)) ActiveSabotages.Add(system); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Repair(string system) => ActiveSabotages.Remove(system);
     void Awake() => Instance = this;
     void OnDestroy() { if (Instance == this) Instance = null; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -395,6 +482,7 @@ namespace AmongUs.GameOptions
     {
         public GameModes GameMode = GameModes.Normal;
         public byte Version = 9;
+        public byte MapId;
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         readonly Dictionary<int, int> _ints = new Dictionary<int, int>();
         readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
@@ -419,7 +507,7 @@ namespace AmongUs.GameOptions
         {
             using var ms = new System.IO.MemoryStream();
             using var w = new System.IO.BinaryWriter(ms);
-            w.Write(Version); w.Write((byte)GameMode);
+            w.Write(Version); w.Write((byte)GameMode); w.Write(MapId);
             w.Write(_floats.Count); foreach (var p in _floats) { w.Write(p.Key); w.Write(p.Value); }
             w.Write(_ints.Count); foreach (var p in _ints) { w.Write(p.Key); w.Write(p.Value); }
             w.Write(_bools.Count); foreach (var p in _bools) { w.Write(p.Key); w.Write(p.Value); }
@@ -428,7 +516,7 @@ namespace AmongUs.GameOptions
         public static IGameOptions Ler(byte[] b)
         {
             using var r = new System.IO.BinaryReader(new System.IO.MemoryStream(b));
-            var o = new IGameOptions { Version = r.ReadByte(), GameMode = (GameModes)r.ReadByte() };
+            var o = new IGameOptions { Version = r.ReadByte(), GameMode = (GameModes)r.ReadByte(), MapId = r.ReadByte() };
             for (int n = r.ReadInt32(); n > 0; n--) o._floats[r.ReadInt32()] = r.ReadSingle();
             for (int n = r.ReadInt32(); n > 0; n--) o._ints[r.ReadInt32()] = r.ReadInt32();
             for (int n = r.ReadInt32(); n > 0; n--) o._bools[r.ReadInt32()] = r.ReadBoolean();

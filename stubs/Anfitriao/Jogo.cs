@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace Anfitriao
 {
-    public static class Jogo
+    public static partial class Jogo
     {
         public const string FONTE = "Barlow-SemiBold SDF", FONTE_TITULO = "Barlow-Bold SDF", FONTE_HUD = "LiberationSans SDF";
         static GameObject _raiz;
@@ -22,12 +22,13 @@ namespace Anfitriao
         public static Action<DisconnectReasons> AoSair;
         public static readonly List<string> Registro = new List<string>();
 
-        static void Anotar(string s) { Registro.Add(s); Console.WriteLine("[jogo] " + s); }
+        internal static void Anotar(string s) { Registro.Add(s); Console.WriteLine("[jogo] " + s); }
 
         // O jogo liga: objetos que duram a sessão toda, a conta entrada, as fontes; depois o menu.
-        public static void Iniciar(string pastaDoJogo, string nomeDaConta = "Você", string tokenDaConta = "token-da-conta")
+        public static void Iniciar(string pastaDoJogo, string nomeDaConta = "Você", string tokenDaConta = "token-da-conta", bool android = false)
         {
             Paths.Definir(pastaDoJogo);
+            if (android) Application.platform = RuntimePlatform.Android;
             Application.persistentDataPath = Path.Combine(pastaDoJogo, "dados");
             Directory.CreateDirectory(Application.persistentDataPath);
             Motor.AntesDoQuadro -= AntesDoQuadro;
@@ -49,8 +50,8 @@ namespace Anfitriao
             var selo = _raiz.AddComponent<ModManager>();
             selo.ModStamp = Filho(_raiz, "ModStamp").AddComponent<SpriteRenderer>();
             selo.ModStamp.enabled = false;
-            cliente.PlayerPrefab = CriarJogador();
-            cliente.PlayerPrefab.gameObject.SetActive(false);
+            // O molde dos jogadores nunca acende: não acorda nem entra na lista dos jogadores.
+            cliente.PlayerPrefab = CriarJogador(molde: true);
             cliente.PlayerPrefab.transform.SetParent(_raiz.transform, false);
             AbrirMenu();
         }
@@ -60,6 +61,7 @@ namespace Anfitriao
             var go = Filho(_raiz, "Papel " + tipo);
             var r = tipo == RoleTypes.Phantom ? go.AddComponent<PhantomRole>() : go.AddComponent<RoleBehaviour>();
             r.Role = tipo;
+            r.IsImpostor = tipo == RoleTypes.Impostor || tipo == RoleTypes.Shapeshifter || tipo == RoleTypes.Phantom || tipo == RoleTypes.ImpostorGhost;
             r.UseSound = new AudioClip { name = "som de " + tipo };
             r.RoleIconWhite = Sprite.Create(TexturaLisa(32, 32), new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
             return r;
@@ -70,6 +72,7 @@ namespace Anfitriao
         {
             if (_proximaCena != null) { var c = _proximaCena; _proximaCena = null; c(); }
             if (_freeplayPedido >= 0) { int m = _freeplayPedido; _freeplayPedido = -1; AbrirFreeplay(m); }
+            PassoDasCenas();
         }
 
         internal static void PedirFreeplay()
@@ -214,9 +217,10 @@ namespace Anfitriao
 
         // ---- jogadores ----
 
-        public static PlayerControl CriarJogador()
+        public static PlayerControl CriarJogador(bool molde = false)
         {
             var go = new GameObject("Player") { layer = 8 };
+            if (molde) go.SetActive(false);
             var pc = go.AddComponent<PlayerControl>();
             var cos = Filho(go, "Cosmetics").AddComponent<CosmeticsLayer>();
             var corpo = Filho(cos.gameObject, "BodySprite").AddComponent<SpriteRenderer>();

@@ -51,9 +51,15 @@ namespace Anfitriao
             return (Component)Activator.CreateInstance(tipo, Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.NovoPonteiro());
         }
 
+        static readonly HashSet<Component> _acordados = new HashSet<Component>();
         internal static void Acordar(Component c)
         {
-            if (c.gameObject.activeInHierarchy) Mensagem(c, "Awake");
+            if (c.gameObject.activeInHierarchy && _acordados.Add(c)) Mensagem(c, "Awake");
+        }
+        internal static void AcordarArvore(GameObject go)
+        {
+            foreach (var t in go.transform.Descendentes(false))
+                foreach (var c in t.gameObject.Componentes.ToArray()) if (!(c is Transform)) Acordar(c);
         }
 
         public static void Destruir(Object o)
@@ -84,6 +90,7 @@ namespace Anfitriao
                     c.Morto = true;
                     c.gameObject?.Componentes.Remove(c);
                     _iniciados.Remove(c);
+                    _acordados.Remove(c);
                     if (c is Camera cam) Camera.Todas.Remove(cam);
                     break;
                 default:

@@ -69,7 +69,13 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _ativo;
         public bool activeInHierarchy => !Morto && _ativo && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => _ativo = value;
+        public void SetActive(bool value)
+        {
+            bool antes = activeInHierarchy;
+            _ativo = value;
+            // Quem acende pela primeira vez acorda agora, como na Unity.
+            if (!antes && activeInHierarchy) Cena.AcordarArvore(this);
+        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type tipo)
