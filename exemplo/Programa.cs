@@ -19,6 +19,7 @@ static class Programa
         Directory.CreateDirectory(Environment.GetEnvironmentVariable("HOME"));
         int largura = int.Parse(Opcao(args, "--largura") ?? "1920"), altura = int.Parse(Opcao(args, "--altura") ?? "1080");
         Tela.Tamanho(largura, altura);
+        Motor.TempoReal = true;
 
         Jogo.Iniciar(pasta, Opcao(args, "--nome") ?? "Você", android: args.Contains("--android"));
         // O BepInEx: o plug-in fica em BepInEx/plugins e o carregador acha a classe [BepInPlugin].

@@ -172,6 +172,21 @@ namespace PribeTia
 
         public static bool Mandando { get; private set; }
 
+        /// <summary>A barra do HUD (ProgressTracker); outra barra zera o material e o que foi escrito.</summary>
+        private static bool AcharBarra(HudManager hud)
+        {
+            var b = hud.GetComponentInChildren<ProgressTracker>(true);
+            if (b == null) return false;
+            if (b.Pointer != _barraPtr)
+            {
+                _barra = b; _barraPtr = b.Pointer;
+                _mat = null; _matDe = IntPtr.Zero; _nomesOk = -1;
+                _escritoBaldes = _escritoCheios = -1f;
+                _pular = true;
+            }
+            return true;
+        }
+
         /// <summary>
         /// Chamado a cada quadro do replay: decide o modo e a fração e põe a barra na
         /// tela, ou a esconde quando não deve aparecer.

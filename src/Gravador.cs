@@ -351,7 +351,12 @@ public static class Gravador
         if (recargas != _eu) { _eu = recargas; Linha("eu", recargas); }
         string tela;
         var mg = Minigame.Instance;
-        if (mg != null) tela = ",\"o\":\"tarefa\",\"tipo\":" + Txt(mg.name) + ",\"tarefa\":" + TarefaDaTela(mg.name);
+        if (mg != null)
+        {
+            int id = TarefaDaTela(mg.name);
+            var tarefa = eu.Data.Tasks.Find(x => x.Id == id);
+            tela = ",\"o\":\"tarefa\",\"tipo\":" + Txt(tarefa != null ? tarefa.TaskType.ToString() : mg.name) + ",\"tarefa\":" + id;
+        }
         else if (MapBehaviour.Instance != null && MapBehaviour.Instance.IsOpen) tela = ",\"o\":\"mapa\"";
         else tela = ",\"o\":\"nada\"";
         tela += ",\"w\":" + Screen.width + ",\"h\":" + Screen.height;

@@ -155,6 +155,62 @@ public sealed partial class IconeDeJogador : Elemento
         }
     }
 
+    /// <summary>
+    /// A "foto" do boneco: as peças dele (chapéu de trás, corpo, visor, chapéu da frente) com o
+    /// lugar de cada uma em volta do corpo. false sem o corpo.
+    /// </summary>
+    private bool Fotografar(Palco.Ator a)
+    {
+        var cs = a.Pc != null ? a.Pc.cosmetics : null;
+        var corpo = cs?.currentBodySprite?.BodySprite;
+        if (corpo == null || corpo.sprite == null) { _temFoto = false; return false; }
+        SpriteRenderer[] pecas = { cs.hat?.BackLayer, corpo, cs.visor?.Image, cs.hat?.FrontLayer };
+        Vector3 centro = corpo.bounds.center;
+        for (int i = 0; i < 4; i++)
+        {
+            var sr = pecas[i];
+            bool tem = sr != null && sr.enabled && sr.sprite != null;
+            _sprite[i] = tem ? sr.sprite : null;
+            if (!tem) continue;
+            var b = sr.bounds;
+            _peca[i] = new Rect(b.min.x - centro.x, b.min.y - centro.y, b.size.x, b.size.y);
+            _usaCor[i] = i == 1;
+        }
+        _cor = a.P != null ? a.P.Cor : cs.ColorId;
+        _temFoto = true;
+        return true;
+    }
+
+    /// <summary>As peças da foto dentro de r, sem deformar, centradas.</summary>
+    private void Encaixar(Rect r)
+    {
+        float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
+        for (int i = 0; i < 4; i++)
+        {
+            if (_sprite[i] == null) continue;
+            x0 = Mathf.Min(x0, _peca[i].xMin); y0 = Mathf.Min(y0, _peca[i].yMin);
+            x1 = Mathf.Max(x1, _peca[i].xMax); y1 = Mathf.Max(y1, _peca[i].yMax);
+        }
+        if (x1 <= x0 || y1 <= y0) return;
+        float k = Mathf.Min(r.width / (x1 - x0), r.height / (y1 - y0));
+        Vector3 meio = Local(r, 0f);
+        float cx = (x0 + x1) / 2f, cy = (y0 + y1) / 2f;
+        for (int i = 0; i < 4; i++)
+        {
+            var sr = _sr[i];
+            if (sr == null) continue;
+            bool tem = _sprite[i] != null;
+            if (sr.gameObject.activeSelf != tem) sr.gameObject.SetActive(tem);
+            if (!tem) continue;
+            sr.sprite = _sprite[i];
+            var p = _peca[i];
+            var tam = _sprite[i].bounds.size;
+            sr.transform.localPosition = new Vector3(meio.x + (p.center.x - cx) * k, meio.y + (p.center.y - cy) * k, meio.z - 0.001f * i);
+            sr.transform.localScale = new Vector3(k * p.width / Mathf.Max(0.0001f, tam.x), k * p.height / Mathf.Max(0.0001f, tam.y), 1f);
+            sr.color = _usaCor[i] ? Textos.CorDoJogador(_cor) : Color.white;
+        }
+    }
+
     /// <summary>Combina a cor e os ponteiros de chapéu/visor/roupa/corpo do jogador:
     /// muda só se ele trocar algum deles.</summary>
     private static long Assinatura(Palco.Ator a)

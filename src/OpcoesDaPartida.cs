@@ -222,6 +222,37 @@ public static partial class OpcoesDaPartida
         }
     }
 
+    /// <summary>Põe a cópia na lógica do jogo; true quando a lógica ficou com ela.</summary>
+    private static bool TrocarLogica(LogicOptions logica, IGameOptions copia, string quando)
+    {
+        if (logica == null) { AvisarLogica("o GameManager não tem LogicOptions (" + quando + ")"); return false; }
+        try
+        {
+            logica.currentGameOptions = copia;
+            bool ficou = logica.currentGameOptions != null && copia != null && logica.currentGameOptions.Pointer == copia.Pointer;
+            if (!ficou) AvisarLogica("a lógica recusou a cópia (" + quando + ")");
+            return ficou;
+        }
+        catch (Exception e) { AvisarLogica(e.Message + " (" + quando + ")"); return false; }
+    }
+
+    /// <summary>Devolve as opções de antes do replay: as do gerente e as da lógica.</summary>
+    public static void Restaurar(string porque)
+    {
+        if (!Aplicada) return;
+        try { var m = GameOptionsManager.Instance; if (m != null && _origGerente != null) m.CurrentGameOptions = _origGerente; }
+        catch (Exception e) { Plugin.Registro.LogWarning("[replay] opções da partida, devolver as do gerente: " + e.Message); }
+        try
+        {
+            var logica = GameManager.Instance != null ? GameManager.Instance.LogicOptions : null;
+            if (logica != null && LogicaAplicada && _origLogica != null) logica.currentGameOptions = _origLogica;
+        }
+        catch (Exception e) { Plugin.Registro.LogWarning("[replay] opções da partida, devolver as da lógica: " + e.Message); }
+        Aplicada = false; LogicaAplicada = false; _copia = null; Fonte = "";
+        _origGerente = null; _origLogica = null;
+        Plugin.Registro.LogInfo("[replay] opções da partida DEVOLVIDAS (" + porque + ")");
+    }
+
     /// <summary>Avisa no máximo três vezes que a lógica não está com a cópia.</summary>
     private static void AvisarLogica(string oque)
     {

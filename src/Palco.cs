@@ -241,6 +241,24 @@ public static partial class Palco
         return c != null ? c : Camera.main;
     }
 
+    /// <summary>
+    /// Prende à câmera da UI os AspectPosition do HUD que só ela desenha, quando o HUD, a câmera
+    /// principal ou o tamanho dela mudaram desde a última vez (ou sempre, com reforço).
+    /// </summary>
+    static void AncorarSeMudou(HudManager hud, Camera principal, string porque, bool reforco)
+    {
+        if (hud == null || principal == null) return;
+        Camera ui = CameraDoHud(hud);
+        if (ui == null || ui == principal) return;
+        int assinatura = HashCode.Combine(hud.Pointer, principal.Pointer, ui.Pointer);
+        if (!reforco && assinatura == _ancAssinatura && Mathf.Abs(principal.orthographicSize - _ancOrtoVisto) < 0.001f) return;
+        _ancAssinatura = assinatura; _ancHud = hud.Pointer; _ancCam = principal.Pointer;
+        _ancOrtoVisto = principal.orthographicSize; _ancVarridoEm = Time.unscaledTime;
+        string nomes = "";
+        int n = AncorarEmbaixo(hud.transform, ui, ui.cullingMask, principal.cullingMask, ref nomes);
+        if (n > 0) Plugin.Registro.LogInfo("[replay] HUD (" + porque + "): " + n + " AspectPosition presos à câmera da UI — " + nomes);
+    }
+
     // Passa os AspectPosition da camada de UI debaixo de `raiz` para a câmera `ui`, guardando a câmera de antes pra devolver no
     // desmonte. Devolve quantos mudou e junta os nomes deles em `nomes`.
     private static int AncorarEmbaixo(Transform raiz, Camera ui, int mascaraUi, int mascaraPrincipal, ref string nomes)

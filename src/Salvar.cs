@@ -70,7 +70,7 @@ namespace PribeTia
         private static bool _seguirAntes;
         private static List<float[]> _cameraOriginal;
         private static float[] _camAntes;
-        private const float PASSO_DA_CAMERA = 0.1f;
+        internal const float PASSO_DA_CAMERA = 0.1f;
         private static float[] _corteGravando;
         private static bool _editandoCapa;
         private static float[] _camAntesCapa;

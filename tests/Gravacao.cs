@@ -11,7 +11,7 @@ public class GravacaoDaPartida
 {
     static readonly string Roteiro = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/partida.txt"));
 
-    static string Jogar()
+    internal static string Jogar()
     {
         var antes = Directory.Exists(Partidas.Pasta) ? Directory.GetDirectories(Partidas.Pasta) : new string[0];
         Jogo.JogarPartida(Roteiro);

@@ -211,8 +211,8 @@ public class ListaSalvosEDisco
         Assert.True(Sessao.Mostra("da 02/11/26 10:00 até a 01/11/26 10:00"));
         Sessao.Esperar(() => false, 1);
         Sessao.Clicar("APAGAR");
-        Assert.True(Sessao.Esperar(() => !Directory.Exists(Path.Combine(Partidas.Pasta, ids[1]))));
-        Assert.False(Directory.Exists(Path.Combine(Partidas.Pasta, ids[0])));
+        Assert.True(Sessao.Esperar(() => !Directory.Exists(Path.Combine(Partidas.Pasta, ids[1]))
+            && !Directory.Exists(Path.Combine(Partidas.Pasta, ids[0]))));
         Assert.Equal(10, Directory.GetDirectories(Partidas.Pasta).Length);
         Retencao.Ligar(false);
     }

@@ -61,6 +61,22 @@ public static class Partidas
         return ms.ToArray();
     }
 
+    // A partida de exemplo, jogada e gravada uma vez por processo; a pasta volta se um teste a apagou.
+    static string _gravada;
+    static string[] _linhasDaGravada;
+    public static string Gravada()
+    {
+        if (_gravada == null)
+        {
+            Sessao.Ligar();
+            if (TelaLista.Aberta) TelaLista.Fechar();
+            _gravada = GravacaoDaPartida.Jogar();
+            _linhasDaGravada = File.ReadAllLines(Path.Combine(_gravada, "filme.ndjson"));
+        }
+        else if (!Directory.Exists(_gravada)) Criar(Path.GetFileName(_gravada), _linhasDaGravada);
+        return _gravada;
+    }
+
     // Espera a leitura do catálogo pedida agora terminar.
     public static void Reler()
     {

@@ -40,11 +40,14 @@ public static class Sessao
         BepInEx.Logging.Logger.Listeners.Add(new Ouvinte());
         Anfitriao.Tela.Tamanho(1920, 1080);
         Jogo.Iniciar(PastaDoJogo, "Ana");
+        // A régua da câmera (J22) só lê o .cfg no primeiro replay: fica ligada na sessão toda.
+        Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+        File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "com.belreren.replay.cfg"), "[Camera]\nMedirCamera = true\n");
         IL2CPPChainloader.Iniciar().Carregar(typeof(Plugin).Assembly);
         Motor.Quadros(30);
     }
 
-    public static string PastaDoMod => Path.Combine(Usuario, "BelreRen Replay");
+    public static string PastaDoMod { get { Ligar(); return Path.Combine(Usuario, "BelreRen Replay"); } }
 
     public static List<Anfitriao.Tela.Peca> Textos() => Anfitriao.Tela.Descrever().Where(p => p.Tipo == "texto").ToList();
     public static bool Mostra(string texto) => Textos().Any(t => t.Texto.Contains(texto, StringComparison.OrdinalIgnoreCase));
@@ -77,6 +80,30 @@ public static class Sessao
         Motor.Quadros(5);
         Clicar(aba);
         Motor.Quadros(5);
+    }
+
+    // A partida da linha com este texto aberta pela lista, como o usuário: a linha, ASSISTIR e a
+    // confirmação; volta com o palco montado e a tela de carregamento fora.
+    public static void Assistir(string linha)
+    {
+        if (Palco.Montado) SairDoReplay();
+        AbrirNaAba("HISTÓRICO");
+        Esperar(() => Mostra(linha));
+        Clicar(linha);
+        Clicar("ASSISTIR");
+        Esperar(() => false, 1);
+        Clicar("ASSISTIR");
+        if (!Esperar(() => Palco.Montado && Tocador.Tocando && !Carregando.Visivel, 20))
+            throw new InvalidOperationException("o replay não abriu: " + string.Join(" | ", Textos().Select(p => p.Texto)));
+    }
+
+    // Sai do replay pelo SAIR DO REPLAY das opções (o botão REPLAY fica no alto à direita).
+    public static void SairDoReplay()
+    {
+        if (!Mostra("SAIR DO REPLAY")) Clicar(1608, 108);
+        Clicar("SAIR DO REPLAY");
+        if (!Esperar(() => !Palco.Montado && Tocador.G == null && Mostra("REPLAYS")))
+            throw new InvalidOperationException("o replay não fechou");
     }
 
     public static void Tecla(KeyCode k) { Anfitriao.Entrada.ApertarTecla(k); Anfitriao.Entrada.SoltarTecla(k); Motor.Quadros(2); }

@@ -115,17 +115,7 @@ namespace Anfitriao
             c.HostId = r.Host >= 0 ? r.Host : r.Eu;
             GameOptionsManager.Instance.CurrentGameOptions.MapId = (byte)r.Mapa;
             MontarNave(r.Mapa);
-            var nave = ShipStatus.Instance;
-            nave.AllVents = Enumerable.Range(0, 4).Select(i =>
-            {
-                var v = Filho(nave.gameObject, "Vent" + i).AddComponent<Vent>();
-                v.Id = i; v.transform.position = new Vector3(-6 + i * 4, -3, 0);
-                return v;
-            }).ToArray();
-            nave.AllDoors = Enumerable.Range(0, 3).Select(i => Filho(nave.gameObject, "Door" + i).AddComponent<PlainDoor>()).ToArray<OpenableDoor>();
-            nave.Rooms.Add(new KeyValuePair<string, Rect>("Cafeteria", new Rect(-3, -2, 6, 4)));
-            nave.Rooms.Add(new KeyValuePair<string, Rect>("Electrical", new Rect(3, -2, 6, 4)));
-            nave.Rooms.Add(new KeyValuePair<string, Rect>("MedBay", new Rect(-9, -2, 6, 4)));
+            MontarPortasEDutos();
             foreach (var j in r.Jogadores)
             {
                 var pc = Object.Instantiate(c.PlayerPrefab);
@@ -147,10 +137,27 @@ namespace Anfitriao
                 foreach (var t in j.Tarefas) d.Tasks.Add(new U_TaskInfo { Id = t.Id, TaskType = t.Tipo });
                 if (j.Id == r.Eu) PlayerControl.LocalPlayer = pc;
             }
+            DestroyableSingleton<HudManager>.Instance.PlayerCam.Target = PlayerControl.LocalPlayer;
             var roteiro = new GameObject("Partida").AddComponent<U_Partida>();
             roteiro.Roteiro = r;
             Anotar("partida online no mapa " + r.Mapa + " com " + r.Jogadores.Count + " jogadores");
         });
+
+        // Os dutos, as portas e as salas da nave (as mesmas em todo mapa do stand-in).
+        static void MontarPortasEDutos()
+        {
+            var nave = ShipStatus.Instance;
+            nave.AllVents = Enumerable.Range(0, 4).Select(i =>
+            {
+                var v = Filho(nave.gameObject, "Vent" + i).AddComponent<Vent>();
+                v.Id = i; v.transform.position = new Vector3(-6 + i * 4, -3, 0);
+                return v;
+            }).ToArray();
+            nave.AllDoors = Enumerable.Range(0, 3).Select(i => Filho(nave.gameObject, "Door" + i).AddComponent<PlainDoor>()).ToArray<OpenableDoor>();
+            nave.Rooms.Add(new KeyValuePair<string, Rect>("Cafeteria", new Rect(-3, -2, 6, 4)));
+            nave.Rooms.Add(new KeyValuePair<string, Rect>("Electrical", new Rect(3, -2, 6, 4)));
+            nave.Rooms.Add(new KeyValuePair<string, Rect>("MedBay", new Rect(-9, -2, 6, 4)));
+        }
 
         static void PassoDasCenas()
         {
@@ -232,7 +239,7 @@ namespace Anfitriao
                 case "tarefa": Pc(p[1]).CompleteTask(uint.Parse(p[2], CultureInfo.InvariantCulture)); break;
                 case "sabotar": nave.Sabotage(Pc(p[1]), p[2]); break;
                 case "consertar": nave.Repair(p[1]); break;
-                case "portas": nave.AllDoors[int.Parse(p[2], CultureInfo.InvariantCulture)].Aberta = p[1] != "fecha"; break;
+                case "portas": nave.AllDoors[int.Parse(p[2], CultureInfo.InvariantCulture)].SetDoorway(p[1] != "fecha"); break;
                 case "reuniao":
                     var hud = new GameObject("MeetingHud").AddComponent<MeetingHud>();
                     hud.Caller = Pc(p[1]).PlayerId;

@@ -95,7 +95,11 @@ public class ViperDeadBody : DeadBody { public AudioClip acidSplashSFX; }
 public class DummyBehaviour : MonoBehaviour { }
 public class IntroCutscene : MonoBehaviour { }
 public class SystemConsole : MonoBehaviour { public bool FreeplayOnly; }
-public class OpenableDoor : MonoBehaviour { public bool Aberta = true; public int Sala; }
+public class OpenableDoor : MonoBehaviour
+{
+    public bool Aberta = true; public int Sala;
+    public void SetDoorway(bool open) => Aberta = open;
+}
 public class PlainDoor : OpenableDoor { public AudioClip CloseSound; public AudioClip OpenSound; }
 public class MushroomWallDoor : OpenableDoor { public AudioClip closeSound; public AudioClip openSound; }
 
@@ -133,6 +137,8 @@ public class NetworkedPlayerInfo : Il2CppSystem.Object
     public bool IsDead, Disconnected;
     public readonly List<U_TaskInfo> Tasks = new List<U_TaskInfo>();
     public int Sujo;
+    // O nome que a tela mostra: o da roupa vestida.
+    public string NomeNaTela => !string.IsNullOrEmpty(DefaultOutfit?.PlayerName) ? DefaultOutfit.PlayerName : PlayerName;
     public void MarkDirty() => Sujo++;
 }
 
@@ -162,6 +168,7 @@ public class GameManager : MonoBehaviour
     public string EndReason;
     public byte[] Winners;
     public LogicOptions LogicOptions = new LogicOptions();
+    public DeadBody DeadBodyPrefab;
     public int Revividos;
     void Awake() => Instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -218,8 +225,9 @@ public class U_HudChat : Il2CppSystem.Object
 {
     public bool IsOpenOrOpening; public U_FreeChatField freeChatField = new U_FreeChatField(); public Component chatButton;
     public readonly List<string> Linhas = new List<string>();
+    public void Toggle() => IsOpenOrOpening = !IsOpenOrOpening;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddChat(PlayerControl sourcePlayer, string chatText) => Linhas.Add((sourcePlayer != null ? sourcePlayer.Data?.PlayerName : "?") + ": " + chatText);
+    public void AddChat(PlayerControl sourcePlayer, string chatText) => Linhas.Add((sourcePlayer?.Data?.NomeNaTela ?? "?") + ": " + chatText);
 }
 public class U_Notifier : Il2CppSystem.Object
 {
@@ -228,6 +236,18 @@ public class U_Notifier : Il2CppSystem.Object
 }
 public class U_LightSource : MonoBehaviour { public float viewDistance = 3f; }
 public class U_Mixer : Il2CppSystem.Object { }
+// A câmera do jogo que segue o jogador local.
+public class U_FollowerCamera : MonoBehaviour
+{
+    public MonoBehaviour Target;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LateUpdate()
+    {
+        if (Target == null) return;
+        var p = Target.transform.position;
+        transform.position = new Vector3(p.x, p.y, transform.position.z);
+    }
+}
 public class U_NetTransform : Behaviour { public int Paradas; public void Halt() => Paradas++; }
 public class U_Region : Il2CppSystem.Object { public string Name = "North America"; }
 
@@ -243,6 +263,7 @@ public class HudManager : DestroyableSingleton<HudManager>
     public U_Notifier Notifier = new U_Notifier();
     public AudioClip TaskCompleteSound;
     public Camera UICamera;
+    public U_FollowerCamera PlayerCam;
     public GameObject SettingsButton;
     public bool HudAtivo = true;
     public readonly List<string> Avisos = new List<string>();
@@ -271,7 +292,16 @@ public class MeetingHud : MonoBehaviour
     public readonly Dictionary<byte, byte> Votes = new Dictionary<byte, byte>();
     public byte Exiled = 255;
     public bool Tie, Concluded;
+    public float TimeLeft = 60f;
     void Awake() => Instance = this;
+    // O relógio da votação: no fim, sem resultado, ninguém sai.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+        if (Concluded) return;
+        TimeLeft -= Time.deltaTime;
+        if (TimeLeft <= 0f) Conclude(255, false);
+    }
     void OnDestroy() { if (Instance == this) Instance = null; }
     public const byte SKIP = 253;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -279,6 +309,27 @@ public class MeetingHud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Conclude(byte exiledPlayerId, bool tie) { Exiled = exiledPlayerId; Tie = tie; Concluded = true; }
     public void Close() => UnityEngine.Object.Destroy(gameObject);
+
+    // A tela da reunião: os jogadores com o voto de cada um, o resultado e o chat.
+    TextMeshPro _painel;
+    void LateUpdate()
+    {
+        if (_painel == null)
+        {
+            var go = new GameObject("MeetingPanel") { layer = 5 };
+            go.transform.SetParent(transform, false);
+            _painel = go.AddComponent<TextMeshPro>();
+            _painel.font = (TMP_FontAsset)Resources.Carregaveis["Fonts & Materials/" + Jogo.FONTE];
+            _painel.fontSize = 2f;
+            _painel.rectTransform.sizeDelta = new Vector2(8f, 5f);
+        }
+        string Nome(byte id) => id == SKIP ? "pulou" : PlayerControl.AllPlayerControls.FirstOrDefault(p => p.PlayerId == id)?.Data?.NomeNaTela ?? "?";
+        var linhas = new List<string> { "REUNIÃO — chamada por " + Nome(Caller) };
+        foreach (var v in Votes) linhas.Add(Nome(v.Key) + " votou em " + Nome(v.Value));
+        if (Concluded) linhas.Add(Tie ? "EMPATE" : Exiled == 255 ? "NINGUÉM SAIU" : Nome(Exiled) + " foi ejetado");
+        if (DestroyableSingleton<HudManager>.InstanceExists) linhas.AddRange(DestroyableSingleton<HudManager>.Instance.Chat.Linhas);
+        _painel.text = string.Join("\n", linhas);
+    }
 }
 
 public class Minigame : MonoBehaviour
@@ -328,7 +379,10 @@ public class PlayerControl : MonoBehaviour
 {
     public static readonly Il2CppSystem.Collections.Generic.List<PlayerControl> AllPlayerControls = new Il2CppSystem.Collections.Generic.List<PlayerControl>();
     public static PlayerControl LocalPlayer;
-    public bool inVent, moveable = true, shapeshifting, Visible = true;
+    public bool inVent, moveable = true, shapeshifting;
+    bool _visible = true;
+    // Invisível, o boneco não desenha (a roupa e o nome somem).
+    public bool Visible { get => _visible; set { _visible = value; if (cosmetics != null && cosmetics.gameObject.activeSelf != value) cosmetics.gameObject.SetActive(value); } }
     public byte PlayerId;
     public byte scannerCount;
     public CosmeticsLayer cosmetics;

@@ -59,7 +59,9 @@ namespace Anfitriao
         static RoleBehaviour CriarPapel(RoleTypes tipo)
         {
             var go = Filho(_raiz, "Papel " + tipo);
-            var r = tipo == RoleTypes.Phantom ? go.AddComponent<PhantomRole>() : go.AddComponent<RoleBehaviour>();
+            RoleBehaviour r;
+            if (tipo == RoleTypes.Phantom) { var f = go.AddComponent<PhantomRole>(); f.appearSound = new AudioClip { name = "espectro aparece" }; r = f; }
+            else r = go.AddComponent<RoleBehaviour>();
             r.Role = tipo;
             r.IsImpostor = tipo == RoleTypes.Impostor || tipo == RoleTypes.Shapeshifter || tipo == RoleTypes.Phantom || tipo == RoleTypes.ImpostorGhost;
             r.UseSound = new AudioClip { name = "som de " + tipo };
@@ -149,6 +151,7 @@ namespace Anfitriao
             c.GameState = U_GameState.Joined;
             c.TutorialMapId = mapa;
             MontarNave(mapa);
+            MontarPortasEDutos();
             var eu = Object.Instantiate(c.PlayerPrefab);
             eu.transform.SetParent(null, false);
             eu.gameObject.SetActive(true);
@@ -157,6 +160,7 @@ namespace Anfitriao
             eu.Data.PlayerName = AmongUs.Data.DataManager.Player.Customization.Name;
             eu.SetName(eu.Data.PlayerName);
             PlayerControl.LocalPlayer = eu;
+            DestroyableSingleton<HudManager>.Instance.PlayerCam.Target = eu;
             Anotar("Freeplay aberto no mapa " + mapa);
         });
 
@@ -169,19 +173,41 @@ namespace Anfitriao
             var ship = mapa == 4 ? nave.AddComponent<AirshipStatus>() : nave.AddComponent<ShipStatus>();
             ship.Type = TIPOS[Math.Clamp(mapa, 0, TIPOS.Length - 1)];
             ship.ShieldBorder = Filho(nave, "ShieldBorder").AddComponent<SpriteRenderer>();
-            nave.AddComponent<GameManager>().LogicOptions.currentGameOptions = GameOptionsManager.Instance.CurrentGameOptions;
+            // Os sons da nave: clipes do jogo (o som é inerte no stand-in).
+            ship.SabotageSound = new AudioClip { name = "sabotagem" };
+            ship.VentEnterSound = new AudioClip { name = "duto entra" };
+            ship.VentExitSound = new AudioClip { name = "duto sai" };
+            ship.VentMoveSounds = new[] { new AudioClip { name = "duto anda" } };
+            ship.EmergencyOverlay.Stinger = new AudioClip { name = "emergência" };
+            ship.ReportOverlay.Stinger = new AudioClip { name = "corpo achado" };
+            var gm = nave.AddComponent<GameManager>();
+            gm.LogicOptions.currentGameOptions = GameOptionsManager.Instance.CurrentGameOptions;
+            var corpo = Filho(nave, "DeadBodyPrefab");
+            corpo.SetActive(false);
+            var sr = Filho(corpo, "Body").AddComponent<SpriteRenderer>();
+            sr.sprite = SpriteLisa(); sr.drawMode = SpriteDrawMode.Sliced; sr.size = new Vector2(0.6f, 0.4f);
+            gm.DeadBodyPrefab = corpo.AddComponent<DeadBody>();
             nave.AddComponent<GameData>();
+            // As tarefas da nave, cada uma com o molde do minigame dela.
+            ship.CommonTasks = Enum.GetValues(typeof(TaskTypes)).Cast<TaskTypes>().Select(t =>
+            {
+                var molde = Filho(nave, "Minigame " + t);
+                molde.SetActive(false);
+                return new NormalPlayerTask { TaskType = t, MinigamePrefab = molde.AddComponent<Minigame>() };
+            }).ToArray();
             MontarHud();
             ship.Begin();
         }
 
         static void MontarHud()
         {
+            Camera.main.gameObject.AddComponent<U_FollowerCamera>();
             var cam = CriarCamera(new Vector3(0, 0, -100), 3f, "UI Camera", principal: false);
             cam.cullingMask = 1 << 5; cam.depth = 10; cam.clearFlags = CameraClearFlags.Depth;
             var go = new GameObject("Hud") { layer = 5 };
             var hud = go.AddComponent<HudManager>();
             hud.UICamera = cam;
+            hud.PlayerCam = Camera.main.GetComponent<U_FollowerCamera>();
             string[] nomes = { "UseButton", "ReportButton", "KillButton", "SabotageButton", "ImpostorVentButton", "AbilityButton", "SecondaryAbilityButton", "PetButton", "AdminButton" };
             for (int i = 0; i < nomes.Length; i++)
             {
@@ -211,7 +237,10 @@ namespace Anfitriao
             hud.Dialogue.gameObject.SetActive(false);
             hud.Chat.chatButton = Filho(go, "ChatButton").AddComponent<SpriteRenderer>();
             hud.TaskCompleteSound = new AudioClip { name = "tarefa feita" };
-            Filho(go, "ProgressTracker").AddComponent<ProgressTracker>().TileParent = Filho(go, "Tiles").AddComponent<MeshRenderer>();
+            var barra = Filho(go, "ProgressTracker").AddComponent<ProgressTracker>();
+            barra.TileParent = Filho(barra.gameObject, "Tiles").AddComponent<MeshRenderer>();
+            barra.TileParent.material = new Material("ProgressBar", "_Buckets", "_FullBuckets");
+            Filho(go, "Map").AddComponent<MapBehaviour>();
             foreach (var t in go.transform.Descendentes(true)) t.gameObject.layer = 5;
         }
 
@@ -232,6 +261,7 @@ namespace Anfitriao
             cos.nameText.font = (TMP_FontAsset)Resources.Carregaveis["Fonts & Materials/" + FONTE];
             cos.nameText.fontSize = 2f;
             cos.nameText.alignment = TextAlignmentOptions.Center;
+            cos.nameText.rectTransform.sizeDelta = new Vector2(2f, 0.4f);
             cos.hat = new HatParent { BackLayer = Filho(cos.gameObject, "HatBack").AddComponent<SpriteRenderer>(), FrontLayer = Filho(cos.gameObject, "HatFront").AddComponent<SpriteRenderer>(), Hat = new HatData() };
             cos.visor = new VisorLayer { Image = Filho(cos.gameObject, "Visor").AddComponent<SpriteRenderer>(), visorData = new VisorData() };
             cos.skin = new U_SkinLayer { layer = Filho(cos.gameObject, "Skin").AddComponent<SpriteRenderer>() };
@@ -284,6 +314,12 @@ namespace Anfitriao
     {
         void Update()
         {
+            // Esc abre e fecha o menu do jogo na nave.
+            if (Input.GetKeyDown(KeyCode.Escape) && ShipStatus.Instance != null && DestroyableSingleton<HudManager>.InstanceExists)
+            {
+                var menu = DestroyableSingleton<HudManager>.Instance.GameMenu;
+                menu.IsOpen = !menu.IsOpen;
+            }
             if (!Input.GetMouseButtonDown(0)) return;
             foreach (var b in Cena.Todos<PassiveButton>(false).ToArray())
             {

@@ -406,8 +406,20 @@ namespace Anfitriao
         public static bool SaidaPedida { get; private set; }
         internal static void PedirSaida() => SaidaPedida = true;
 
+        /// <summary>Cada quadro leva o tempo de verdade dele (o anfitrião interativo): o que roda em
+        /// segundo plano anda no mesmo passo que num jogo.</summary>
+        public static bool TempoReal;
+        static readonly System.Diagnostics.Stopwatch _relogio = System.Diagnostics.Stopwatch.StartNew();
+        static double _proximoQuadro;
+
         public static void Quadro()
         {
+            if (TempoReal)
+            {
+                double agora = _relogio.Elapsed.TotalSeconds;
+                if (_proximoQuadro > agora) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(_proximoQuadro - agora));
+                _proximoQuadro = Math.Max(_proximoQuadro, agora) + PassoDoQuadro;
+            }
             Time.frameCount++;
             Time.unscaledDeltaTime = PassoDoQuadro;
             Time.unscaledTime += PassoDoQuadro;

@@ -81,7 +81,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public Material material { get; set; } = new Material("Sprites-Default");
+        public Material material { get; set; } = new Material("Sprites-Default", "_Outline");
         public Material sharedMaterial => material;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
@@ -129,7 +129,11 @@ namespace UnityEngine
     public sealed class Material : Object
     {
         readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
-        public Material(string nomeDoShader) { shader = new Shader { name = nomeDoShader }; name = nomeDoShader; }
+        public Material(string nomeDoShader, params string[] propriedades)
+        {
+            shader = new Shader { name = nomeDoShader }; name = nomeDoShader;
+            shader.Propriedades.AddRange(propriedades);
+        }
         public Shader shader { get; }
         public int renderQueue { get; set; } = 3000;
         public bool HasProperty(string name) => _floats.ContainsKey(name) || shader.Propriedades.Contains(name);
