@@ -65,6 +65,13 @@ static class Programa
                     && float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)) Clicar(x, y);
                 else ClicarNoTexto(resto.Trim('"'));
                 break;
+            case "arrastar":
+                // Aperta em (X1,Y1), leva o mouse até (X2,Y2) em 10 quadros e solta.
+                Entrada.MoverMouseDeCima(Num(p[0]), Num(p[1])); Motor.Quadro();
+                Entrada.ApertarBotao(0); Motor.Quadro();
+                for (int i = 1; i <= 10; i++) { Entrada.MoverMouseDeCima(Num(p[0]) + (Num(p[2]) - Num(p[0])) * i / 10f, Num(p[1]) + (Num(p[3]) - Num(p[1])) * i / 10f); Motor.Quadro(); }
+                Entrada.SoltarBotao(0); Motor.Quadros(3);
+                break;
             case "tecla":
                 var k = Tecla(p[0]);
                 Entrada.ApertarTecla(k); Entrada.SoltarTecla(k); Motor.Quadros(2);

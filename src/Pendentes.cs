@@ -81,8 +81,6 @@ public static class FotoDeBoneco
 
 public static partial class Salvar
 {
-    static string ValorDoCampo(bool entrada) => throw new NotImplementedException("issue 7");
-    static void ContinuarArrastoDaPega(Gravacao g, UnityEngine.Vector2 mouse) => throw new NotImplementedException("issue 7");
 }
 public static partial class TelaLista
 {

@@ -683,6 +683,9 @@ public static partial class Salvar
         MudarBorda(entrada, AlcasDoCorte.NoQuadro(g.T, lim, 0), "digitado \"" + texto.Trim() + "\"");
     }
 
+    /// <summary>O texto do campo COMEÇA (entrada) ou TERMINA: a borda do corte escolhido.</summary>
+    static string ValorDoCampo(bool entrada) => _sel >= 0 && _sel < _cortes.Count ? RelD(_cortes[_sel][entrada ? 0 : 1]) : "";
+
     /// <summary>Campo ainda com foco: confirma sem fechar o cartão (o Enter segue valendo).</summary>
     static void ConfirmarCamposAbertos()
     {

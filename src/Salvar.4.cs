@@ -483,6 +483,53 @@ namespace PribeTia
             return false;
         }
 
+        /// <summary>
+        /// A pega segurada: passado o limiar, a borda anda com o ponteiro (no quadro, grudando
+        /// num evento perto, dentro do trecho de origem, meio segundo da outra borda e o teto) e o
+        /// mundo vai junto; ao soltar, o passo entra na pilha do DESFAZER.
+        /// </summary>
+        private static void ContinuarArrastoDaPega(Gravacao g, Vector2 mouse)
+        {
+            if (_sel < 0 || _sel >= _cortes.Count) { CancelarArrastoDaPega("corte sumiu"); return; }
+            bool entrada = _arrastoPega == 0;
+            float[] corte = _cortes[_sel];
+            if (!Entrada.Segurando)
+            {
+                if (_arrastoComecou)
+                {
+                    Tocador.SoltarArrasto(corte[_arrastoPega]);
+                    if (_fotoDoArrasto != null)
+                    {
+                        _pilha.Add(_fotoDoArrasto);
+                        if (_pilha.Count > MAX_PILHA) { _pilha.RemoveAt(0); }
+                    }
+                    if (_inteira) { SairDaInteira(); }
+                    RefazerNome();
+                    Plugin.Registro.LogInfo("[salvar] AJUSTAR: " + (entrada ? "COMEÇA" : "TERMINA") + " arrastado → "
+                        + RelD(corte[0]) + "–" + RelD(corte[1]) + (_grudouEm != null ? " (grudou na " + _grudouEm + ")" : ""));
+                }
+                _arrastoPega = -1;
+                _arrastoComecou = false;
+                _fotoDoArrasto = null;
+                _grudouEm = null;
+                return;
+            }
+            if (!_arrastoComecou)
+            {
+                float tolDedo = Toque.Dp(12f) / Mathf.Max(0.0001f, _c.E);
+                if (!ArrastoDaLinha.PassouDoLimiar(mouse.x - _arrastoX0, Toque.Celular, tolDedo)) { return; }
+                _arrastoComecou = true;
+                Tocador.ComecarArrasto();
+            }
+            float t = AlcasDoCorte.Prender(TempoNaLupa(mouse.x), entrada, g.T, _ima, XNaLupa, mouse.x, true, out float evento);
+            _grudouEm = evento >= 0f ? TipoDoEvento(evento) : null;
+            AlcasDoCorte.LimitesNaOrigem(Origem, corte, out float min, out float max);
+            t = AlcasDoCorte.Limitar(t, entrada, corte[entrada ? 1 : 0], min, max, g.T);
+            t = AlcasDoCorte.PrenderNoTeto(_cortes, _sel, entrada, t, Teto);
+            corte[_arrastoPega] = t;
+            Tocador.Arrastar(t);
+        }
+
         private static void CancelarArrastoDaPega(string porque)
         {
             if (_arrastoPega < 0) { return; }

@@ -60,6 +60,18 @@ public static class Sessao
         Motor.Quadros(3);
     }
 
+    // Aperta em (x1,y1), leva o mouse até (x2,y2) em 10 quadros e solta.
+    public static void Arrastar(float x1, float y1, float x2, float y2)
+    {
+        Anfitriao.Entrada.MoverMouseDeCima(x1, y1);
+        Motor.Quadro();
+        Anfitriao.Entrada.ApertarBotao(0);
+        Motor.Quadro();
+        for (int i = 1; i <= 10; i++) { Anfitriao.Entrada.MoverMouseDeCima(x1 + (x2 - x1) * i / 10f, y1 + (y2 - y1) * i / 10f); Motor.Quadro(); }
+        Anfitriao.Entrada.SoltarBotao(0);
+        Motor.Quadros(3);
+    }
+
     public static void Clicar(string texto)
     {
         var t = Textos();

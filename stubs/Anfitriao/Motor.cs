@@ -290,7 +290,14 @@ namespace Anfitriao
         public static void MoverMouseDeCima(float x, float y) => MoverMouse(x, Screen.height - y);
         public static void Rolar(float dy) => Pedir("roda", () => Roda = new Vector2(0, dy));
         public static void Digitar(string texto) => Pedir("texto", () => Digitado += texto);
-        public static void ApertarTecla(KeyCode k) => Pedir(k, () => { if (_seguradas.Add(k)) _desceram.Add(k); });
+        // Como no Unity, Enter e Backspace também entram no texto digitado do quadro.
+        public static void ApertarTecla(KeyCode k) => Pedir(k, () =>
+        {
+            if (!_seguradas.Add(k)) return;
+            _desceram.Add(k);
+            if (k == KeyCode.Return || k == KeyCode.KeypadEnter) Digitado += "\n";
+            else if (k == KeyCode.Backspace) Digitado += "\b";
+        });
         public static void SoltarTecla(KeyCode k) => Pedir(k, () => { if (_seguradas.Remove(k)) _subiram.Add(k); });
         public static void ApertarBotao(int b) => Pedir("botão" + b, () => { if (!_botoes[b]) { _botoes[b] = true; _botoesDesceram[b] = true; } });
         public static void SoltarBotao(int b) => Pedir("botão" + b, () => { if (_botoes[b]) { _botoes[b] = false; _botoesSubiram[b] = true; } });
