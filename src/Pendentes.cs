@@ -5,30 +5,6 @@ using System.Collections.Generic;
 
 namespace PribeTia;
 
-
-
-public static class GravadorDeVideo
-{
-    public sealed class Qualidade
-    {
-        public int Altura, Fps, Kbps;
-        public bool CabeNaComunidade => throw new NotImplementedException("issue 8");
-        public long BytesEstimados(float segundos) => throw new NotImplementedException("issue 8");
-    }
-    public const string RECADO_FILA_CHEIA = "";
-    public static bool Gravando { get => throw new NotImplementedException("issue 8"); }
-    public static bool Comecar(string arquivo, float segundos, bool praComunidade, Action<string, bool> aoTerminar) => throw new NotImplementedException("issue 8");
-    public static void Terminar(bool guardar, string porque) => throw new NotImplementedException("issue 8");
-    public static string ArquivoPara(string titulo) => throw new NotImplementedException("issue 8");
-    public static string Recado { get => throw new NotImplementedException("issue 8"); }
-    public static string RecadoLimpeza { get => throw new NotImplementedException("issue 8"); }
-    public static string EstimativaMB(float segundos, bool praComunidade) => throw new NotImplementedException("issue 8");
-    public static Qualidade UltimaQualidade { get => throw new NotImplementedException("issue 8"); }
-    public static int PedirParaComunidade(string idPublicado, string titulo, float duracao, bool comecaNoComeco) => throw new NotImplementedException("issue 8");
-    public static bool ClipeComecaNoComecoDaPartida(Salvo s) => throw new NotImplementedException("issue 8");
-    public static bool InverterForcado { get => throw new NotImplementedException("issue 8"); }
-}
-
 public static class FotoDeBoneco
 {
     public static Arquivo Ler(string caminho, out string aviso) => throw new NotImplementedException("issue 9");

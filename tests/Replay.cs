@@ -12,7 +12,7 @@ using Xunit;
 namespace PribeTia.Testes;
 
 // A partida de exemplo (exemplo/partida.txt) vista pelo replay: Bruno mata Céu em 5,5 s e foge pelo
-// duto (6–8 s), Dani vira Edu de 13 a 15 s, a reunião vai de 17 a 22 s e ejeta Bruno, fim em 25 s.
+// duto (6–8 s), Dani vira Edu de 13 a 15 s, a reunião vai de 17 a 22 s e ejeta Bruno, fim em 31 s.
 public class Replay
 {
     static void Perto(Vector2 esperado, Vector3 real) => Assert.True(Vector2.Distance(esperado, real) < 0.05f, esperado + " ≠ " + real);
@@ -47,7 +47,7 @@ public class Replay
         Assert.True(Sessao.Mostra("Ana votou em Bruno"));
         Assert.True(Sessao.Mostra("Bruno: eu estava na elétrica"));
 
-        Assert.True(Sessao.Esperar(() => !Tocador.Tocando, 10));
+        Assert.True(Sessao.Esperar(() => !Tocador.Tocando, 20));
         Motor.Quadros(10);
         Assert.True(Sessao.Mostra("Vitória"));
         Assert.True(Sessao.Mostra("A tripulação venceu · impostores eliminados"));
@@ -97,24 +97,25 @@ public class Replay
 
         // . vai pra 2 s antes da próxima kill; → anda 5 s.
         Sessao.Tecla(KeyCode.Period);
-        Assert.Equal(3.5f, Tocador.T, 2);
+        float kill = Tocador.G.Atos.First(a => a.Tipo == TipoAto.Kill).T;
+        Assert.Equal(kill - 2f, Tocador.T, 2);
         Sessao.Tecla(KeyCode.RightArrow);
-        Assert.Equal(8.5f, Tocador.T, 2);
+        Assert.Equal(kill + 3f, Tocador.T, 2);
 
         Sessao.Tecla(KeyCode.UpArrow);
         Assert.Equal(2f, Tocador.Vel);
         Assert.True(Sessao.Mostra("2x"));
 
         // Pulando as reuniões, o tempo que entra na de 17 s cai no fim dela.
-        Sessao.Clicar(1608, 108);
+        Sessao.BotaoReplay();
         Sessao.Clicar("PULAR REUNIÕES");
-        Sessao.Clicar(1608, 108);
+        Sessao.BotaoReplay();
         Sessao.Tecla(KeyCode.Space);
         var vistos = new List<float>();
         Assert.True(Sessao.Esperar(() => { vistos.Add(Tocador.T); return Tocador.T > 22.5f; }, 20));
         Assert.DoesNotContain(vistos, v => v > 17.2f && v < 22f);
         Assert.Null(UnityEngine.Object.FindObjectOfType<MeetingHud>());
-        Sessao.Clicar(1608, 108);
+        Sessao.BotaoReplay();
         Sessao.Clicar("PULAR REUNIÕES");
         Sessao.SairDoReplay();
     }
@@ -157,7 +158,7 @@ public class Replay
 
         // Céu morreu: só aparece com FANTASMAS.
         Assert.False(Palco.Achar(2).Pc.Visible);
-        Sessao.Clicar(1608, 108);
+        Sessao.BotaoReplay();
         Sessao.Clicar("FANTASMAS");
         Motor.Quadros(2);
         Assert.True(Palco.Achar(2).Pc.Visible);

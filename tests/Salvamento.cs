@@ -33,14 +33,6 @@ public class Salvamento
         return Salvos().Single();
     }
 
-    // O mouse sobre a linha mostra os botões dela.
-    static void Passar(string linha)
-    {
-        var r = Sessao.Textos().First(t => t.Texto == linha).Retangulo;
-        Anfitriao.Entrada.MoverMouseDeCima(r.center.x, r.center.y);
-        Motor.Quadros(3);
-    }
-
     static void Campo(string rotulo, string texto)
     {
         var r = Sessao.Textos().Last(p => p.Texto.Trim() == rotulo).Retangulo;
@@ -107,7 +99,7 @@ public class Salvamento
         Sessao.Clicar("DESFAZER (VOLTA O DE ANTES)");
         Assert.True(Sessao.Esperar(() => Sessao.Mostra("Voltou o de antes")));
         Assert.Equal(Path.GetFileName(antigo), Path.GetFileName(Salvos().Single()));
-        Sessao.Clicar(1608, 108);
+        Sessao.BotaoReplay();
         Sessao.Clicar("AJUSTAR O ÚLTIMO SALVO");
         Motor.Quadros(5);
         Campo("TERMINA", "0:09");
@@ -126,7 +118,7 @@ public class Salvamento
         if (Palco.Montado) Sessao.SairDoReplay();
         Sessao.AbrirNaAba("HISTÓRICO");
         Sessao.Esperar(() => Sessao.Mostra("Tripulante"));
-        Passar("Tripulante");
+        Sessao.Passar("Tripulante");
         Sessao.Clicar("SALVAR INTEIRA");
         Sessao.Esperar(() => false, 1);
         Sessao.Clicar("SALVAR");
@@ -143,26 +135,15 @@ public class Salvamento
         Sessao.Clicar("ASSISTIR");
         Assert.True(Sessao.Esperar(() => Palco.Montado && !Carregando.Visivel, 20));
         Assert.True(Tocador.G.EhTrecho);
-        Assert.Equal(27f, Tocador.DuracaoClipe, 0);
+        Assert.Equal(33f, Tocador.DuracaoClipe, 0);
         Sessao.SairDoReplay();
 
         Sessao.AbrirNaAba("SALVOS");
         Sessao.Esperar(() => Sessao.Mostra(s.Titulo));
-        Passar(s.Titulo);
+        Sessao.Passar(s.Titulo);
         Sessao.Clicar("EDITAR");
-        Assert.True(Sessao.Esperar(() => Palco.Montado && Sessao.Mostra("AJUSTAR  0:27"), 20));
+        Assert.True(Sessao.Esperar(() => Palco.Montado && Sessao.Mostra("AJUSTAR  0:33"), 20));
         Sessao.SairDoReplay();
-    }
-
-    // O editor encolhe a câmera principal pro quadro do vídeo, e a camada dele vai junto: o texto
-    // visto ali volta pras coordenadas da tela inteira, onde o editor confere os cliques.
-    static void ClicarNoEditor(string texto)
-    {
-        var r = Sessao.Textos().Last(p => p.Texto.Trim() == texto).Retangulo;
-        var cam = Camera.main;
-        var m = cam.ScreenToWorldPoint(new Vector3(r.center.x, Screen.height - r.center.y, 0)) - cam.transform.position;
-        float porUnidade = Camada.H / (2f * cam.orthographicSize);
-        Sessao.Clicar(Camada.W / 2f + m.x * porUnidade, Camada.H / 2f - m.y * porUnidade);
     }
 
     static ProjetoEd Projeto() => ProjetoEd.DeJson(File.ReadAllText(Directory.GetFiles(Path.Combine(Sessao.PastaDoMod, "edicoes"), "*.json").Single()));
@@ -176,31 +157,31 @@ public class Salvamento
         Sessao.Clicar("EDITAR");
         Assert.True(TelaEditor.Aberto);
         Motor.Quadros(3);
-        ClicarNoEditor("DIVIDIR");
+        Sessao.ClicarNoEditor("DIVIDIR");
         Assert.Equal(2, Projeto().Clipes.Count);
-        ClicarNoEditor("APAGAR");
+        Sessao.ClicarNoEditor("APAGAR");
         Assert.Single(Projeto().Clipes);
         // DESFAZER é o ícone à esquerda do REFAZER, no alto à direita.
         float u = Camada.H / 720f;
         Sessao.Clicar(Camada.W - 80f * u - 264f * u + 38f * u, 4f * u + 24f * u);
         Assert.Equal(2, Projeto().Clipes.Count);
 
-        ClicarNoEditor("VELOCIDADE");
-        ClicarNoEditor("2x");
+        Sessao.ClicarNoEditor("VELOCIDADE");
+        Sessao.ClicarNoEditor("2x");
         Assert.Contains(Projeto().Clipes, c => c.Vel == 2f);
-        ClicarNoEditor("PRONTO");
+        Sessao.ClicarNoEditor("PRONTO");
 
-        ClicarNoEditor("MARCAR");
+        Sessao.ClicarNoEditor("MARCAR");
         Assert.Contains(Projeto().Clipes, c => c.Chaves.Count == 1);
 
-        ClicarNoEditor("MAIS");
-        ClicarNoEditor("CAPA");
+        Sessao.ClicarNoEditor("MAIS");
+        Sessao.ClicarNoEditor("CAPA");
         Assert.True(Sessao.Esperar(() => Directory.GetFiles(Path.Combine(Sessao.PastaDoMod, "edicoes"), "*.png").Length == 1));
-        ClicarNoEditor("SEM NOME");
-        ClicarNoEditor("Nome do replay");
+        Sessao.ClicarNoEditor("SEM NOME");
+        Sessao.ClicarNoEditor("Nome do replay");
         Anfitriao.Entrada.Digitar("Fuga de Bruno");
         Motor.Quadro();
-        ClicarNoEditor("SALVAR");
+        Sessao.ClicarNoEditor("SALVAR");
         Assert.Equal("Fuga de Bruno", Projeto().Nome);
 
         // Fechado e aberto de novo, está como ficou.

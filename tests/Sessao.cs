@@ -24,10 +24,10 @@ public static class Sessao
         public void Dispose() { }
     }
 
-    public static void Ligar()
+    // A pasta do usuário vem antes de qualquer teste: o mod guarda a primeira que vê.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Pastas()
     {
-        if (_ligada) return;
-        _ligada = true;
         string raiz = Path.Combine(Path.GetTempPath(), "pribetia-testes", "sessao-" + Guid.NewGuid().ToString("N"));
         PastaDoJogo = Path.Combine(raiz, "jogo");
         Usuario = Path.Combine(raiz, "usuario");
@@ -37,6 +37,12 @@ public static class Sessao
         Environment.SetEnvironmentVariable("EXPLORADOR_REGISTRO", RegistroDoExplorador);
         string explorador = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/explorador"));
         Environment.SetEnvironmentVariable("PATH", explorador + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    public static void Ligar()
+    {
+        if (_ligada) return;
+        _ligada = true;
         BepInEx.Logging.Logger.Listeners.Add(new Ouvinte());
         Anfitriao.Tela.Tamanho(1920, 1080);
         Jogo.Iniciar(PastaDoJogo, "Ana");
@@ -58,6 +64,25 @@ public static class Sessao
         Anfitriao.Entrada.ApertarBotao(0);
         Anfitriao.Entrada.SoltarBotao(0);
         Motor.Quadros(3);
+    }
+
+    // O mouse sobre a linha mostra os botões dela.
+    public static void Passar(string linha)
+    {
+        var r = Textos().First(t => t.Texto == linha).Retangulo;
+        Anfitriao.Entrada.MoverMouseDeCima(r.center.x, r.center.y);
+        Motor.Quadros(3);
+    }
+
+    // O editor encolhe a câmera principal pro quadro do vídeo, e a camada dele vai junto: o texto
+    // visto ali volta pras coordenadas da tela inteira, onde o editor confere os cliques.
+    public static void ClicarNoEditor(string texto)
+    {
+        var r = Textos().Last(p => p.Texto.Trim() == texto).Retangulo;
+        var cam = Camera.main;
+        var m = cam.ScreenToWorldPoint(new Vector3(r.center.x, Screen.height - r.center.y, 0)) - cam.transform.position;
+        float porUnidade = Camada.H / (2f * cam.orthographicSize);
+        Clicar((Camada.W / 2f + m.x * porUnidade) / Camada.W * Screen.width, (Camada.H / 2f - m.y * porUnidade) / Camada.H * Screen.height);
     }
 
     // Aperta em (x1,y1), leva o mouse até (x2,y2) em 10 quadros e solta.
@@ -91,6 +116,8 @@ public static class Sessao
         Clicar("REPLAYS");
         Motor.Quadros(5);
         Clicar(aba);
+        // A lista lê o disco de novo: o que um teste anterior apagou sai dela.
+        Partidas.Reler();
         Motor.Quadros(5);
     }
 
@@ -109,11 +136,19 @@ public static class Sessao
             throw new InvalidOperationException("o replay não abriu: " + string.Join(" | ", Textos().Select(p => p.Texto)));
     }
 
-    // Sai do replay pelo SAIR DO REPLAY das opções (o botão REPLAY fica no alto à direita).
+    // O botão REPLAY, no alto à direita (em 1920×1080, no ponto 1608,108).
+    public static void BotaoReplay() => Clicar(1608f / 1920f * Screen.width, 108f / 1080f * Screen.height);
+
+    // Sai do replay pelo SAIR DO REPLAY das opções.
     public static void SairDoReplay()
     {
-        if (!Mostra("SAIR DO REPLAY")) Clicar(1608, 108);
-        Clicar("SAIR DO REPLAY");
+        // No GRAVAR TELA não há interface do mod: sai como o SAIR do cartão do fim.
+        if (GravarTela.Ativo) Palco.Sair();
+        else
+        {
+            if (!Mostra("SAIR DO REPLAY")) BotaoReplay();
+            Clicar("SAIR DO REPLAY");
+        }
         if (!Esperar(() => !Palco.Montado && Tocador.G == null && Mostra("REPLAYS")))
             throw new InvalidOperationException("o replay não fechou");
     }

@@ -286,6 +286,7 @@ namespace Anfitriao
             cam.orthographic = true; cam.orthographicSize = tamanho;
             cam.backgroundColor = new Color(0.05f, 0.05f, 0.1f, 1f);
             cam.cullingMask = ~(1 << 5);
+            if (principal) go.AddComponent<AudioListener>();
             return cam;
         }
 

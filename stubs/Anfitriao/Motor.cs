@@ -436,12 +436,28 @@ namespace Anfitriao
             Cena.Atualizar("Update");
             Corrotinas.Rodar(false);
             Cena.Atualizar("LateUpdate");
+            Som();
             Corrotinas.Rodar(true);
             Cena.DestruirPendentes();
             DepoisDoQuadro?.Invoke();
         }
 
         public static void Quadros(int n) { for (int i = 0; i < n; i++) Quadro(); }
+
+        // O som do quadro: sem mixer, o que sai é silêncio; os filtros (OnAudioFilterRead) do objeto
+        // do AudioListener recebem, como na Unity, as amostras intercaladas em estéreo.
+        static void Som()
+        {
+            foreach (var ouvido in Cena.Todos<AudioListener>(false))
+            {
+                if (!ouvido || !ouvido.enabled) continue;
+                foreach (var c in ouvido.gameObject.Componentes.ToArray())
+                {
+                    var m = c is MonoBehaviour mb && mb.enabled ? c.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(float[]), typeof(int) }, null) : null;
+                    m?.Invoke(c, new object[] { new float[AudioSettings.outputSampleRate / 60 * 2], 2 });
+                }
+            }
+        }
         public static void Segundos(float s) => Quadros(Math.Max(1, (int)Math.Round(s / PassoDoQuadro)));
     }
 

@@ -27,6 +27,7 @@ namespace UnityEngine
         public Camera() { Todas.Add(this); }
         // A câmera do jogo marcada como principal (tag MainCamera).
         public static Camera main => Todas.FirstOrDefault(c => c && c.enabled && c.gameObject.activeInHierarchy && c.gameObject.tag == "MainCamera");
+        public static Camera[] allCameras => Todas.Where(c => c && c.enabled && c.gameObject.activeInHierarchy).ToArray();
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
         float _aspecto = -1f;
@@ -205,6 +206,12 @@ namespace UnityEngine
         {
             RenderTexture rt = RenderTexture.active ?? Tela.Atual;
             int x0 = (int)source.x, y0 = (int)source.y, w = (int)source.width, h = (int)source.height;
+            // A textura inteira de uma vez, quando é do mesmo tamanho e tem 4 bytes por pixel.
+            if (Bpp == 4 && x0 == 0 && y0 == 0 && destX == 0 && destY == 0 && w == width && h == height && rt.width == width && rt.height == height)
+            {
+                Buffer.BlockCopy(rt.Dados, 0, _dados, 0, _dados.Length);
+                return;
+            }
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
@@ -242,8 +249,11 @@ namespace UnityEngine
         internal void Pintar(Color cor)
         {
             Color32 c = cor;
-            for (int i = 0; i < width * height; i++) PorPixel(i, c);
+            PorPixel(0, c);
+            // O primeiro pixel copiado dobrando, até encher.
+            for (int feito = 4; feito < _dados.Length; feito *= 2) Buffer.BlockCopy(_dados, 0, _dados, feito, Math.Min(feito, _dados.Length - feito));
         }
+        internal byte[] Dados => _dados;
     }
 
     public static class Graphics

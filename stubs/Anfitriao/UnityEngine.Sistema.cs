@@ -154,6 +154,7 @@ namespace UnityEngine
     }
 
     public sealed class AudioListener : Behaviour { public static float volume { get; set; } = 1f; }
+    public static class AudioSettings { public static int outputSampleRate => 48000; }
 
     public class Collider2D : Behaviour
     {
