@@ -300,7 +300,6 @@ public static class Tocador
         pc.shapeshifting = a.Transformado >= 0;
         pc.shapeshiftTargetId = a.Transformado;
         pc.Visible = a.Presente && !a.NoDuto && !a.Invisivel && (!a.Morto || Olhos.Fantasmas);
-        pc.moveable = false;
         if (pc.gameObject.activeSelf != a.Presente) pc.gameObject.SetActive(a.Presente);
     }
 

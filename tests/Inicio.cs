@@ -13,7 +13,7 @@ public class Inicio
     {
         Sessao.Ligar();
         Assert.True(Sessao.NoLog("[replay] carregado"));
-        Assert.False(Sessao.NoLog("Warning [replay]"));
+        Assert.DoesNotContain(Sessao.LogDoInicio, l => l.StartsWith("Warning"));
         string cfg = File.ReadAllText(Path.Combine(Sessao.PastaDoJogo, "BepInEx", "config", "com.belreren.replay.cfg"));
         Assert.Contains("[Celular]", cfg);
         Assert.Contains("Gravador = true", cfg);

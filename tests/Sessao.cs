@@ -16,6 +16,8 @@ public static class Sessao
     static bool _ligada;
     public static string PastaDoJogo, Usuario, RegistroDoExplorador;
     public static readonly List<string> Log = new List<string>();
+    /// <summary>O log até o mod carregar e o menu rodar.</summary>
+    public static List<string> LogDoInicio = new List<string>();
 
     sealed class Ouvinte : ILogListener
     {
@@ -51,6 +53,7 @@ public static class Sessao
         File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "com.belreren.replay.cfg"), "[Camera]\nMedirCamera = true\n");
         IL2CPPChainloader.Iniciar().Carregar(typeof(Plugin).Assembly);
         Motor.Quadros(30);
+        lock (Log) LogDoInicio = Log.ToList();
     }
 
     public static string PastaDoMod { get { Ligar(); return Path.Combine(Usuario, "BelreRen Replay"); } }

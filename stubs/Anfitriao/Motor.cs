@@ -175,6 +175,9 @@ namespace Anfitriao
                         if (v.GetType().GetConstructor(Type.EmptyTypes) == null) continue;
                         var dado = _clonarMembros.Invoke(v, null);
                         _ponteiro.SetValue(dado, Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.NovoPonteiro());
+                        // As peças que ele aponta (o sprite do corpo, o chapéu…) são as da cópia.
+                        foreach (var g in dado.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                            if (g.GetValue(dado) is Object pv && mapa.TryGetValue(pv, out var npv)) g.SetValue(dado, npv);
                         f.SetValue(c, dado);
                     }
                 }
