@@ -342,6 +342,8 @@ public static class GravadorDeVideo
     public static int PedirParaComunidade(string idPublicado, string titulo, float duracao, bool comecaNoComeco)
     {
         if (string.IsNullOrEmpty(idPublicado) || duracao > 1800.5f || !Plataforma.TemVideo) return 0;
+        // Como o PUBLICAR: entra com a conta do jogo se ainda não entrou.
+        if (!Comunidade.Logado) Comunidade.Entrar(Plugin.TokenDaConta, Plugin.NomeDaConta).GetAwaiter().GetResult();
         var sonda = Comunidade.SondarVideo(idPublicado, duracao).GetAwaiter().GetResult();
         if (sonda.Valor != Comunidade.VideoDoServidor.Sim)
         {
@@ -358,10 +360,10 @@ public static class GravadorDeVideo
         return 1;
     }
 
-    /// <summary>No menu, fora de replay: o primeiro da fila abre no GRAVAR TELA pra Comunidade.</summary>
+    /// <summary>No menu, fora de replay e com a caixa PUBLICAR fechada: o primeiro da fila abre no GRAVAR TELA pra Comunidade.</summary>
     public static void TickDaFila()
     {
-        if (Gravando || Palco.Montado || Controle.Ocupado || GravarTela.Ativo || GravarTela.Pedido || !BotaoMenu.NoMenu || TelaLista.Aberta) return;
+        if (Gravando || Palco.Montado || Controle.Ocupado || GravarTela.Ativo || GravarTela.Pedido || !BotaoMenu.NoMenu || CaixaPublicar.Aberta) return;
         PedidoDeVideo p;
         lock (_fila) { if (_fila.Count == 0) return; p = _fila[0]; _fila.RemoveAt(0); }
         var s = Salvos.Listar().FirstOrDefault(x => x.PublicadoId == p.Id);
