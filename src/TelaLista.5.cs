@@ -49,6 +49,9 @@ namespace PribeTia
             if (Toque.Celular) RolarComentariosPorArrasto(); // o dedo na lista dos comentários
             if (Teclado.Foco == _dCampo && (Input.GetKeyDown(KeyCode.Return) ||
                 Input.GetKeyDown(KeyCode.KeypadEnter))) { Comentar(); return; }
+            // A lista de quem assistiu abre no quadro em que chega, sem esperar outro clique.
+            string quemViu = Interlocked.Exchange(ref _quemViuTexto, null);
+            if (quemViu != null) Confirmar("QUEM ASSISTIU", quemViu, "OK", () => { });
             if (!_soltouDepoisDeAbrir || !Entrada.Clique) return;
             if (_dEnviar.Clicou()) { Comentar(); return; }
             if (_dVoltar.Clicou()) { _det = null; Teclado.Foco = null; return; }
@@ -199,11 +202,6 @@ namespace PribeTia
                 });
                 return true;
             }
-            // The worker continuation leaves the viewer list in _quemViuTexto. Taking it with
-            // Interlocked.Exchange here on the main thread opens the dialog exactly once, and
-            // never from the worker. This runs on every frame where no social click was handled.
-            string quem = Interlocked.Exchange(ref _quemViuTexto, null);
-            if (quem != null) Confirmar("QUEM ASSISTIU", quem, "OK", () => { });
             return false;
         }
 

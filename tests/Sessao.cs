@@ -14,7 +14,8 @@ namespace PribeTia.Testes;
 public static class Sessao
 {
     static bool _ligada;
-    public static string PastaDoJogo, Usuario, RegistroDoExplorador;
+    public static string PastaDoJogo, Usuario, RegistroDoExplorador, CertificadoDaComunidade, UrlDaComunidade;
+    public static Microsoft.AspNetCore.Builder.WebApplication ServidorDaComunidade;
     public static readonly List<string> Log = new List<string>();
     /// <summary>O log até o mod carregar e o menu rodar.</summary>
     public static List<string> LogDoInicio = new List<string>();
@@ -30,6 +31,8 @@ public static class Sessao
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Pastas()
     {
+        // O certificado da Comunidade fica na pasta do usuário de verdade (certificado.sh).
+        CertificadoDaComunidade = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".pribetia-comunidade");
         string raiz = Path.Combine(Path.GetTempPath(), "pribetia-testes", "sessao-" + Guid.NewGuid().ToString("N"));
         PastaDoJogo = Path.Combine(raiz, "jogo");
         Usuario = Path.Combine(raiz, "usuario");
@@ -48,9 +51,18 @@ public static class Sessao
         BepInEx.Logging.Logger.Listeners.Add(new Ouvinte());
         Anfitriao.Tela.Tamanho(1920, 1080);
         Jogo.Iniciar(PastaDoJogo, "Ana");
+        // O stand-in da Comunidade numa porta livre deste computador; a conta "Ana" é admin.
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int porta = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        UrlDaComunidade = "https://localhost:" + porta;
+        ServidorDaComunidade = global::Comunidade.Servidor.Montar(porta, "Ana", CertificadoDaComunidade);
+        ServidorDaComunidade.StartAsync().GetAwaiter().GetResult();
         // A régua da câmera (J22) só lê o .cfg no primeiro replay: fica ligada na sessão toda.
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-        File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "com.belreren.replay.cfg"), "[Camera]\nMedirCamera = true\n");
+        File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "com.belreren.replay.cfg"),
+            "[Camera]\nMedirCamera = true\n[Comunidade]\nUrl = " + UrlDaComunidade + "\n");
         IL2CPPChainloader.Iniciar().Carregar(typeof(Plugin).Assembly);
         Motor.Quadros(30);
         lock (Log) LogDoInicio = Log.ToList();
