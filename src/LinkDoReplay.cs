@@ -32,8 +32,8 @@ public static class LinkDoReplay
         if (string.IsNullOrWhiteSpace(texto) || texto.Length > 500 || string.IsNullOrWhiteSpace(servidor)) return null;
         string host;
         // The server must be an absolute URI. A bare host makes the constructor throw, and that
-        // returns null.
-        try { host = new System.Uri(servidor.Trim()).Host; }
+        // returns null. The port, when the address has one, is part of what Montar wrote.
+        try { host = new System.Uri(servidor.Trim()).Authority; }
         catch { return null; }
         if (string.IsNullOrEmpty(host)) return null;
         var prefixo = host + "/r/";

@@ -92,4 +92,68 @@ public class ComunidadeTestes
         Sessao.Clicar(ordem);
         Assert.True(Sessao.Esperar(() => Sessao.Mostra(titulo), 20), ordem);
     }
+
+    static int Comentarios(string id) => Api("/api/replays/" + id).GetProperty("comentarios").GetArrayLength();
+
+    static void Comentar(string texto)
+    {
+        // O campo fica à esquerda do ENVIAR.
+        var enviar = Sessao.Textos().Last(t => t.Texto == "ENVIAR").Retangulo;
+        Sessao.Clicar(enviar.x - 200f, enviar.center.y);
+        Anfitriao.Entrada.Digitar(new string('\b', 20) + texto);
+        Motor.Quadro();
+        Sessao.Clicar("ENVIAR");
+    }
+
+    [Fact]
+    public void CurtirComentarResponderApagarOLinkEOSite()
+    {
+        var s = Salvar();
+        if (!Comunidade.Logado) Assert.True(Comunidade.Entrar(Plugin.TokenDaConta, Plugin.NomeDaConta).GetAwaiter().GetResult().Ok);
+        var r = Comunidade.Publicar(s, s.Titulo, false, false).GetAwaiter().GetResult();
+        Assert.True(r.Ok, r.Erro);
+        string id = r.Valor;
+        AbrirDetalhe(s.Titulo);
+
+        Sessao.Clicar("CURTIR");
+        Assert.True(Sessao.Esperar(() => Sessao.Mostra("CURTIDO"), 20));
+        Assert.Equal(1, Api("/api/replays/" + id).GetProperty("curtidas").GetInt32());
+
+        Comentar("boa jogada");
+        Assert.True(Sessao.Esperar(() => Sessao.Mostra("boa jogada"), 20));
+        Comentar("   ");
+        Motor.Quadros(30);
+        Assert.Equal(1, Comentarios(id));
+        Sessao.Clicar("RESPONDER");
+        Comentar("valeu");
+        Assert.True(Sessao.Esperar(() => Comentarios(id) == 2 && Sessao.Mostra("valeu"), 20));
+        var resposta = Api("/api/replays/" + id).GetProperty("comentarios").EnumerateArray().Single(c => c.GetProperty("texto").GetString() == "valeu");
+        Assert.False(string.IsNullOrEmpty(resposta.GetProperty("respondeA").GetString()));
+        Sessao.Clicar("♡ 0");
+        Assert.True(Sessao.Esperar(() => Sessao.Mostra("♥ 1"), 20));
+        // Apagar o primeiro leva a resposta junto.
+        float linha = Sessao.Textos().First(t => t.Texto.Contains("boa jogada")).Retangulo.center.y;
+        var apagar = Sessao.Textos().Where(t => t.Texto == "APAGAR").OrderBy(t => Math.Abs(t.Retangulo.center.y - linha)).First().Retangulo;
+        Sessao.Clicar(apagar.center.x, apagar.center.y);
+        Assert.True(Sessao.Esperar(() => Comentarios(id) == 0, 20));
+
+        Sessao.Clicar("VOLTAR");
+        Sessao.Clicar("ENTRAR NO SITE");
+        Assert.True(Sessao.Esperar(() => { lock (Application.UrlsAbertas) return Application.UrlsAbertas.Any(u => u.StartsWith(Sessao.UrlDaComunidade + "/entrar?c=")); }, 20));
+
+        // Um link copiado de fora abre o detalhe; o COPIAR LINK põe o dele na área de transferência.
+        GUIUtility.systemCopyBuffer = "olha: " + Sessao.UrlDaComunidade + "/r/" + id;
+        Assert.True(Sessao.Esperar(() => Sessao.Mostra("ABRIR REPLAY DO LINK"), 20));
+        Sessao.Clicar("ABRIR REPLAY DO LINK");
+        Assert.True(Sessao.Esperar(() => Sessao.Mostra("COPIAR LINK"), 20));
+        GUIUtility.systemCopyBuffer = "";
+        Sessao.Clicar("COPIAR LINK");
+        Assert.Equal(Sessao.UrlDaComunidade + "/r/" + id, GUIUtility.systemCopyBuffer);
+
+        var apagarReplay = Sessao.Textos().Last(t => t.Texto == "APAGAR").Retangulo;
+        Sessao.Clicar(apagarReplay.center.x, apagarReplay.center.y);
+        Sessao.Esperar(() => false, 1);
+        Sessao.Clicar("APAGAR");
+        Assert.True(Sessao.Esperar(() => NoServidor().Length == 0, 20));
+    }
 }
