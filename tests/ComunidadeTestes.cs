@@ -22,9 +22,25 @@ public class ComunidadeTestes
     }
     static JsonElement[] NoServidor() => Api("/api/replays?ordem=recentes&pagina=0").GetProperty("itens").EnumerateArray().ToArray();
 
-    // Um momento salvo com M na partida de exemplo, fora do replay depois.
+    // O servidor sem replays (a conta Ana é admin e apaga os de todos).
+    static void LimparServidor()
+    {
+        var sessao = JsonDocument.Parse(_http.PostAsync(Sessao.UrlDaComunidade + "/api/sessao",
+            new StringContent("{\"idToken\":\"limpeza\",\"nome\":\"Ana\"}", Encoding.UTF8, "application/json")).GetAwaiter().GetResult()
+            .Content.ReadAsStringAsync().GetAwaiter().GetResult()).RootElement.GetProperty("sessao").GetString();
+        foreach (var r in NoServidor())
+        {
+            var req = new HttpRequestMessage(HttpMethod.Delete, Sessao.UrlDaComunidade + "/api/replays/" + r.GetProperty("id").GetString());
+            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", sessao);
+            _http.Send(req);
+        }
+    }
+
+    // Um momento salvo com M na partida de exemplo, fora do replay depois; o servidor vazio.
     static Salvo Salvar()
     {
+        Sessao.Ligar();
+        LimparServidor();
         Partidas.Limpar();
         Partidas.Gravada();
         Sessao.Assistir("Tripulante");
