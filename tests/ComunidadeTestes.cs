@@ -55,13 +55,15 @@ public class ComunidadeTestes
 
     static void Publicar(Salvo s, bool esconder)
     {
+        GravarTela.RecadoVideo = "";
         Sessao.AbrirNaAba("SALVOS");
         Sessao.Esperar(() => Sessao.Mostra(s.Titulo));
         Sessao.Passar(s.Titulo);
         Sessao.Clicar("PUBLICAR");
         Sessao.Esperar(() => false, 1);
         if (esconder) { Sessao.Clicar("ESCONDER NOMES DOS OUTROS"); Sessao.Clicar("ESCONDER CHAT"); }
-        Sessao.Clicar("PUBLICAR");
+        for (int i = 0; i < 5 && CaixaPublicar.Aberta; i++) { Sessao.Clicar("PUBLICAR"); Sessao.Esperar(() => !CaixaPublicar.Aberta, 2); }
+        Assert.False(CaixaPublicar.Aberta, string.Join(" | ", Sessao.Textos().Select(t => t.Texto)));
         Assert.True(Sessao.Esperar(() => !string.IsNullOrEmpty(PribeTia.Salvos.Listar().FirstOrDefault(x => x.Id == s.Id)?.PublicadoId), 20));
     }
 
@@ -171,5 +173,102 @@ public class ComunidadeTestes
         Sessao.Esperar(() => false, 1);
         Sessao.Clicar("APAGAR");
         Assert.True(Sessao.Esperar(() => NoServidor().Length == 0, 20));
+    }
+
+    [Fact]
+    public void PublicarSemNomesEAVersaoDoAdminEOAvisoDeAtualizar()
+    {
+        var s = Salvar();
+        Publicar(s, true);
+        Assert.True(Sessao.Esperar(() => GravarTela.RecadoVideo.StartsWith("Vídeo na Comunidade"), 120), GravarTela.RecadoVideo);
+        Sessao.SairDoReplay();
+        var item = NoServidor().Single();
+        Assert.True(item.GetProperty("anonimizado").GetBoolean());
+        var trecho = _http.GetByteArrayAsync(Sessao.UrlDaComunidade + "/api/replays/" + item.GetProperty("id").GetString() + "/arquivo").GetAwaiter().GetResult();
+        using (var gz = new StreamReader(new GZipStream(new MemoryStream(trecho), CompressionMode.Decompress)))
+        {
+            string texto = gz.ReadToEnd();
+            Assert.DoesNotContain("Bruno", texto);
+            Assert.DoesNotContain("achei a Céu", texto);
+        }
+
+        // A admin publica a versão deste mod.
+        Sessao.AbrirNaAba("COMUNIDADE");
+        Sessao.Clicar("PUBLICAR v");
+        Sessao.Esperar(() => false, 1);
+        Sessao.Clicar("PUBLICAR");
+        Assert.True(Sessao.Esperar(() => _http.GetAsync(Sessao.UrlDaComunidade + "/api/versao").GetAwaiter().GetResult().Content
+            .ReadAsStringAsync().GetAwaiter().GetResult().Contains("\"versao\":\"" + AvisoDeVersao.Minha + "\""), 20));
+
+        // Saiu outra mais nova: um anfitrião aberto com esta mostra o aviso e o ATUALIZAR.
+        var req = new HttpRequestMessage(HttpMethod.Post, Sessao.UrlDaComunidade + "/api/versao")
+        { Content = new StringContent("{\"versao\":\"9.0.0\",\"notas\":\"mais rápido\",\"dll\":\"AAAA\"}", Encoding.UTF8, "application/json") };
+        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Comunidade.Sessao);
+        _http.Send(req).EnsureSuccessStatusCode();
+        string saida = OutroAnfitriao("quadros 120\nclicar REPLAYS\nquadros 30\ntela\nclicar ATUALIZAR\nquadros 5\nsair\n");
+        Assert.Contains("Saiu a versão 9.0.0", saida);
+        Assert.Contains("abrir endereço: " + Sessao.UrlDaComunidade + "/#atualizar", saida);
+    }
+
+    // O anfitrião de exemplo noutro processo, com a Comunidade desta sessão no .cfg.
+    static string OutroAnfitriao(string comandos)
+    {
+        string pasta = Path.Combine(Path.GetTempPath(), "pribetia-testes", "outro-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(pasta, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(pasta, "BepInEx", "config", "com.belreren.replay.cfg"), "[Comunidade]\nUrl = " + Sessao.UrlDaComunidade + "\n");
+        string dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/bin/Debug/net10.0/exemplo.dll"));
+        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + dll + "\" --pasta \"" + pasta + "\"")
+        { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+        p.StandardInput.Write(comandos);
+        p.StandardInput.Close();
+        string saida = p.StandardOutput.ReadToEnd();
+        p.WaitForExit(60000);
+        return saida;
+    }
+
+    [Fact]
+    public void OEnderecoOsErrosOLinkEAFilaDosVideos()
+    {
+        Sessao.Ligar();
+        LimparServidor();
+        string url = Comunidade.Url;
+        try
+        {
+            Comunidade.Url = "http://exemplo.com";
+            Assert.False(Comunidade.Configurada);
+            Comunidade.Url = "http://localhost:8080";
+            Assert.True(Comunidade.Configurada);
+            // Sem servidor no ar, a aba diz que não alcança.
+            Comunidade.Url = "https://localhost:1";
+            Sessao.AbrirNaAba("COMUNIDADE");
+            Assert.True(Sessao.Esperar(() => Sessao.Mostra("Sem conexão com a Comunidade."), 20));
+        }
+        finally { Comunidade.Url = url; }
+        if (!Comunidade.Logado) Assert.True(Comunidade.Entrar(Plugin.TokenDaConta, Plugin.NomeDaConta).GetAwaiter().GetResult().Ok);
+        var r = Comunidade.Abrir("naoexiste123").GetAwaiter().GetResult();
+        Assert.Equal((404, "Não encontrado."), (r.Status, r.Erro));
+
+        Assert.Equal("abcdefghijkl", LinkDoReplay.IdDe("veja HTTPS://LOCALHOST:5443/r/abcdefghijkl!", "https://localhost:5443"));
+        Assert.Null(LinkDoReplay.IdDe("https://localhost:5443/r/abcdefghijklm", "https://localhost:5443"));
+        Assert.Null(LinkDoReplay.IdDe("https://xlocalhost:5443/r/abcdefghijkl", "https://localhost:5443"));
+
+        // A fila dos vídeos guarda cinco; o sexto volta 2 (cheia), e um repetido não entra de novo.
+        var ids = Enumerable.Range(0, 6).Select(i =>
+        {
+            var req = new HttpRequestMessage(HttpMethod.Post, Sessao.UrlDaComunidade + "/api/replays")
+            {
+                Content = new StringContent("{\"titulo\":\"fila " + i + "\",\"momento\":\"m" + i + "\",\"duracao\":10,\"trecho\":\"AAAA\",\"capa\":\"AAAA\"}", Encoding.UTF8, "application/json"),
+            };
+            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Comunidade.Sessao);
+            return JsonDocument.Parse(_http.Send(req).Content.ReadAsStringAsync().GetAwaiter().GetResult()).RootElement.GetProperty("id").GetString();
+        }).ToList();
+        // O recado do servidor chega como ele mandou.
+        Assert.Equal("Escreva alguma coisa.", Comunidade.Comentar(ids[0], "   ").GetAwaiter().GetResult().Erro);
+        Assert.Equal(new[] { 1, 1, 1, 1, 1, 1, 2 }, ids.Take(5).Append(ids[0]).Append(ids[5]).Select(id => GravadorDeVideo.PedirParaComunidade(id, "fila", 10f, false)));
+        Assert.Equal(0, GravadorDeVideo.PedirParaComunidade(ids[0], "longo", 1900f, false));
+        // No menu, a fila anda: sem o salvo publicado, cada pedido sai sem vídeo.
+        Motor.Quadros(10);
+        Assert.Equal(1, GravadorDeVideo.PedirParaComunidade(ids[5], "fila", 10f, false));
+        LimparServidor();
     }
 }
