@@ -22,6 +22,14 @@ static class Programa
         Motor.TempoReal = true;
 
         Jogo.Iniciar(pasta, Opcao(args, "--nome") ?? "Você", android: args.Contains("--android"));
+        // O mod do servidor parceiro (o stand-in) ao lado do PribeTia, com a pasta de partidas dele.
+        if (Opcao(args, "--parceiro") is string parceiro)
+        {
+            Environment.SetEnvironmentVariable("BELREREN_SERVIDOR_PASTA", Path.GetFullPath(parceiro));
+            if (args.Contains("--chave")) Environment.SetEnvironmentVariable("BELREREN_SERVIDOR_CHAVE", "colada");
+            Assembly.Load("BelreRenServidor");
+        }
+        if (Opcao(args, "--regiao") is string regiao) DestroyableSingleton<ServerManager>.Instance.CurrentRegion.Name = regiao;
         // O BepInEx: o plug-in fica em BepInEx/plugins e o carregador acha a classe [BepInPlugin].
         string dll = Path.Combine(BepInEx.Paths.PluginPath, "PribeTia.dll");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "PribeTia.dll"), dll, true);

@@ -62,7 +62,14 @@ public class ComunidadeTestes
         Sessao.Clicar("PUBLICAR");
         Sessao.Esperar(() => false, 1);
         if (esconder) { Sessao.Clicar("ESCONDER NOMES DOS OUTROS"); Sessao.Clicar("ESCONDER CHAT"); }
-        for (int i = 0; i < 5 && CaixaPublicar.Aberta; i++) { Sessao.Clicar("PUBLICAR"); Sessao.Esperar(() => !CaixaPublicar.Aberta, 2); }
+        // O PUBLICAR da caixa é o que fica ao lado do CANCELAR.
+        for (int i = 0; i < 5 && CaixaPublicar.Aberta; i++)
+        {
+            float y = Sessao.Textos().Last(t => t.Texto == "CANCELAR").Retangulo.center.y;
+            var botao = Sessao.Textos().Last(t => t.Texto == "PUBLICAR" && Math.Abs(t.Retangulo.center.y - y) < 5f).Retangulo;
+            Sessao.Clicar(botao.center.x, botao.center.y);
+            Sessao.Esperar(() => !CaixaPublicar.Aberta, 2);
+        }
         Assert.False(CaixaPublicar.Aberta, string.Join(" | ", Sessao.Textos().Select(t => t.Texto)));
         Assert.True(Sessao.Esperar(() => !string.IsNullOrEmpty(PribeTia.Salvos.Listar().FirstOrDefault(x => x.Id == s.Id)?.PublicadoId), 20));
     }

@@ -14,7 +14,7 @@ namespace PribeTia.Testes;
 public static class Sessao
 {
     static bool _ligada;
-    public static string PastaDoJogo, Usuario, RegistroDoExplorador, CertificadoDaComunidade, UrlDaComunidade;
+    public static string PastaDoParceiro, PastaDoJogo, Usuario, RegistroDoExplorador, CertificadoDaComunidade, UrlDaComunidade;
     public static Microsoft.AspNetCore.Builder.WebApplication ServidorDaComunidade;
     public static readonly List<string> Log = new List<string>();
     /// <summary>O log até o mod carregar e o menu rodar.</summary>
@@ -39,6 +39,11 @@ public static class Sessao
         Directory.CreateDirectory(Usuario);
         Environment.SetEnvironmentVariable("HOME", Usuario);
         RegistroDoExplorador = Path.Combine(raiz, "explorador.txt");
+        // O mod do servidor parceiro (stand-in) com a pasta de partidas dele e a chave colada.
+        PastaDoParceiro = Path.Combine(raiz, "parceiro");
+        Directory.CreateDirectory(PastaDoParceiro);
+        Environment.SetEnvironmentVariable("BELREREN_SERVIDOR_PASTA", PastaDoParceiro);
+        Environment.SetEnvironmentVariable("BELREREN_SERVIDOR_CHAVE", "colada");
         Environment.SetEnvironmentVariable("EXPLORADOR_REGISTRO", RegistroDoExplorador);
         string explorador = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/explorador"));
         Environment.SetEnvironmentVariable("PATH", explorador + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
@@ -63,6 +68,7 @@ public static class Sessao
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "com.belreren.replay.cfg"),
             "[Camera]\nMedirCamera = true\n[Comunidade]\nUrl = " + UrlDaComunidade + "\n");
+        System.Reflection.Assembly.Load("BelreRenServidor");
         IL2CPPChainloader.Iniciar().Carregar(typeof(Plugin).Assembly);
         Motor.Quadros(30);
         lock (Log) LogDoInicio = Log.ToList();
