@@ -5,14 +5,3 @@ using System.Collections.Generic;
 
 namespace PribeTia;
 
-public static partial class TelaLista
-{
-    static void DepoisDeBaixarParaMandar(MandarPartida.Preparo p) => throw new NotImplementedException("issue 12");
-}
-internal static partial class SaidaDeVideo
-{
-    static partial class Java
-    {
-        static void Preparar() => throw new NotImplementedException("issue 12");
-    }
-}

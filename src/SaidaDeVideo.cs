@@ -250,6 +250,23 @@ namespace PribeTia
                 return m;
             }
 
+            /// <summary>A classe do exportador e os seus métodos, achados uma vez (referência global, que vale fora do quadro).</summary>
+            static void Preparar()
+            {
+                if (_cl != IntPtr.Zero) return;
+                IntPtr cl = AndroidJNI.FindClass(CLASSE);
+                if (TemExcecao() || cl == IntPtr.Zero) throw new ExcecaoSemApp();
+                cl = AndroidJNI.NewGlobalRef(cl);
+                _pedir = Metodo(cl, "pedir", "(Landroid/app/Activity;IIFLjava/lang/String;)I");
+                _comecar = Metodo(cl, "comecar", "()I");
+                _parar = Metodo(cl, "parar", "(Z)I");
+                _estado = Metodo(cl, "estado", "()I");
+                _recado = Metodo(cl, "recado", "()Ljava/lang/String;");
+                _compartilhar = Metodo(cl, "compartilhar", "(Landroid/app/Activity;Ljava/lang/String;)Z");
+                _esquecer = Metodo(cl, "esquecer", "()I");
+                _cl = cl;
+            }
+
             // método que pode estar faltando confere a existência antes e marca a exceção como tratada; depois de deixar exceção pendente, toda chamada JNI posterior falha e o jogo fecha na próxima tela
             static bool TemExcecao()
             {

@@ -310,6 +310,34 @@ public static partial class TelaLista
         Plugin.Registro.LogInfo($"[replay] histórico: SALVAR INTEIRA de {id} como \"{nome}\" — lendo {pasta} numa thread (sem Freeplay)");
     }
 
+    /// <summary>
+    /// O filme anônimo baixado vai pros Downloads do Android, fica anotado no mandados.json (o
+    /// ApagarAntigos tira a cópia depois) e o compartilhar abre; a pasta de trabalho some.
+    /// </summary>
+    private static void DepoisDeBaixarParaMandar(MandarPartida.Preparo p)
+    {
+        _mandandoId = null;
+        if (p == null || p.Situacao != MandarPartida.Situacao.Pronto) { Recado(p?.Texto ?? "Não consegui preparar a partida."); return; }
+        try
+        {
+            var destino = CompartilharNoAndroid.Criar(Path.GetFileName(p.Arquivo), out string erro);
+            if (destino == null) { Recado(erro ?? "Não consegui preparar o compartilhar."); return; }
+            try { CompartilharNoAndroid.Copiar(p.Arquivo, destino.Descritor); }
+            catch (Exception e)
+            {
+                // A cópia fecha o descritor ao sair; o que ficou pela metade em Downloads sai.
+                CompartilharNoAndroid.Apagar(destino.Uri);
+                Recado("Não consegui copiar a partida pra Downloads (" + e.Message + ").");
+                return;
+            }
+            MandarPartida.Anotar(PartidasDoServidor.ArquivoMandados, destino.Uri, DateTime.UtcNow);
+            string falha = CompartilharNoAndroid.Abrir(destino.Uri, "Mandar a partida anônima");
+            Recado(falha ?? "Escolha pra onde mandar a partida anônima.");
+            Plugin.Registro.LogInfo("[belreren-br] MANDAR: " + Path.GetFileName(p.Arquivo) + " em " + destino.Uri + (falha != null ? " — " + falha : " — compartilhar aberto"));
+        }
+        finally { MandarPartida.Limpar(p.Arquivo); }
+    }
+
     private static void PedirMandar(ItemReplay it, string idDoServidor)
     {
         if (it == null || EsperandoDisco() || AvisarSeOcupado()) return;
