@@ -20,6 +20,7 @@ static class Programa
         int largura = int.Parse(Opcao(args, "--largura") ?? "1920"), altura = int.Parse(Opcao(args, "--altura") ?? "1080");
         Tela.Tamanho(largura, altura);
         Motor.TempoReal = true;
+        _android = args.Contains("--android");
 
         Jogo.Iniciar(pasta, Opcao(args, "--nome") ?? "Você", android: args.Contains("--android"));
         // O mod do servidor parceiro (o stand-in) ao lado do PribeTia, com a pasta de partidas dele.
@@ -100,9 +101,19 @@ static class Programa
 
     static KeyCode Tecla(string nome) => (KeyCode)Enum.Parse(typeof(KeyCode), nome, true);
 
+    static bool _android;
+
     static void Clicar(float x, float y)
     {
         Entrada.MoverMouseDeCima(x, y);
+        // No Android o dedo toca a tela (começa num quadro e termina no seguinte) e a Unity ainda
+        // imita o mouse com o toque.
+        if (_android)
+        {
+            var ponto = new Vector2(x, Screen.height - y);
+            Entrada.PorToques(new[] { new Touch { fingerId = 0, phase = TouchPhase.Began, position = ponto } });
+            Entrada.PorToques(new[] { new Touch { fingerId = 0, phase = TouchPhase.Ended, position = ponto } });
+        }
         Entrada.ApertarBotao(0);
         Entrada.SoltarBotao(0);
         Motor.Quadros(3);

@@ -31,6 +31,7 @@ namespace Anfitriao
             if (android) Application.platform = RuntimePlatform.Android;
             Application.persistentDataPath = Path.Combine(pastaDoJogo, "dados");
             Directory.CreateDirectory(Application.persistentDataPath);
+            if (android) Java.Aparelho = new Aparelho(Application.persistentDataPath);
             Motor.AntesDoQuadro -= AntesDoQuadro;
             Motor.AntesDoQuadro += AntesDoQuadro;
             Resources.Carregaveis["Fonts & Materials/" + FONTE] = new TMP_FontAsset(FONTE);

@@ -292,14 +292,26 @@ namespace Anfitriao
         // Em pixels com a origem em cima, como Tela.Descrever dá os retângulos.
         public static void MoverMouseDeCima(float x, float y) => MoverMouse(x, Screen.height - y);
         public static void Rolar(float dy) => Pedir("roda", () => Roda = new Vector2(0, dy));
-        public static void Digitar(string texto) => Pedir("texto", () => Digitado += texto);
+        public static void Digitar(string texto) => Pedir("texto", () => Teclar(texto));
+        // No Android com o teclado do sistema aberto, o que se digita vai pra ele; o Enter o fecha.
+        static void Teclar(string texto)
+        {
+            var k = TouchScreenKeyboard.Aberto;
+            if (Application.platform != RuntimePlatform.Android || k == null || !k.active || k.status != TouchScreenKeyboard.Status.Visible) { Digitado += texto; return; }
+            foreach (char c in texto)
+            {
+                if (c == '\b') { if (k.text.Length > 0) k.text = k.text[..^1]; }
+                else if (c == '\n' || c == '\r') { k.status = TouchScreenKeyboard.Status.Done; k.active = false; return; }
+                else k.text += c;
+            }
+        }
         // Como no Unity, Enter e Backspace também entram no texto digitado do quadro.
         public static void ApertarTecla(KeyCode k) => Pedir(k, () =>
         {
             if (!_seguradas.Add(k)) return;
             _desceram.Add(k);
-            if (k == KeyCode.Return || k == KeyCode.KeypadEnter) Digitado += "\n";
-            else if (k == KeyCode.Backspace) Digitado += "\b";
+            if (k == KeyCode.Return || k == KeyCode.KeypadEnter) Teclar("\n");
+            else if (k == KeyCode.Backspace) Teclar("\b");
         });
         public static void SoltarTecla(KeyCode k) => Pedir(k, () => { if (_seguradas.Remove(k)) _subiram.Add(k); });
         public static void ApertarBotao(int b) => Pedir("botão" + b, () => { if (!_botoes[b]) { _botoes[b] = true; _botoesDesceram[b] = true; } });
