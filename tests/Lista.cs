@@ -223,7 +223,7 @@ public class ListaSalvosEDisco
         Sessao.AbrirNaAba("HISTÓRICO");
         if (File.Exists(Sessao.RegistroDoExplorador)) File.Delete(Sessao.RegistroDoExplorador);
         Sessao.Clicar("ABRIR PASTA");
-        Assert.True(Sessao.Esperar(() => File.Exists(Sessao.RegistroDoExplorador)));
+        Assert.True(Sessao.Esperar(() => File.Exists(Sessao.RegistroDoExplorador) && File.ReadAllText(Sessao.RegistroDoExplorador).Length > 0));
         Assert.Contains(Sessao.PastaDoMod, File.ReadAllText(Sessao.RegistroDoExplorador));
     }
 }

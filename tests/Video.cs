@@ -82,7 +82,7 @@ public class Video : IDisposable
         Assert.InRange(Duracao(mp4), 32.5, 33.5);
         if (File.Exists(Sessao.RegistroDoExplorador)) File.Delete(Sessao.RegistroDoExplorador);
         Sessao.ClicarNoEditor("ABRIR PASTA");
-        Assert.True(Sessao.Esperar(() => File.Exists(Sessao.RegistroDoExplorador)));
+        Assert.True(Sessao.Esperar(() => File.Exists(Sessao.RegistroDoExplorador) && File.ReadAllText(Sessao.RegistroDoExplorador).Length > 0));
         Assert.Contains(mp4, File.ReadAllText(Sessao.RegistroDoExplorador));
         // O ícone de voltar, no alto à esquerda, fecha o editor.
         float u = Camada.H / 720f;
