@@ -14,17 +14,7 @@ public class Celular
 {
     static string NovaPasta() => Path.Combine(Path.GetTempPath(), "pribetia-testes", "celular-" + Guid.NewGuid().ToString("N"));
 
-    static string Anfitriao(string pasta, string opcoes, string comandos)
-    {
-        string dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/bin/Debug/net10.0/exemplo.dll"));
-        var p = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --pasta \"" + pasta + "\" " + opcoes)
-        { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
-        p.StandardInput.Write(comandos);
-        p.StandardInput.Close();
-        string saida = p.StandardOutput.ReadToEnd();
-        p.WaitForExit(120000);
-        return saida;
-    }
+    static string Anfitriao(string pasta, string opcoes, string comandos) => Sessao.OutroAnfitriao(pasta, opcoes, comandos);
 
     static readonly string Roteiro = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/partida.txt"));
 

@@ -223,14 +223,7 @@ public class ComunidadeTestes
         string pasta = Path.Combine(Path.GetTempPath(), "pribetia-testes", "outro-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(pasta, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(pasta, "BepInEx", "config", "com.belreren.replay.cfg"), "[Comunidade]\nUrl = " + Sessao.UrlDaComunidade + "\n");
-        string dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/bin/Debug/net10.0/exemplo.dll"));
-        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + dll + "\" --pasta \"" + pasta + "\"")
-        { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
-        p.StandardInput.Write(comandos);
-        p.StandardInput.Close();
-        string saida = p.StandardOutput.ReadToEnd();
-        p.WaitForExit(60000);
-        return saida;
+        return Sessao.OutroAnfitriao(pasta, "", comandos);
     }
 
     [Fact]

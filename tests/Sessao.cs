@@ -174,6 +174,19 @@ public static class Sessao
             throw new InvalidOperationException("o replay não fechou");
     }
 
+    // O anfitrião de exemplo noutro processo, com os comandos na entrada; devolve o que ele escreveu.
+    public static string OutroAnfitriao(string pasta, string opcoes, string comandos)
+    {
+        string dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/bin/Debug/net10.0/exemplo.dll"));
+        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + dll + "\" --pasta \"" + pasta + "\" " + opcoes)
+        { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+        p.StandardInput.Write(comandos);
+        p.StandardInput.Close();
+        string saida = p.StandardOutput.ReadToEnd();
+        p.WaitForExit(120000);
+        return saida;
+    }
+
     public static void Tecla(KeyCode k) { Anfitriao.Entrada.ApertarTecla(k); Anfitriao.Entrada.SoltarTecla(k); Motor.Quadros(2); }
 
     // Espera (rodando quadros) até a condição valer, no máximo s segundos de jogo.
