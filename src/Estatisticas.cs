@@ -6,10 +6,10 @@ using System.Runtime.CompilerServices;
 
 namespace PribeTia;
 
-/// <summary>Os números de um jogador numa partida gravada.</summary>
 /// <summary>Vivo é o zero: a causa de quem não morreu nunca é escrita.</summary>
 public enum CausaDaMorte { Vivo, Kill, Ejetado, Desconectou, Desconhecida }
 
+/// <summary>Os números de um jogador numa partida gravada.</summary>
 public sealed class EstatisticaJogador
 {
     public int Id, Cor;
