@@ -283,6 +283,7 @@ public static class GravadorDeVideo
         var ffmpeg = _ffmpeg; var escritor = _escritor; var aoTerminar = _aoTerminar;
         string arquivo = _arquivo, soVideo = _soVideo, som = _som;
         Desmontar(false);
+        Interlocked.Increment(ref _fechando);
         Task.Run(() =>
         {
             bool ok = false;
@@ -310,6 +311,7 @@ public static class GravadorDeVideo
             }
             _avisos.Enqueue(() =>
             {
+                Interlocked.Decrement(ref _fechando);
                 Plugin.Registro.LogInfo(ok ? "[vídeo] pronto: " + arquivo : "[vídeo] sem vídeo (" + porque + ")" + (Recado.Length > 0 ? ": " + Recado : ""));
                 aoTerminar?.Invoke(arquivo, ok);
             });
@@ -331,8 +333,11 @@ public static class GravadorDeVideo
 
     // ---- a fila dos vídeos da Comunidade ----
 
-    sealed class PedidoDeVideo { public string Id, Titulo; public float Duracao; public bool Comeca; }
+    sealed class PedidoDeVideo { public string Id, Titulo, Trecho; public float Duracao; public bool Comeca; }
     static readonly List<PedidoDeVideo> _fila = new List<PedidoDeVideo>();
+    // A cópia baixada e o .mp4 do vídeo da fila em curso: vão quando o envio termina.
+    static readonly List<string> _temporarios = new List<string>();
+    static int _fechando;
 
     /// <summary>
     /// Põe o vídeo do replay publicado na fila (grava quando você sai do replay). 1: na fila;
@@ -354,7 +359,21 @@ public static class GravadorDeVideo
         {
             if (_fila.Any(p => p.Id == idPublicado)) return 1;
             if (_fila.Count >= FILA_MAXIMA) return 2;
-            _fila.Add(new PedidoDeVideo { Id = idPublicado, Titulo = titulo, Duracao = duracao, Comeca = comecaNoComeco });
+        }
+        // O vídeo é da cópia publicada (com os nomes e o chat como foram publicados), baixada como o ASSISTIR da Comunidade.
+        var baixado = Comunidade.BaixarTrecho(idPublicado).GetAwaiter().GetResult();
+        if (!baixado.Ok)
+        {
+            Plugin.Registro.LogInfo("[vídeo] " + idPublicado + " fica sem vídeo: não baixei a cópia publicada (" + baixado.Erro + ")");
+            return 0;
+        }
+        string trecho = Path.Combine(Path.GetTempPath(), "pribetia-comunidade-" + idPublicado + ".belreren");
+        File.WriteAllBytes(trecho, baixado.Valor);
+        lock (_fila)
+        {
+            if (_fila.Any(p => p.Id == idPublicado)) return 1;
+            if (_fila.Count >= FILA_MAXIMA) return 2;
+            _fila.Add(new PedidoDeVideo { Id = idPublicado, Titulo = titulo, Duracao = duracao, Comeca = comecaNoComeco, Trecho = trecho });
         }
         Plugin.Registro.LogInfo("[vídeo] na fila da Comunidade: " + idPublicado + " (\"" + Textos.Limpo(titulo, 60) + "\", " + Gravacao.Relogio(duracao) + ")");
         return 1;
@@ -364,14 +383,20 @@ public static class GravadorDeVideo
     public static void TickDaFila()
     {
         if (Gravando || Palco.Montado || Controle.Ocupado || GravarTela.Ativo || GravarTela.Pedido || !BotaoMenu.NoMenu || CaixaPublicar.Aberta) return;
+        if (_fechando > 0 || GravarTela.EnviandoVideo) return;
+        foreach (var f in _temporarios) try { File.Delete(f); } catch { }
+        _temporarios.Clear();
         PedidoDeVideo p;
         lock (_fila) { if (_fila.Count == 0) return; p = _fila[0]; _fila.RemoveAt(0); }
+        _temporarios.Add(p.Trecho);
         var s = Salvos.Listar().FirstOrDefault(x => x.PublicadoId == p.Id);
         if (s == null) { Plugin.Registro.LogWarning("[vídeo] fila: o salvo publicado como " + p.Id + " sumiu — sem vídeo"); return; }
         Plugin.Registro.LogInfo("[vídeo] fila: gravando o vídeo de \"" + Textos.Limpo(s.Titulo, 60) + "\" pra Comunidade");
+        string mp4 = Path.Combine(Path.GetTempPath(), "pribetia-comunidade-" + p.Id + ".mp4");
+        _temporarios.Add(mp4);
         GravarTela.PedirDaComunidade(p.Comeca);
-        GravarTela.PedirVideo(ArquivoPara(s.Titulo), p.Id);
-        Controle.AbrirArquivo(s.ArquivoTrecho, s.Titulo, true, null, s);
+        GravarTela.PedirVideo(mp4, p.Id);
+        Controle.AbrirArquivo(p.Trecho, s.Titulo, true, null, s);
     }
 
     /// <summary>O momento começa no primeiro quadro da partida: pelo manifesto, ou pelo primeiro corte do trecho.</summary>

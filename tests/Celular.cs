@@ -18,14 +18,20 @@ public class Celular
 
     static readonly string Roteiro = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/partida.txt"));
 
-    [Fact]
-    public void NoAndroidOTecladoDoSistemaDigitaODiagnosticoCopiaESimularNoPcMostraOCelular()
+    // A partida de exemplo já gravada, na pasta de dados do aparelho.
+    static string ComAPartida()
     {
         string pasta = NovaPasta();
-        // A partida de exemplo já gravada, na pasta de dados do aparelho.
         string partida = Path.Combine(pasta, "dados", "BelreRen Replay", "partidas", "2026-12-01_20-00-00");
         Directory.CreateDirectory(partida);
         File.Copy(Path.Combine(Partidas.Gravada(), "filme.ndjson"), Path.Combine(partida, "filme.ndjson"));
+        return pasta;
+    }
+
+    [Fact]
+    public void NoAndroidOTecladoDoSistemaDigitaODiagnosticoCopiaESimularNoPcMostraOCelular()
+    {
+        string pasta = ComAPartida();
         string s = Anfitriao(pasta, "--android", "clicar REPLAYS\nsegundos 2\nclicar Buscar jogador\nquadros 5\n"
             + "digitar Bruno\ntecla Return\nquadros 10\ntela\nclicar DIAGNÓSTICO\nquadros 10\nclicar COPIAR\nquadros 5\ntela\nsair\n");
         Assert.Contains("teclado do sistema: aberto", s);
@@ -105,25 +111,14 @@ public class Celular
     }
 
     [Fact]
-    public void OExportadorDoAppAndaDePedidoASalvoPelaPonteJava()
+    public void NoAndroidOExportarDoEditorGravaPeloAppESalvaEmFilmes()
     {
-        Sessao.Ligar();
-        string dados = NovaPasta();
-        var java = typeof(Plugin).Assembly.GetType("PribeTia.SaidaDeVideo+Java");
-        object Chamar(string nome, params object[] a) => java.GetMethod(nome, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Invoke(null, a);
-        global::Anfitriao.Java.Aparelho = new Aparelho(dados);
-        try
-        {
-            Chamar("Pedir", 1280, 720, 12f, "corte.mp4");
-            Assert.Equal(3, Chamar("Estado"));
-            Chamar("Comecar");
-            Assert.Equal(4, Chamar("Estado"));
-            Chamar("Parar", true);
-            Assert.Equal(6, Chamar("Estado"));
-            Assert.Equal("Salvo em Filmes/BelreRen Replay/corte.mp4", Chamar("Recado"));
-            Assert.True(File.Exists(Path.Combine(dados, "Movies", "BelreRen Replay", "corte.mp4")));
-            Assert.True((bool)Chamar("Compartilhar", "corte"));
-        }
-        finally { global::Anfitriao.Java.Aparelho = null; }
+        string pasta = ComAPartida();
+        string s = Anfitriao(pasta, "--android", "clicar REPLAYS\nsegundos 2\nclicar Tripulante\nquadros 20\nclicar ASSISTIR\nsegundos 1\n"
+            + "clicar ASSISTIR\nsegundos 6\nclicar EDITAR\nsegundos 1\neditor EXPORTAR\nsegundos 38\ntela\nsair\n");
+        // A etapa Salvo do exportar: o editor mostra VÍDEO SALVO com o recado do app.
+        Assert.Contains("texto \"VÍDEO SALVO\"", s);
+        Assert.Contains("Salvo em Filmes/BelreRen Replay/replay editado.mp4", s);
+        Assert.True(File.Exists(Path.Combine(pasta, "dados", "Movies", "BelreRen Replay", "replay editado.mp4")));
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -39,7 +38,7 @@ public class ComunidadeTestes
     // Um momento salvo com M na partida de exemplo, fora do replay depois; o servidor vazio.
     static Salvo Salvar()
     {
-        Sessao.Ligar();
+        Sessao.Comunidade();
         LimparServidor();
         Partidas.Limpar();
         Partidas.Gravada();
@@ -83,29 +82,38 @@ public class ComunidadeTestes
     }
 
     [Fact]
-    public void PublicarMandaOVideoEAListaMostraEAssisteOReplay()
+    public void PublicarSemNomesMandaOVideoDaCopiaPublicadaEAListaMostraEAssiste()
     {
         var s = Salvar();
-        Publicar(s, false);
-        // Fechada a caixa, o vídeo é gravado e sobe pro servidor.
+        Publicar(s, true);
+        // Fechada a caixa, o vídeo é gravado da cópia publicada (sem os nomes dos outros e sem o
+        // chat) e sobe pro servidor; nada fica neste PC.
+        Assert.True(Sessao.Esperar(() => GravadorDeVideo.Gravando, 60));
+        Assert.DoesNotContain(Tocador.G.Gente.Values, p => p.Nome == "Bruno");
+        Assert.DoesNotContain(Tocador.G.Atos, a => a.Tipo == TipoAto.Fala);
         Assert.True(Sessao.Esperar(() => GravarTela.RecadoVideo.StartsWith("Vídeo na Comunidade"), 120), GravarTela.RecadoVideo);
         Sessao.SairDoReplay();
         var item = NoServidor().Single();
-        Assert.Equal(s.Titulo, item.GetProperty("titulo").GetString());
+        Assert.True(item.GetProperty("anonimizado").GetBoolean());
+        string titulo = item.GetProperty("titulo").GetString();
+        Assert.DoesNotContain("Bruno", titulo);
+        string pastaVideos = Path.Combine(Sessao.PastaDoMod, "videos");
+        Assert.True(!Directory.Exists(pastaVideos) || Directory.GetFiles(pastaVideos).Length == 0);
+        Assert.True(Sessao.Esperar(() => Directory.GetFiles(Path.GetTempPath(), "pribetia-comunidade-*").Length == 0));
 
-        AbrirNaOrdem("RECOMENDADOS", s.Titulo);
-        AbrirNaOrdem("RECENTES", s.Titulo);
+        AbrirNaOrdem("RECOMENDADOS", titulo);
+        AbrirNaOrdem("RECENTES", titulo);
         Sessao.Clicar("SÓ COM VOCÊ");
-        Assert.True(Sessao.Esperar(() => Sessao.Mostra(s.Titulo)));
+        Assert.True(Sessao.Esperar(() => Sessao.Mostra(titulo)));
 
-        AbrirDetalhe(s.Titulo);
+        AbrirDetalhe(titulo);
         Sessao.Clicar("ASSISTIR");
         Sessao.Esperar(() => false, 1);
         Sessao.Clicar("ASSISTIR");
         Assert.True(Sessao.Esperar(() => Palco.Montado && !Carregando.Visivel, 20));
         Assert.True(Tocador.G.EhTrecho);
         Sessao.SairDoReplay();
-        AbrirDetalhe(s.Titulo);
+        AbrirDetalhe(titulo);
         Sessao.Clicar("QUEM ASSISTIU");
         Assert.True(Sessao.Esperar(() => Sessao.Mostra("1 pessoa assistiu:"), 60));
         Assert.True(Sessao.Mostra("Ana"));
@@ -183,24 +191,12 @@ public class ComunidadeTestes
     }
 
     [Fact]
-    public void PublicarSemNomesEAVersaoDoAdminEOAvisoDeAtualizar()
+    public void AVersaoDoAdminEOAvisoDeAtualizar()
     {
-        var s = Salvar();
-        Publicar(s, true);
-        Assert.True(Sessao.Esperar(() => GravarTela.RecadoVideo.StartsWith("Vídeo na Comunidade"), 120), GravarTela.RecadoVideo);
-        Sessao.SairDoReplay();
-        var item = NoServidor().Single();
-        Assert.True(item.GetProperty("anonimizado").GetBoolean());
-        var trecho = _http.GetByteArrayAsync(Sessao.UrlDaComunidade + "/api/replays/" + item.GetProperty("id").GetString() + "/arquivo").GetAwaiter().GetResult();
-        using (var gz = new StreamReader(new GZipStream(new MemoryStream(trecho), CompressionMode.Decompress)))
-        {
-            string texto = gz.ReadToEnd();
-            Assert.DoesNotContain("Bruno", texto);
-            Assert.DoesNotContain("achei a Céu", texto);
-        }
-
+        Sessao.Comunidade();
         // A admin publica a versão deste mod.
         Sessao.AbrirNaAba("COMUNIDADE");
+        Assert.True(Sessao.Esperar(() => Sessao.Mostra("PUBLICAR v"), 20));
         Sessao.Clicar("PUBLICAR v");
         Sessao.Esperar(() => false, 1);
         Sessao.Clicar("PUBLICAR");
@@ -229,7 +225,7 @@ public class ComunidadeTestes
     [Fact]
     public void OEnderecoOsErrosOLinkEAFilaDosVideos()
     {
-        Sessao.Ligar();
+        Sessao.Comunidade();
         LimparServidor();
         string url = Comunidade.Url;
         try

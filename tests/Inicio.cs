@@ -17,7 +17,8 @@ public class Inicio
         string cfg = File.ReadAllText(Path.Combine(Sessao.PastaDoJogo, "BepInEx", "config", "com.belreren.replay.cfg"));
         Assert.Contains("[Celular]", cfg);
         Assert.Contains("Gravador = true", cfg);
-        Assert.Contains("Url = ", cfg);
+        Assert.Contains("TelaDeVitoria = true", cfg);
+        Assert.Equal(Sessao.UrlDaComunidade, Comunidade.Url);
         Assert.True(Sessao.Mostra("REPLAYS"));
 
         Sessao.Clicar("REPLAYS");

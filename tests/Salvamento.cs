@@ -82,7 +82,9 @@ public class Salvamento
         Tocador.Pular(20f);
         Sessao.Clicar("MAIS");
         Sessao.Clicar("+ OUTRO CORTE");
-        Assert.True(Sessao.Mostra("2"));
+        string cortes;
+        lock (Sessao.Log) cortes = Sessao.Log.Last(l => l.Contains("+ OUTRO CORTE → "));
+        Assert.Equal(2, cortes.Split(" → ")[1].Split(", ").Length);
         Sessao.Clicar("MAIS");
 
         Campo("NOME", "A");

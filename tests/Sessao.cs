@@ -56,14 +56,12 @@ public static class Sessao
         BepInEx.Logging.Logger.Listeners.Add(new Ouvinte());
         Anfitriao.Tela.Tamanho(1920, 1080);
         Jogo.Iniciar(PastaDoJogo, "Ana");
-        // O stand-in da Comunidade numa porta livre deste computador; a conta "Ana" é admin.
+        // A Comunidade numa porta livre deste computador; o stand-in só entra no ar com Comunidade().
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
-        int porta = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        _porta = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        UrlDaComunidade = "https://localhost:" + porta;
-        ServidorDaComunidade = global::Comunidade.Servidor.Montar(porta, "Ana", CertificadoDaComunidade);
-        ServidorDaComunidade.StartAsync().GetAwaiter().GetResult();
+        UrlDaComunidade = "https://localhost:" + _porta;
         // A régua da câmera (J22) só lê o .cfg no primeiro replay: fica ligada na sessão toda.
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "com.belreren.replay.cfg"),
@@ -72,6 +70,21 @@ public static class Sessao
         IL2CPPChainloader.Iniciar().Carregar(typeof(Plugin).Assembly);
         Motor.Quadros(30);
         lock (Log) LogDoInicio = Log.ToList();
+    }
+
+    static int _porta;
+
+    /// <summary>O stand-in da Comunidade no ar (a conta "Ana" é admin); precisa do certificado de
+    /// certificado.sh. Só os testes da Comunidade o ligam.</summary>
+    public static void Comunidade()
+    {
+        Ligar();
+        lock (Log)
+        {
+            if (ServidorDaComunidade != null) return;
+            ServidorDaComunidade = global::Comunidade.Servidor.Montar(_porta, "Ana", CertificadoDaComunidade);
+            ServidorDaComunidade.StartAsync().GetAwaiter().GetResult();
+        }
     }
 
     public static string PastaDoMod { get { Ligar(); return Path.Combine(Usuario, "BelreRen Replay"); } }
@@ -189,10 +202,17 @@ public static class Sessao
 
     public static void Tecla(KeyCode k) { Anfitriao.Entrada.ApertarTecla(k); Anfitriao.Entrada.SoltarTecla(k); Motor.Quadros(2); }
 
-    // Espera (rodando quadros) até a condição valer, no máximo s segundos de jogo.
+    // Espera (rodando quadros) até a condição valer: no máximo s segundos de jogo e também de relógio,
+    // pro que anda noutra linha (o download, o parceiro) ter o tempo dele.
     public static bool Esperar(Func<bool> condicao, float s = 10f)
     {
-        for (int i = 0; i < s * 60; i++) { if (condicao()) return true; Motor.Quadro(); System.Threading.Thread.Sleep(1); }
+        var relogio = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; i < s * 60 || relogio.Elapsed.TotalSeconds < s; i++)
+        {
+            if (condicao()) return true;
+            Motor.Quadro();
+            System.Threading.Thread.Sleep(i < s * 60 ? 1 : 16);
+        }
         return condicao();
     }
 

@@ -2,7 +2,9 @@
 # O certificado de localhost do stand-in da Comunidade: criado uma vez e posto entre os confiáveis
 # do sistema (o mod só manda o vídeo por https). Uso: stubs/Comunidade/certificado.sh [PASTA]
 set -euo pipefail
-dir="${1:-$HOME/.pribetia-comunidade}"
+# Com sudo, a pasta é a de quem chamou, e fica dele.
+dono="${SUDO_USER:-$(id -un)}"
+dir="${1:-$(getent passwd "$dono" | cut -d: -f6)/.pribetia-comunidade}"
 mkdir -p "$dir"
 if [ ! -f "$dir/localhost.crt" ] || [ ! -f "$dir/localhost.key" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
@@ -12,4 +14,5 @@ if ! cmp -s "$dir/localhost.crt" /usr/local/share/ca-certificates/pribetia-comun
   cp "$dir/localhost.crt" /usr/local/share/ca-certificates/pribetia-comunidade.crt
   update-ca-certificates >/dev/null 2>&1
 fi
+chown -R "$dono" "$dir"
 echo "$dir"
