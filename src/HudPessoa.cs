@@ -68,7 +68,7 @@ public static class HudPessoa
         Mostrar(hud.SabotageButton, imp);
         Mostrar(hud.ImpostorVentButton, vivo && (imp || papel == "Engineer"));
         Mostrar(hud.AbilityButton, papel == "Shapeshifter" || papel == "Phantom" || papel == "Scientist" || papel == "Engineer" || papel == "Tracker");
-        Mostrar(hud.PetButton, !string.IsNullOrEmpty(a.P.Pet));
+        Mostrar(hud.PetButton, !FotoDeBoneco.SemPetId(a.P.Pet));
         AlvoDaFaca = imp && vivo ? Faca(a) : -1;
         if (a.NoDuto) Setas(a); else if (_setas.Count > 0) DesligarSetas("saiu do duto");
         TelaDaPessoa.Atualizar(true);

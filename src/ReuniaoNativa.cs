@@ -25,7 +25,8 @@ public static class ReuniaoNativa
     /// <summary>A reunião nativa nunca reconstrói pausando: ela se monta de uma vez em qualquer instante.</summary>
     public static bool Reconstruindo => false;
     public static bool TelaAberta => _clone != null;
-    public static bool CloneNaTela => TelaAberta;
+    /// <summary>A tela de reunião aberta aqui não tem ACABAR VOTAÇÃO próprio: o do replay fica desenhado.</summary>
+    public static bool CloneNaTela => false;
     public static bool AcabarDisponivel => _clone != null && !_clone.Concluded;
     /// <summary>Com a reunião nativa ou o painel do replay, a reunião sempre aparece: nada força pular.</summary>
     public static bool PularForcado => false;

@@ -5,8 +5,8 @@ namespace PribeTia;
 
 /// <summary>
 /// Quem viu uma kill: quem estava vivo, fora do duto e dentro do alcance da luz (a dos impostores
-/// é a deles) no instante da morte. Com a cena, o alcance é o da nave e a tela conta; sem ela, o
-/// cálculo é aproximado (sem paredes) e pode rodar fora da thread do jogo.
+/// é a deles) no instante da morte. Com a cena, o alcance é o da nave, as paredes e a tela contam;
+/// sem ela, o cálculo é aproximado (sem paredes) e pode rodar fora da thread do jogo.
 /// </summary>
 public static class Testemunhas
 {
@@ -59,6 +59,8 @@ public static class Testemunhas
             if (d > raio) continue;
             var t = new Testemunha { Id = p.Id, Impostor = p.Imp, Distancia = d, Raio = raio, DX = dx, DY = dy, NoDuto = duto };
             if (duto) continue;
+            // Com a cena, uma parede da nave (a camada Ship) entre o corpo e a pessoa tapa a visão.
+            if (!aproximado && Physics2D.Linecast(new Vector2(kx, ky), new Vector2(x, y), LayerMask.GetMask("Ship")).collider != null) { v.AtrasDaParede.Add(t); continue; }
             if (!aproximado && (Math.Abs(dx) > meiaLargura || Math.Abs(dy) > meiaAltura)) v.ForaDaTela.Add(t);
             else v.Viram.Add(t);
         }

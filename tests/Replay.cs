@@ -46,6 +46,7 @@ public class Replay
         Assert.True(Sessao.Mostra("chamada por Ana"));
         Assert.True(Sessao.Mostra("Ana votou em Bruno"));
         Assert.True(Sessao.Mostra("Bruno: eu estava na elétrica"));
+        Assert.True(Sessao.Mostra("ACABAR VOTAÇÃO"));
 
         Assert.True(Sessao.Esperar(() => !Tocador.Tocando, 20));
         Motor.Quadros(10);
@@ -140,6 +141,17 @@ public class Replay
         Assert.True(Sessao.Mostra("Impostor · impostor"));
         Assert.True(Sessao.Mostra("Kill:"));
         Assert.True(Sessao.Mostra("QUEM VIU"));
+        // Uma parede da nave entre o corpo e quem estava perto: essa pessoa não viu.
+        var kill = Tocador.G.Atos.First(a => a.Tipo == TipoAto.Kill);
+        var visao = Testemunhas.QuemViu(Tocador.G, kill);
+        var perto = visao.Viram.First();
+        var parede = new GameObject("parede") { layer = LayerMask.NameToLayer("Ship") };
+        parede.transform.position = new Vector3(visao.X - perto.DX / 2f, visao.Y - perto.DY / 2f, 0f);
+        parede.AddComponent<Collider2D>().Tamanho = new Vector2(0.2f, 0.2f);
+        visao = Testemunhas.QuemViu(Tocador.G, kill);
+        UnityEngine.Object.Destroy(parede);
+        Assert.DoesNotContain(visao.Viram, t => t.Id == perto.Id);
+        Assert.Contains(visao.AtrasDaParede, t => t.Id == perto.Id);
 
         Sessao.Clicar("SEGUIR");
         Motor.Quadros(60);
@@ -152,6 +164,14 @@ public class Replay
         Motor.Quadros(5);
         Assert.True(HudPessoa.AtivoAgora);
         Assert.True(DestroyableSingleton<HudManager>.Instance.KillButton.gameObject.activeInHierarchy);
+        Assert.True(DestroyableSingleton<HudManager>.Instance.PetButton.gameObject.activeSelf);
+        // Ana foi gravada com o pet vazio do jogo: a HUD dela não tem o botão do pet.
+        var ana = Sessao.Textos().First(p => p.Texto == "Ana").Retangulo;
+        Sessao.Clicar(ana.center.x, ana.center.y);
+        Sessao.Clicar("VER VISÃO");
+        Motor.Quadros(5);
+        Assert.Equal(0, Olhos.Pov);
+        Assert.False(DestroyableSingleton<HudManager>.Instance.PetButton.gameObject.activeSelf);
 
         Sessao.Clicar("CÂMERA LIVRE");
         Assert.True(Olhos.Livre);

@@ -118,6 +118,7 @@ namespace UnityEngine
         internal static readonly Dictionary<int, string> Nomes = new Dictionary<int, string>
         { [0] = "Default", [1] = "TransparentFX", [2] = "Ignore Raycast", [4] = "Water", [5] = "UI", [8] = "Players", [9] = "Ship", [10] = "Shadow", [11] = "Objects" };
         public static string LayerToName(int layer) => Nomes.TryGetValue(layer, out var n) ? n : "";
+        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
         public static int NameToLayer(string nome) => Nomes.FirstOrDefault(p => p.Value == nome).Key is int k && Nomes.ContainsKey(k) && Nomes[k] == nome ? k : -1;
     }
 
@@ -171,8 +172,35 @@ namespace UnityEngine
         public Vector2 velocity { get; set; }
     }
 
+    public struct RaycastHit2D { public Collider2D collider { get; internal set; } }
+
     public static class Physics2D
     {
+        // O primeiro colisor (caixa alinhada aos eixos) que o segmento de start a end cruza.
+        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask)
+        {
+            Collider2D perto = null;
+            float tPerto = float.MaxValue;
+            foreach (var c in Cena.Todos<Collider2D>(false))
+            {
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                Bounds b = c.bounds;
+                float t0 = 0f, t1 = 1f;
+                bool cruza = true;
+                for (int eixo = 0; eixo < 2 && cruza; eixo++)
+                {
+                    float o = eixo == 0 ? start.x : start.y, d = (eixo == 0 ? end.x : end.y) - o;
+                    float min = eixo == 0 ? b.min.x : b.min.y, max = eixo == 0 ? b.max.x : b.max.y;
+                    if (Math.Abs(d) < 1e-9f) { cruza = o >= min && o <= max; continue; }
+                    float a = (min - o) / d, z = (max - o) / d;
+                    t0 = Math.Max(t0, Math.Min(a, z)); t1 = Math.Min(t1, Math.Max(a, z));
+                    cruza = t0 <= t1;
+                }
+                if (cruza && t0 < tPerto) { tPerto = t0; perto = c; }
+            }
+            return new RaycastHit2D { collider = perto };
+        }
+
         static IEnumerable<Collider2D> Em(Vector2 p) => Cena.Todos<Collider2D>(false).Where(c => c.enabled && c.bounds.Contains(new Vector3(p.x, p.y, c.transform.position.z)));
         public static Il2CppReferenceArray<Collider2D> OverlapPointAll(Vector2 point) => Em(point).ToArray();
         public static int OverlapPointNonAlloc(Vector2 point, Il2CppReferenceArray<Collider2D> results, int layerMask)
