@@ -141,21 +141,28 @@ public static class Gravador
     /// <summary>Chamado a cada quadro: começa, amostra e termina a gravação.</summary>
     public static void Tick()
     {
-        bool online = false;
+        bool naPartida = false;
         try
         {
+            // Online ou local; o Freeplay (e o palco do replay, que roda nele) fica de fora.
             var c = AmongUsClient.Instance;
-            online = ShipStatus.Instance != null && c != null && c.NetworkMode == NetworkModes.OnlineGame && !Palco.Montado;
+            naPartida = ShipStatus.Instance != null && c != null && c.NetworkMode != NetworkModes.FreePlay && !Palco.Montado;
         }
         catch { }
         if (!Gravando)
         {
-            if (!online) { _naoGrava = false; return; }
+            if (!naPartida)
+            {
+                // Saiu de uma partida que não gravou: se o servidor parceiro a guardou, ele confere depois.
+                if (_naoGrava) try { PartidasDoServidor.SaiuDaPartida(); } catch { }
+                _naoGrava = false;
+                return;
+            }
             if (_naoGrava || !Recursos.GravadorLigado) return;
             Comecar();
             return;
         }
-        if (!online) { Terminar("saiu da partida"); return; }
+        if (!naPartida) { Terminar("saiu da partida"); return; }
         try { Amostrar(); }
         catch (Exception e) { Plugin.Avisar("[gravador] " + e.Message); }
     }
@@ -221,7 +228,7 @@ public static class Gravador
         sb.Append(",\"eu\":").Append(eu != null ? eu.PlayerId : -1);
         var host = PlayerControl.AllPlayerControls.FirstOrDefault(p => p.PlayerId == AmongUsClient.Instance.HostId);
         if (host != null && host.Data != null) sb.Append(",\"host\":").Append(Txt(host.Data.PlayerName));
-        sb.Append(",\"rede\":\"online\"");
+        sb.Append(",\"rede\":").Append(Txt(AmongUsClient.Instance.NetworkMode == NetworkModes.LocalGame ? "local" : "online"));
         if (op != null)
         {
             sb.Append(",\"modo\":").Append(Txt(op.GameMode.ToString()));

@@ -9,7 +9,7 @@ namespace PribeTia.Testes;
 
 public class GravacaoDaPartida
 {
-    static readonly string Roteiro = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/partida.txt"));
+    internal static readonly string Roteiro = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../exemplo/partida.txt"));
 
     internal static string Jogar()
     {
@@ -66,6 +66,27 @@ public class GravacaoDaPartida
         // Uma segunda partida é uma segunda pasta.
         string outra = Jogar();
         Assert.NotEqual(pasta, outra);
+    }
+
+    [Fact]
+    public void APartidaLocalGravaEDepoisDeUmReplayALimpezaDeRoupasPula()
+    {
+        Partidas.Gravada();
+        Sessao.Assistir("Tripulante");
+        Sessao.SairDoReplay();
+        string local = Path.Combine(Path.GetTempPath(), "pribetia-testes", "local-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(local, "local\n" + File.ReadAllText(Roteiro));
+        var antes = Directory.GetDirectories(Partidas.Pasta);
+        Jogo.JogarPartida(local);
+        Motor.Quadros(3);
+        Assert.Equal(NetworkModes.LocalGame, AmongUsClient.Instance.NetworkMode);
+        Assert.True(Gravador.Gravando);
+        // O jogo limpa as roupas no começo da partida; depois de um replay o mod pula a limpeza.
+        Assert.Equal(0, ShipStatus.Instance.CosmeticsCache.Limpezas);
+        Assert.True(Sessao.NoLog("limpeza de roupas do jogo PULADA"));
+        Assert.True(Sessao.Esperar(() => !Gravador.Gravando, 40));
+        var pasta = Directory.GetDirectories(Partidas.Pasta).Except(antes).Single();
+        Assert.Equal("local", Gravacao.Carregar(pasta).Rede);
     }
 
     [Fact]

@@ -74,13 +74,23 @@ public class Parceiro
         Rodada();
         Assert.True(Sessao.Esperar(() => !Directory.Exists(velha.Pasta), 20));
 
-        // Sem a chave da conta, na região do parceiro, o rodapé pede uma.
-        Environment.SetEnvironmentVariable("BELREREN_SERVIDOR_CHAVE", "");
+        // Com a chave, na região do parceiro, a partida fica com o servidor: não grava aqui, e
+        // depois dela ele confere de novo.
         var regiao = DestroyableSingleton<ServerManager>.Instance.CurrentRegion;
         string antes = regiao.Name;
         regiao.Name = PartidasDoServidor.NOME_DA_REGIAO;
         try
         {
+            TelaLista.Fechar();
+            Jogo.JogarPartida(GravacaoDaPartida.Roteiro);
+            Motor.Quadros(3);
+            Assert.False(Gravador.Gravando);
+            Assert.True(Sessao.Esperar(() => ShipStatus.Instance == null, 45));
+            Motor.Quadros(3);
+            Assert.Equal("A partida do BELREREN BR chega aqui em instantes.", PartidasDoServidor.Recado);
+
+            // Sem a chave da conta, na região do parceiro, o rodapé pede uma.
+            Environment.SetEnvironmentVariable("BELREREN_SERVIDOR_CHAVE", "");
             Rodada();
             Assert.True(Sessao.Esperar(() => Sessao.Mostra("cole a chave da sua conta"), 20));
         }

@@ -23,6 +23,7 @@ namespace Anfitriao
         }
         public int Mapa;
         public int Eu, Host = -1;
+        public bool Local;
         public readonly List<Jogador> Jogadores = new List<Jogador>();
         public readonly List<(float T, string[] Partes)> Passos = new List<(float, string[])>();
 
@@ -60,6 +61,7 @@ namespace Anfitriao
                         case "mapa": r.Mapa = int.Parse(p[1], CI); break;
                         case "eu": r.Eu = int.Parse(p[1], CI); break;
                         case "host": r.Host = int.Parse(p[1], CI); break;
+                        case "local": r.Local = true; break;
                         case "jogador":
                             var j = new Jogador { Id = int.Parse(p[1], CI), Nome = p[2] };
                             foreach (var kv in p.Skip(3).Select(x => x.Split('=', 2)))
@@ -110,12 +112,14 @@ namespace Anfitriao
         static void ComecarPartida(Roteiro r) => Cena.Carregar("OnlineGame", () =>
         {
             var c = AmongUsClient.Instance;
-            c.NetworkMode = NetworkModes.OnlineGame;
+            c.NetworkMode = r.Local ? NetworkModes.LocalGame : NetworkModes.OnlineGame;
             c.GameState = U_GameState.Started;
             c.HostId = r.Host >= 0 ? r.Host : r.Eu;
             GameOptionsManager.Instance.CurrentGameOptions.MapId = (byte)r.Mapa;
             MontarNave(r.Mapa);
             MontarPortasEDutos();
+            // Como o jogo, limpa as roupas que ninguém usa no começo da partida.
+            ShipStatus.Instance.CosmeticsCache.ClearUnusedCosmetics();
             foreach (var j in r.Jogadores)
             {
                 var pc = Object.Instantiate(c.PlayerPrefab);
@@ -140,7 +144,7 @@ namespace Anfitriao
             DestroyableSingleton<HudManager>.Instance.PlayerCam.Target = PlayerControl.LocalPlayer;
             var roteiro = new GameObject("Partida").AddComponent<U_Partida>();
             roteiro.Roteiro = r;
-            Anotar("partida online no mapa " + r.Mapa + " com " + r.Jogadores.Count + " jogadores");
+            Anotar("partida " + (r.Local ? "local" : "online") + " no mapa " + r.Mapa + " com " + r.Jogadores.Count + " jogadores");
         });
 
         // Os dutos, as portas e as salas da nave (as mesmas em todo mapa do stand-in).
