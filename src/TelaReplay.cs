@@ -2008,7 +2008,7 @@ namespace PribeTia
                 return;
             }
             _pausouNasOpcoes = false;
-            if (Tocador.G != null && !Tocador.Tocando && !Salvar.Ativo && !_destaquesAbertos && !_ajudaAberta)
+            if (Tocador.G != null && !Tocador.Tocando && !Salvar.Ativo && !_destaquesAbertos && !_ajudaAberta && !ExportaBonecos.Ocupado)
             {
                 Tocador.AlternarPlay();
                 Plugin.Registro.LogInfo("[replay] opções fechadas: replay voltou a tocar");

@@ -26,9 +26,11 @@ public class Bonecos
         Partidas.Limpar();
         Partidas.Gravada();
         if (Directory.Exists(Pasta)) Directory.Delete(Pasta, true);
+        // Com o replay tocando, Bruno no duto: as opções pausam e não voltam a tocar no meio das fotos.
         Sessao.Assistir("Tripulante");
-        Sessao.Tecla(KeyCode.Space);
+        Sessao.Esperar(() => Tocador.T > 6.8f);
         Fotografar();
+        Assert.False(Sessao.NoLog("você mexeu no replay durante as fotos"));
         var nomes = new[] { "Ana", "Bruno", "Céu", "Dani", "Edu", "Fábio" };
         foreach (var n in nomes)
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(Path.Combine(Pasta, n + ".png")).Take(4));
