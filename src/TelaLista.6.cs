@@ -191,6 +191,7 @@ public static partial class TelaLista
     {
         ItemReplay item = _hist[idx];
         _lCapa[i].Esconder();
+        _lNumeros[i].Esconder();
         _lB2[i].Esconder();
         _lB3[i].Esconder();
         _lB5[i].Esconder();
@@ -284,6 +285,7 @@ public static partial class TelaLista
     {
         Salvo salvo = _salvos[idx];
         _lFaixa[i].Esconder();
+        _lNumeros[i].Esconder();
         _lIcone[i].Esconder();
         _lPonto[i].Esconder();
         _lFundo[i].Por(r, hover ? Ui.CorLinhaHover : Ui.CorLinha, true);

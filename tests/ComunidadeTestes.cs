@@ -105,6 +105,14 @@ public class ComunidadeTestes
         AbrirNaOrdem("RECENTES", titulo);
         Sessao.Clicar("SÓ COM VOCÊ");
         Assert.True(Sessao.Esperar(() => Sessao.Mostra(titulo)));
+        Assert.True(Sessao.Mostra("visualizações"));
+        // As linhas das outras abas não herdam os números dos cartões da Comunidade.
+        foreach (var aba in new[] { "SALVOS", "HISTÓRICO" })
+        {
+            Sessao.Clicar(aba);
+            Motor.Quadros(5);
+            Assert.False(Sessao.Mostra("visualizações"), aba);
+        }
 
         AbrirDetalhe(titulo);
         Sessao.Clicar("ASSISTIR");
