@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace PribeTia
 {
-    /// <summary>As etapas do exportar, as mesmas do lado Java; Nada é o zero.</summary>
+    /// <summary>As etapas do exportar; Nada é o zero. Os números do lado Java são outros: Atualizar os traduz.</summary>
     public enum EtapaDaSaida { Nada, Esperando, Pronta, Gravando, Fechando, Salvo, Falhou }
 
     /// <summary>

@@ -752,6 +752,8 @@ public static class TelaEditor
         // Back, or the game menu, stops recording without the final step.
         if (Entrada.Voltar || Tocador.MenuDoJogoAberto())
         {
+            // O mesmo Esc abriu o menu do jogo: ele fecha, como nas outras telas do replay.
+            if (Entrada.Voltar) Controle.EscDoReplay("editor: Esc parou o exportar");
             SaidaDeVideo.Terminar(guardar: false);
             return;
         }

@@ -415,7 +415,7 @@ public sealed class Rotulo : Elemento
 // Os estilos de Botao.Estilo: 0 o do menu; acima de 0, os nativos de Nativo.CoresDoBotao.
 public static class BotaoEstilo
 {
-    public const int Menu = 0, Secundario = 1, Verde = 2, Vermelho = 3;
+    public const int Secundario = 1;
 }
 
 // Botão: fundo + borda + texto, hover e clique por mouse comparando com os

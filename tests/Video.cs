@@ -76,6 +76,12 @@ public class Video : IDisposable
         Sessao.Assistir("Tripulante");
         Sessao.Tecla(KeyCode.Space);
         Sessao.Clicar("EDITAR");
+        // O Esc no meio cancela o exportar e não deixa o menu do jogo aberto.
+        Sessao.ClicarNoEditor("EXPORTAR");
+        Motor.Quadros(30);
+        Sessao.Tecla(KeyCode.Escape);
+        Assert.True(Sessao.Esperar(() => Sessao.NoLog("[editor] exportar: Exportação cancelada.")));
+        Assert.False(Tocador.MenuDoJogoAberto());
         Sessao.ClicarNoEditor("EXPORTAR");
         Assert.True(Sessao.Esperar(() => Sessao.Mostra("VÍDEO SALVO"), 120));
         var mp4 = Directory.GetFiles(PastaVideos).Single();
