@@ -2,6 +2,7 @@
 // conta entrada, carrega o PribeTia.dll como o carregador do BepInEx faz e roda quadros, lendo
 // comandos da entrada padrão, um por linha (README, "O anfitrião de exemplo").
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -34,7 +35,13 @@ static class Programa
         // O BepInEx: o plug-in fica em BepInEx/plugins e o carregador acha a classe [BepInPlugin].
         string dll = Path.Combine(BepInEx.Paths.PluginPath, "PribeTia.dll");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "PribeTia.dll"), dll, true);
-        IL2CPPChainloader.Iniciar().Carregar(Assembly.LoadFrom(dll));
+        var plugin = Assembly.LoadFrom(dll);
+        IL2CPPChainloader.Iniciar().Carregar(plugin);
+        _telaLista = plugin.GetType("PribeTia.TelaLista");
+        // O mod da Oficina (o anfitrião faz a parte dele): entrega os mapas, cada um abre o Freeplay nele.
+        if (args.Contains("--oficina"))
+            _telaLista.GetField("OpcoesDaOficina").SetValue(null, (Func<List<KeyValuePair<string, Action>>>)(() => new List<KeyValuePair<string, Action>>
+                { new("The Skeld", () => Jogo.AbrirFreeplay(0)), new("Polus", () => Jogo.AbrirFreeplay(2)), new("The Fungle", () => Jogo.AbrirFreeplay(5)) }));
         Motor.Quadros(30);
         Console.WriteLine("[anfitrião] pronto: " + pasta);
 
@@ -89,6 +96,8 @@ static class Programa
             case "segurar": Entrada.ApertarTecla(Tecla(p[0])); Motor.Quadro(); break;
             case "soltar": Entrada.SoltarTecla(Tecla(p[0])); Motor.Quadro(); break;
             case "digitar": Entrada.Digitar(resto); Motor.Quadro(); break;
+            case "oficina": _telaLista.GetMethod("AbrirNaOficina").Invoke(null, null); Motor.Quadros(2); break;
+            case "copiar": GUIUtility.systemCopyBuffer = resto; Motor.Quadro(); break;
             case "rolar": Entrada.Rolar(Num(p[0])); Motor.Quadro(); break;
             case "tela":
                 foreach (var peca in Tela.Descrever()) Console.WriteLine("  " + peca);
@@ -103,6 +112,7 @@ static class Programa
     static KeyCode Tecla(string nome) => (KeyCode)Enum.Parse(typeof(KeyCode), nome, true);
 
     static bool _android;
+    static Type _telaLista;
 
     static void Clicar(float x, float y)
     {

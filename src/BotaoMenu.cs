@@ -52,7 +52,7 @@ public static class BotaoMenu
             try
             {
                 if (IL2CPPChainloader.Instance != null && IL2CPPChainloader.Instance.Plugins.TryGetValue(Plugin.GUID, out var info))
-                    return "v" + info.Metadata.Version.ToString(3);
+                    return "v" + info.Metadata.Version;
             }
             catch { }
             return "v" + Plugin.VERSAO;

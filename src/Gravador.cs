@@ -58,22 +58,21 @@ public static class Gravador
         Depois(typeof(PlayerControl), nameof(PlayerControl.CompleteTask), nameof(DepoisDaTarefa));
         Depois(typeof(PlayerControl), nameof(PlayerControl.HauntPlayer), nameof(DepoisDeAssombrar));
         Depois(typeof(RoleBehaviour), nameof(RoleBehaviour.UseAbility), nameof(DepoisDaHabilidade));
-        Depois(AccessTools.Field(typeof(HudManager), nameof(HudManager.Chat)).FieldType, "AddChat", nameof(DepoisDaFala));
+        Depois(AccessTools.Property(typeof(HudManager), nameof(HudManager.Chat)).PropertyType, "AddChat", nameof(DepoisDaFala));
         Depois(typeof(MeetingHud), nameof(MeetingHud.CastVote), nameof(DepoisDoVoto));
         Depois(typeof(MeetingHud), nameof(MeetingHud.Conclude), nameof(DepoisDaVotacao));
         Depois(typeof(ShipStatus), nameof(ShipStatus.Sabotage), nameof(DepoisDaSabotagem));
+        Depois(typeof(ShipStatus), nameof(ShipStatus.Repair), nameof(DepoisDoConserto));
+        Depois(typeof(OpenableDoor), nameof(OpenableDoor.SetDoorway), nameof(DepoisDaPorta));
         Depois(typeof(GameManager), nameof(GameManager.EndGame), nameof(DepoisDoFim));
-        Plugin.Registro.LogInfo("[gravador] " + n + " ganchos instalados (kill, escudo, metamorfo, dutos, tarefas, assombro, habilidades, chat, votos, sabotagem, fim)");
+        Plugin.Registro.LogInfo("[gravador] " + n + " ganchos instalados (kill, escudo, metamorfo, dutos, tarefas, assombro, habilidades, chat, votos, sabotagem, portas, fim)");
     }
 
     static void DepoisDeMatar(PlayerControl __instance, PlayerControl target, bool __result)
     {
         if (!Gravando || !__result || target == null) return;
         Vector2 p = target.transform.position;
-        string sala = null;
-        try { sala = ShipStatus.Instance?.RoomAt(p); } catch { }
-        Linha("kill", ",\"a\":" + __instance.PlayerId + ",\"v\":" + target.PlayerId + ",\"x\":" + N(p.x) + ",\"y\":" + N(p.y)
-            + (sala != null ? ",\"sala\":" + Txt(sala) : ""));
+        Linha("kill", ",\"a\":" + __instance.PlayerId + ",\"v\":" + target.PlayerId + ",\"x\":" + N(p.x) + ",\"y\":" + N(p.y));
     }
     static void DepoisDoEscudo(PlayerControl __instance, PlayerControl target)
     { if (Gravando && target != null) Linha("kill-bloqueada", ",\"a\":" + __instance.PlayerId + ",\"v\":" + target.PlayerId + ",\"motivo\":\"escudo\""); }
@@ -98,8 +97,8 @@ public static class Gravador
     static void DepoisDaTarefa(PlayerControl __instance, uint id)
     {
         if (!Gravando || __instance.Data == null) return;
-        var t = __instance.Data.Tasks.Find(x => x.Id == id);
-        Linha("tarefa", ",\"i\":" + __instance.PlayerId + ",\"tarefa\":" + id + (t != null ? ",\"tipo\":" + Txt(t.TaskType.ToString()) : ""));
+        string tipo = TipoDaTarefa(__instance.Data, id);
+        Linha("tarefa", ",\"i\":" + __instance.PlayerId + ",\"tarefa\":" + id + (tipo != null ? ",\"tipo\":" + Txt(tipo) : ""));
     }
     static void DepoisDeAssombrar(PlayerControl __instance, PlayerControl target)
     { if (Gravando) Linha("assombra", ",\"i\":" + __instance.PlayerId + ",\"alvo\":" + (target != null ? target.PlayerId : -1)); }
@@ -115,17 +114,37 @@ public static class Gravador
         bool morto = sourcePlayer.Data != null && sourcePlayer.Data.IsDead;
         Linha("fala", ",\"i\":" + sourcePlayer.PlayerId + ",\"texto\":" + Txt(chatText ?? "") + ",\"morto\":" + B(morto) + ",\"reuniao\":" + B(MeetingHud.Instance != null));
     }
+    // Os votos desta reunião, como os ganchos viram (o último de cada um vale).
+    static readonly Dictionary<byte, byte> _votos = new Dictionary<byte, byte>();
     static void DepoisDoVoto(byte srcPlayerId, byte suspectPlayerId)
-    { if (Gravando) Linha("voto", ",\"i\":" + srcPlayerId + ",\"em\":" + suspectPlayerId); }
+    {
+        if (!Gravando) return;
+        _votos[srcPlayerId] = suspectPlayerId;
+        Linha("voto", ",\"i\":" + srcPlayerId + ",\"em\":" + suspectPlayerId);
+    }
     static void DepoisDaVotacao(MeetingHud __instance, byte exiledPlayerId, bool tie)
     {
         if (!Gravando) return;
-        var estados = string.Join(",", __instance.Votes.Select(v => "[" + v.Key + "," + v.Value + "]"));
+        var estados = string.Join(",", _votos.Select(v => "[" + v.Key + "," + v.Value + "]"));
         Linha("votacao", ",\"ejetado\":" + (exiledPlayerId == 255 ? -1 : exiledPlayerId) + ",\"empate\":" + B(tie) + ",\"fonte\":\"gancho\",\"estados\":[" + estados + "]");
         if (exiledPlayerId != 255) Linha("ejetado", ",\"i\":" + exiledPlayerId);
     }
+    // Os sistemas sabotados e as portas fechadas (pelo índice em AllDoors), como os ganchos viram.
+    static readonly List<string> _sabotados = new List<string>();
+    static readonly SortedSet<int> _fechadas = new SortedSet<int>();
+    static void DepoisDoConserto(string system) { if (Gravando) _sabotados.Remove(system); }
+    static void DepoisDaPorta(OpenableDoor __instance, bool open)
+    {
+        var nave = ShipStatus.Instance;
+        if (!Gravando || nave == null) return;
+        for (int i = 0; i < nave.AllDoors.Length; i++)
+            if (nave.AllDoors[i] == __instance) { if (open) _fechadas.Remove(i); else _fechadas.Add(i); }
+    }
     static void DepoisDaSabotagem(PlayerControl source, string system)
-    { if (Gravando) Linha("sabotagem", ",\"i\":" + (source != null ? source.PlayerId : -1) + ",\"sistema\":" + Txt(system ?? "") + ",\"fonte\":\"gancho\""); }
+    {
+        if (Gravando && system != null && !_sabotados.Contains(system)) _sabotados.Add(system);
+        if (Gravando) Linha("sabotagem", ",\"i\":" + (source != null ? source.PlayerId : -1) + ",\"sistema\":" + Txt(system ?? "") + ",\"fonte\":\"gancho\"");
+    }
     static void DepoisDoFim(string reason, byte[] winners)
     {
         if (!Gravando) return;
@@ -187,7 +206,7 @@ public static class Gravador
             _inicio = Time.unscaledTime; _ultimoFlush = _inicio;
             _quadro = 0; _marcadores = 0; _naReuniao = false;
             _gente = _sistemas = _portas = _tela = _eu = _cursor = null;
-            _tarefas.Clear(); _dutos.Clear(); _duto.Clear();
+            _tarefas.Clear(); _dutos.Clear(); _duto.Clear(); _votos.Clear(); _sabotados.Clear(); _fechadas.Clear();
             Sentinela.Marcar("gravando");
             Cabecalho();
             Plugin.Registro.LogInfo("[gravador] gravando a partida em " + dir);
@@ -226,7 +245,9 @@ public static class Gravador
         sb.Append(",\"v\":").Append(VERSAO).Append(",\"mapa\":").Append(Txt(nave.Type.ToString())).Append(",\"mapId\":").Append(mapa);
         var eu = PlayerControl.LocalPlayer;
         sb.Append(",\"eu\":").Append(eu != null ? eu.PlayerId : -1);
-        var host = PlayerControl.AllPlayerControls.FirstOrDefault(p => p.PlayerId == AmongUsClient.Instance.HostId);
+        PlayerControl host = null;
+        var todos = PlayerControl.AllPlayerControls;
+        for (int i = 0; i < todos.Count; i++) if (todos[i].PlayerId == AmongUsClient.Instance.HostId) host = todos[i];
         if (host != null && host.Data != null) sb.Append(",\"host\":").Append(Txt(host.Data.PlayerName));
         sb.Append(",\"rede\":").Append(Txt(AmongUsClient.Instance.NetworkMode == NetworkModes.LocalGame ? "local" : "online"));
         if (op != null)
@@ -252,7 +273,10 @@ public static class Gravador
     static void Gente()
     {
         var sb = new StringBuilder();
-        foreach (var pc in PlayerControl.AllPlayerControls.OrderBy(p => p.PlayerId))
+        var lista = PlayerControl.AllPlayerControls;
+        var todos = new List<PlayerControl>();
+        for (int i = 0; i < lista.Count; i++) todos.Add(lista[i]);
+        foreach (var pc in todos.OrderBy(p => p.PlayerId))
         {
             var d = pc.Data;
             if (d == null) continue;
@@ -327,6 +351,7 @@ public static class Gravador
         bool agora = m != null;
         if (agora == _naReuniao) return;
         _naReuniao = agora;
+        _votos.Clear();
         if (agora) Linha("reuniao", ",\"on\":true,\"quem\":" + (m.Caller == 255 ? -1 : m.Caller) + ",\"corpo\":" + (m.ReportedBody == 255 ? -1 : m.ReportedBody) + ",\"emergencia\":" + B(m.Emergency));
         else Linha("reuniao", ",\"on\":false");
     }
@@ -338,17 +363,20 @@ public static class Gravador
         foreach (var pc in PlayerControl.AllPlayerControls)
         {
             if (pc?.Data == null || pc.Data.Tasks.Count == 0) continue;
-            string l = string.Join(",", pc.Data.Tasks.Select(x => "[" + x.Id + "," + Txt(x.TaskType.ToString()) + "," + (x.Complete ? 1 : 0) + "]"));
+            var lista = new List<string>();
+            for (int i = 0; i < pc.Data.Tasks.Count; i++)
+            {
+                var x = pc.Data.Tasks[i];
+                lista.Add("[" + x.Id + "," + Txt(x.TaskType.ToString()) + "," + (x.Complete ? 1 : 0) + "]");
+            }
+            string l = string.Join(",", lista);
             if (_tarefas.TryGetValue(pc.PlayerId, out var antes) && antes == l) continue;
             _tarefas[pc.PlayerId] = l;
             Linha("tarefas", ",\"i\":" + pc.PlayerId + ",\"lista\":[" + l + "]");
         }
-        var nave = ShipStatus.Instance;
-        string sis = string.Join(",", nave.ActiveSabotages.Select(Txt));
+        string sis = string.Join(",", _sabotados.Select(Txt));
         if (sis != _sistemas) { _sistemas = sis; Linha("sistemas", ",\"ativos\":[" + sis + "]"); }
-        var fechadas = new List<int>();
-        for (int i = 0; i < nave.AllDoors.Length; i++) if (nave.AllDoors[i] != null && !nave.AllDoors[i].Aberta) fechadas.Add(i);
-        string portas = string.Join(",", fechadas);
+        string portas = string.Join(",", _fechadas);
         if (portas != _portas) { _portas = portas; Linha("portas", ",\"fechadas\":[" + portas + "]"); }
 
         var eu = PlayerControl.LocalPlayer;
@@ -361,8 +389,7 @@ public static class Gravador
         if (mg != null)
         {
             int id = TarefaDaTela(mg.name);
-            var tarefa = eu.Data.Tasks.Find(x => x.Id == id);
-            tela = ",\"o\":\"tarefa\",\"tipo\":" + Txt(tarefa != null ? tarefa.TaskType.ToString() : mg.name) + ",\"tarefa\":" + id;
+            tela = ",\"o\":\"tarefa\",\"tipo\":" + Txt(TipoDaTarefa(eu.Data, id) ?? mg.name) + ",\"tarefa\":" + id;
         }
         else if (MapBehaviour.Instance != null && MapBehaviour.Instance.IsOpen) tela = ",\"o\":\"mapa\"";
         else tela = ",\"o\":\"nada\"";
@@ -372,6 +399,12 @@ public static class Gravador
         string cursor = ",\"x\":" + N((float)Math.Round(Mathf.Clamp01(m.x / Mathf.Max(1, Screen.width)), 3))
             + ",\"y\":" + N((float)Math.Round(Mathf.Clamp01(1f - m.y / Mathf.Max(1, Screen.height)), 3));
         if (cursor != _cursor) { _cursor = cursor; Linha("cursor", cursor); }
+    }
+
+    static string TipoDaTarefa(NetworkedPlayerInfo d, long id)
+    {
+        for (int i = 0; i < d.Tasks.Count; i++) if (d.Tasks[i].Id == id) return d.Tasks[i].TaskType.ToString();
+        return null;
     }
 
     static int TarefaDaTela(string nome)

@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using Il2CppInterop.Runtime.Injection;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace PribeTia;
@@ -414,5 +415,5 @@ public static class GravadorDeVideo
 public class OuvidoDoVideo : MonoBehaviour
 {
     public OuvidoDoVideo(IntPtr ptr) : base(ptr) { }
-    void OnAudioFilterRead(float[] data, int channels) => GravadorDeVideo.Ouvir(data, channels);
+    void OnAudioFilterRead(Il2CppStructArray<float> data, int channels) => GravadorDeVideo.Ouvir(data, channels);
 }

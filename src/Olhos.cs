@@ -67,7 +67,7 @@ public static class Olhos
     // A câmera do jogo que segue o jogador local fica parada enquanto o replay estiver montado.
     static void InstalarGanchos()
     {
-        var tipo = AccessTools.Field(typeof(HudManager), nameof(HudManager.PlayerCam)).FieldType;
+        var tipo = AccessTools.Property(typeof(HudManager), nameof(HudManager.PlayerCam)).PropertyType;
         var alvo = AccessTools.Method(tipo, "LateUpdate") ?? throw new MissingMethodException(tipo.Name + ".LateUpdate");
         new Harmony(Plugin.GUID + ".olhos").Patch(alvo, prefix: new HarmonyMethod(AccessTools.Method(typeof(Olhos), nameof(AntesDaCameraDoJogo))));
         Plugin.Registro.LogInfo("[replay] gancho ok: " + tipo.Name + ".LateUpdate (a câmera do jogo não segue ninguém no replay)");

@@ -15,8 +15,8 @@ public static class ReuniaoNativa
 {
     static bool _instalado;
     static MeetingHud _clone;
-    static Ato _reuniao;
-    static int _falas;
+    static Ato _reuniao, _reuniaoDoChat;
+    static int _falas, _votos;
     static bool _abriuOChat;
 
     /// <summary>CHAT ABERTO (opções do replay): o chat do jogo fica aberto durante a reunião.</summary>
@@ -49,6 +49,7 @@ public static class ReuniaoNativa
     {
         Fechar();
         _reuniao = null;
+        _reuniaoDoChat = null;
     }
 
     static void Fechar()
@@ -75,18 +76,17 @@ public static class ReuniaoNativa
             _clone.Caller = IdNoJogo(r.A);
             _clone.ReportedBody = IdNoJogo(r.B);
             _clone.Emergency = r.Flag;
-            _falas = 0;
-            try { chat?.Linhas.Clear(); } catch { }
+            _votos = 0;
+            // O chat do jogo guarda o que já recebeu: as falas desta reunião entram uma vez só.
+            if (!ReferenceEquals(r, _reuniaoDoChat)) { _reuniaoDoChat = r; _falas = 0; }
             Plugin.Registro.LogInfo("[replay] reunião na tela do jogo: chamada por " + g.NomeDe(r.A) + (r.B >= 0 ? ", corpo de " + g.NomeDe(r.B) : " (emergência)"));
         }
         float t = Tocador.T, fim = g.FimDaReuniao(r);
-        _clone.Votes.Clear();
-        foreach (var a in g.Atos)
-        {
-            if (a.T < r.T || a.T > t || a.T > fim) continue;
-            // Pular (253) e sem voto (255) ficam como estão; os outros viram o boneco da pessoa.
-            if (a.Tipo == TipoAto.Voto && a.A >= 0) _clone.Votes[IdNoJogo(a.A)] = a.B >= 253 ? (byte)a.B : IdNoJogo(a.B);
-        }
+        var votos = g.Atos.Where(a => a.Tipo == TipoAto.Voto && a.A >= 0 && a.T >= r.T && a.T <= t && a.T <= fim).ToList();
+        // Voltando no tempo, a tela da reunião abre de novo, sem os votos que ainda não vieram.
+        if (votos.Count < _votos) { Fechar(); Atualizar(); return; }
+        // Pular (253) e sem voto (255) ficam como estão; os outros viram o boneco da pessoa.
+        for (; _votos < votos.Count; _votos++) _clone.CastVote(IdNoJogo(votos[_votos].A), votos[_votos].B >= 253 ? (byte)votos[_votos].B : IdNoJogo(votos[_votos].B));
         var votacao = g.VotacaoDa(r);
         bool concluida = votacao != null && t >= votacao.T;
         _clone.Concluded = concluida;
@@ -97,7 +97,6 @@ public static class ReuniaoNativa
             try { chat.Toggle(); _abriuOChat = ChatAberto; } catch { }
         }
         var falas = g.Atos.Where(a => a.Tipo == TipoAto.Fala && a.NaReuniao && a.T >= r.T && a.T <= t && a.T <= fim).ToList();
-        if (falas.Count < _falas) { try { chat?.Linhas.Clear(); } catch { } _falas = 0; }
         for (; _falas < falas.Count; _falas++)
         {
             var f = falas[_falas];

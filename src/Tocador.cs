@@ -31,6 +31,7 @@ public static class Tocador
     public static bool ReuniaoEsperandoSoltar { get; private set; }
     /// <summary>As sabotagens ativas na cena agora.</summary>
     public static string[] SabotagensAgora { get; private set; } = new string[0];
+    static readonly HashSet<int> _portasFechadas = new HashSet<int>();
     /// <summary>Pelos quadros: quando cada um ficou invisível ou foi pro duto (t, ligado).</summary>
     public static Dictionary<int, List<KeyValuePair<float, bool>>> Invisivel { get; } = new Dictionary<int, List<KeyValuePair<float, bool>>>();
     public static Dictionary<int, List<KeyValuePair<float, bool>>> Duto { get; } = new Dictionary<int, List<KeyValuePair<float, bool>>>();
@@ -76,6 +77,7 @@ public static class Tocador
         _arrastando = false; ReuniaoEsperandoSoltar = false; _assentarAte = -1f;
         Invisivel.Clear(); Duto.Clear();
         SabotagensAgora = new string[0];
+        _portasFechadas.Clear();
         Time.timeScale = 1f;
         Saindo = false;
     }
@@ -341,14 +343,16 @@ public static class Tocador
         {
             var porta = nave.AllDoors[i];
             if (porta == null) continue;
+            // As portas começam abertas; o estado de cada uma é o que o replay pôs por último.
             bool aberta = !fechadas.Contains(i);
-            if (porta.Aberta == aberta) continue;
+            if (_portasFechadas.Contains(i) != aberta) continue;
             porta.SetDoorway(aberta);
+            if (aberta) _portasFechadas.Remove(i); else _portasFechadas.Add(i);
             if (!pulo) try { Sons.Porta(porta, aberta); } catch { }
         }
         var sis = e.Sistemas ?? new string[0];
-        foreach (var s in nave.ActiveSabotages.Where(x => !sis.Contains(x)).ToList()) nave.Repair(s);
-        foreach (var s in sis) if (!nave.ActiveSabotages.Contains(s)) nave.Sabotage(null, s);
+        foreach (var s in SabotagensAgora) if (!sis.Contains(s)) nave.Repair(s);
+        foreach (var s in sis) if (!SabotagensAgora.Contains(s)) nave.Sabotage(null, s);
         SabotagensAgora = sis;
     }
 

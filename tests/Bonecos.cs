@@ -32,8 +32,15 @@ public class Bonecos
         Fotografar();
         Assert.False(Sessao.NoLog("você mexeu no replay durante as fotos"));
         var nomes = new[] { "Ana", "Bruno", "Céu", "Dani", "Edu", "Fábio" };
-        foreach (var n in nomes)
-            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(Path.Combine(Pasta, n + ".png")).Take(4));
+        // Cada foto mostra o boneco (pixels opacos), e as cores diferentes dão fotos diferentes.
+        var fotos = nomes.ToDictionary(n => n, n =>
+        {
+            var t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            Assert.True(ImageConversion.LoadImage(t, File.ReadAllBytes(Path.Combine(Pasta, n + ".png"))));
+            return t.GetPixels32();
+        });
+        Assert.All(nomes, n => Assert.Contains(fotos[n], p => p.a == 255));
+        Assert.NotEqual(fotos["Ana"].Select(p => (p.r, p.g, p.b, p.a)), fotos["Céu"].Select(p => (p.r, p.g, p.b, p.a)));
         using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(Pasta, "bonecos.json")));
         var bonecos = doc.RootElement.GetProperty("bonecos").EnumerateArray().ToList();
         Assert.Equal(nomes, bonecos.Select(b => b.GetProperty("nome").GetString()).OrderBy(n => n));

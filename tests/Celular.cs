@@ -88,7 +88,16 @@ public class Celular
         var baixado = Directory.GetFiles(Path.Combine(pasta, "dados", "Download")).Single();
         Assert.Equal("Anônimo 1", JsonNode.Parse(File.ReadLines(baixado).First())["host"].GetValue<string>());
         Assert.DoesNotContain("\"Bruno\"", File.ReadAllText(baixado));
-        Assert.Contains("content://media/external/downloads/1", File.ReadAllText(Path.Combine(pasta, "dados", "BelreRen Replay", "mandados.json")));
+        string livro = Path.Combine(pasta, "dados", "BelreRen Replay", "mandados.json");
+        Assert.Contains("content://media/external/downloads/" + Uri.EscapeDataString(Path.GetFileName(baixado)), File.ReadAllText(livro));
+
+        // Noutra vez do jogo, passadas as 2 h, a lista aberta apaga a cópia dos Downloads.
+        var mandados = JsonNode.Parse(File.ReadAllText(livro)).AsObject();
+        foreach (var k in mandados.Select(kv => kv.Key).ToList()) mandados[k] = DateTime.UtcNow.AddHours(-3).ToString("o");
+        File.WriteAllText(livro, mandados.ToJsonString());
+        Anfitriao(pasta, "--android", "clicar REPLAYS\nsegundos 1\nsair\n");
+        Assert.False(File.Exists(baixado));
+        Assert.DoesNotContain("downloads/", File.ReadAllText(livro));
     }
 
     [Fact]
@@ -115,10 +124,13 @@ public class Celular
     {
         string pasta = ComAPartida();
         string s = Anfitriao(pasta, "--android", "clicar REPLAYS\nsegundos 2\nclicar Tripulante\nquadros 20\nclicar ASSISTIR\nsegundos 1\n"
-            + "clicar ASSISTIR\nsegundos 6\nclicar EDITAR\nsegundos 1\neditor EXPORTAR\nsegundos 38\ntela\nsair\n");
+            + "clicar ASSISTIR\nsegundos 6\nclicar EDITAR\nsegundos 1\neditor EXPORTAR\nsegundos 38\ntela\neditor COMPARTILHAR\nquadros 5\nsair\n");
         // A etapa Salvo do exportar: o editor mostra VÍDEO SALVO com o recado do app.
         Assert.Contains("texto \"VÍDEO SALVO\"", s);
         Assert.Contains("Salvo em Filmes/BelreRen Replay/replay editado.mp4", s);
-        Assert.True(File.Exists(Path.Combine(pasta, "dados", "Movies", "BelreRen Replay", "replay editado.mp4")));
+        string video = Path.Combine(pasta, "dados", "Movies", "BelreRen Replay", "replay editado.mp4");
+        Assert.True(File.Exists(video));
+        // COMPARTILHAR, depois do fim do exportar, manda o vídeo que ficou.
+        Assert.Contains("[aparelho] compartilhar: Compartilhar vídeo · video/mp4 · " + video, s);
     }
 }

@@ -85,6 +85,9 @@ public class ComunidadeTestes
     public void PublicarSemNomesMandaOVideoDaCopiaPublicadaEAListaMostraEAssiste()
     {
         var s = Salvar();
+        string pastaVideos = Path.Combine(Sessao.PastaDoMod, "videos");
+        Directory.CreateDirectory(pastaVideos);
+        var videos = Directory.GetFiles(pastaVideos);
         Publicar(s, true);
         // Fechada a caixa, o vídeo é gravado da cópia publicada (sem os nomes dos outros e sem o
         // chat) e sobe pro servidor; nada fica neste PC.
@@ -97,8 +100,7 @@ public class ComunidadeTestes
         Assert.True(item.GetProperty("anonimizado").GetBoolean());
         string titulo = item.GetProperty("titulo").GetString();
         Assert.DoesNotContain("Bruno", titulo);
-        string pastaVideos = Path.Combine(Sessao.PastaDoMod, "videos");
-        Assert.True(!Directory.Exists(pastaVideos) || Directory.GetFiles(pastaVideos).Length == 0);
+        Assert.Equal(videos, Directory.GetFiles(pastaVideos));
         Assert.True(Sessao.Esperar(() => Directory.GetFiles(Path.GetTempPath(), "pribetia-comunidade-*").Length == 0));
 
         AbrirNaOrdem("RECOMENDADOS", titulo);
@@ -172,10 +174,17 @@ public class ComunidadeTestes
         Assert.False(string.IsNullOrEmpty(resposta.GetProperty("respondeA").GetString()));
         Sessao.Clicar("♡ 0");
         Assert.True(Sessao.Esperar(() => Sessao.Mostra("♥ 1"), 20));
-        // Apagar o primeiro leva a resposta junto.
-        float linha = Sessao.Textos().First(t => t.Texto.Contains("boa jogada")).Retangulo.center.y;
-        var apagar = Sessao.Textos().Where(t => t.Texto == "APAGAR").OrderBy(t => Math.Abs(t.Retangulo.center.y - linha)).First().Retangulo;
-        Sessao.Clicar(apagar.center.x, apagar.center.y);
+        // Apagar o primeiro tira só ele; a resposta fica, no servidor e na tela.
+        void Apagar(string comentario)
+        {
+            float linha = Sessao.Textos().First(t => t.Texto.Contains(comentario)).Retangulo.center.y;
+            var apagar = Sessao.Textos().Where(t => t.Texto == "APAGAR").OrderBy(t => Math.Abs(t.Retangulo.center.y - linha)).First().Retangulo;
+            Sessao.Clicar(apagar.center.x, apagar.center.y);
+        }
+        Apagar("boa jogada");
+        Assert.True(Sessao.Esperar(() => Comentarios(id) == 1 && !Sessao.Mostra("boa jogada"), 20));
+        Assert.True(Sessao.Mostra("valeu"));
+        Apagar("valeu");
         Assert.True(Sessao.Esperar(() => Comentarios(id) == 0, 20));
 
         Sessao.Clicar("VOLTAR");

@@ -179,6 +179,11 @@ public class Salvamento
         Sessao.ClicarNoEditor("MAIS");
         Sessao.ClicarNoEditor("CAPA");
         Assert.True(Sessao.Esperar(() => Directory.GetFiles(Path.Combine(Sessao.PastaDoMod, "edicoes"), "*.png").Length == 1));
+        // A qualidade anda em frações do tamanho nativo da tela, e ATUAL volta ao de antes.
+        foreach (var q in new[] { "ATUAL", "BAIXA", "MÉDIA", "ALTA" }) Sessao.ClicarNoEditor(q);
+        Assert.True(Sessao.NoLog("[editor] qualidade MÉDIA: 1536x864"));
+        Assert.True(Sessao.NoLog("[editor] qualidade ALTA: 1920x1080"));
+        Assert.Equal(1920, Screen.width);
         Sessao.ClicarNoEditor("SEM NOME");
         Sessao.ClicarNoEditor("Nome do replay");
         Anfitriao.Entrada.Digitar("Fuga de Bruno");

@@ -170,8 +170,8 @@ public static class Sessao
             throw new InvalidOperationException("o replay não abriu: " + string.Join(" | ", Textos().Select(p => p.Texto)));
     }
 
-    // O botão REPLAY, no alto à direita (em 1920×1080, no ponto 1608,108).
-    public static void BotaoReplay() => Clicar(1608f / 1920f * Screen.width, 108f / 1080f * Screen.height);
+    // O botão REPLAY, no alto à direita (o de texto: o ícone não está no repositório).
+    public static void BotaoReplay() => Clicar("REPLAY");
 
     // Sai do replay pelo SAIR DO REPLAY das opções.
     public static void SairDoReplay()

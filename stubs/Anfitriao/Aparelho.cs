@@ -44,7 +44,7 @@ namespace Anfitriao
         long _proximo = 0x1000;
         readonly Objeto _atividade = new Objeto { Classe = "android/app/Activity" }, _resolver = new Objeto { Classe = "android/content/ContentResolver" };
         readonly Dictionary<string, Uri> _uris = new Dictionary<string, Uri>();
-        int _arquivos;
+        const string DOWNLOADS = "content://media/external/downloads";
 
         // O exportador do app: NADA 0, PRONTA 3, GRAVANDO 4, FECHANDO 5, SALVO 6.
         int _estado;
@@ -100,12 +100,17 @@ namespace Anfitriao
         public object LerCampo(IntPtr classe, IntPtr campo) => De<CampoJ>(campo)?.Chave switch
         {
             "android/os/Build$VERSION.SDK_INT" => Sdk,
-            "android/provider/MediaStore$Downloads.EXTERNAL_CONTENT_URI" => Id(UriDe("content://media/external/downloads")),
+            "android/provider/MediaStore$Downloads.EXTERNAL_CONTENT_URI" => Id(UriDe(DOWNLOADS)),
             "com/unity3d/player/UnityPlayer.currentActivity" => Id(_atividade),
             _ => null,
         };
 
-        Uri UriDe(string texto) => _uris.TryGetValue(texto, out var u) ? u : _uris[texto] = new Uri { Texto = texto };
+        // A Uri de um arquivo dos Downloads diz o nome dele: vale de uma vez pra outra do jogo.
+        Uri UriDe(string texto) => _uris.TryGetValue(texto, out var u) ? u : _uris[texto] = new Uri
+        {
+            Texto = texto,
+            Caminho = texto.StartsWith(DOWNLOADS + "/") ? Path.Combine(PastaDownloads, System.Uri.UnescapeDataString(texto.Substring(DOWNLOADS.Length + 1))) : null,
+        };
 
         public IntPtr NovoTexto(string s) => Id(new Objeto { Classe = "java/lang/String:" + s });
         public string Texto(IntPtr s) => De<Objeto>(s)?.Classe is string t && t.StartsWith("java/lang/String:") ? t.Substring("java/lang/String:".Length) : null;
@@ -126,9 +131,7 @@ namespace Anfitriao
                 case "android/content/ContentResolver.insert":
                     var valores = De<Dictionary<string, string>>(a[1].l);
                     Directory.CreateDirectory(PastaDownloads);
-                    var nova = UriDe("content://media/external/downloads/" + (++_arquivos));
-                    nova.Caminho = Path.Combine(PastaDownloads, Path.GetFileName(valores["_display_name"]));
-                    return Id(nova);
+                    return Id(UriDe(DOWNLOADS + "/" + System.Uri.EscapeDataString(Path.GetFileName(valores["_display_name"]))));
                 case "android/content/ContentResolver.openFileDescriptor":
                     var destino = De<Uri>(a[0].l);
                     return destino?.Caminho == null ? IntPtr.Zero : Id(new Descritor { Arquivo = File.OpenHandle(destino.Caminho, FileMode.Create, FileAccess.Write) });
@@ -173,10 +176,12 @@ namespace Anfitriao
                     return _estado;
                 case "dev/allofus/fusioncore/tools/ExportarVideo.recado": return _recado;
                 case "dev/allofus/fusioncore/tools/ExportarVideo.compartilhar":
+                    // O vídeo que existe, mesmo depois do esquecer.
+                    if (_video == null || !File.Exists(_video)) return false;
                     Compartilhados.Add(Texto(a[1].l) + " · video/mp4 · " + _video);
                     Console.WriteLine("[aparelho] compartilhar: " + Compartilhados[Compartilhados.Count - 1]);
-                    return _estado == 6;
-                case "dev/allofus/fusioncore/tools/ExportarVideo.esquecer": _estado = 0; _video = null; return 0;
+                    return true;
+                case "dev/allofus/fusioncore/tools/ExportarVideo.esquecer": _estado = 0; return 0;
                 default: return Falhar();
             }
         }

@@ -15,8 +15,8 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public SemanticVersioning.Version Version { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new SemanticVersioning.Version(Version); }
     }
 
     public sealed class PluginInfo
@@ -215,9 +215,6 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) => Logger.Espalhar(new LogEventArgs(data, level, this));
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -237,7 +234,6 @@ namespace BepInEx.Unity.IL2CPP
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().Name) + ".cfg"), false, meta);
         }
         public abstract void Load();
-        public virtual bool Unload() => false;
 
         // Registra o tipo no IL2CPP e o põe num objeto que dura entre as cenas, como o BepInEx faz.
         public T AddComponent<T>() where T : Il2CppObjectBase

@@ -103,7 +103,8 @@ namespace Il2CppSystem.Collections
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public class List<T> : Il2CppSystem.Object, IEnumerable<T>
+    // Como a da interop: Count, o índice e o foreach pelo enumerador, sem IEnumerable<T> (nada de LINQ).
+    public class List<T> : Il2CppSystem.Object
     {
         readonly System.Collections.Generic.List<T> _itens = new System.Collections.Generic.List<T>();
         public int Count => _itens.Count;
@@ -113,7 +114,8 @@ namespace Il2CppSystem.Collections.Generic
         public void RemoveAt(int index) => _itens.RemoveAt(index);
         public void Clear() => _itens.Clear();
         public bool Contains(T item) => _itens.Contains(item);
-        public IEnumerator<T> GetEnumerator() => _itens.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _itens.GetEnumerator();
+        public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _itens.GetEnumerator();
+        // Pro próprio anfitrião.
+        internal System.Collections.Generic.List<T> Itens => _itens;
     }
 }

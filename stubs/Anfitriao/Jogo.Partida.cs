@@ -147,7 +147,7 @@ namespace Anfitriao
             Anotar("partida " + (r.Local ? "local" : "online") + " no mapa " + r.Mapa + " com " + r.Jogadores.Count + " jogadores");
         });
 
-        // Os dutos, as portas e as salas da nave (as mesmas em todo mapa do stand-in).
+        // Os dutos e as portas da nave (os mesmos em todo mapa do stand-in).
         static void MontarPortasEDutos()
         {
             var nave = ShipStatus.Instance;
@@ -158,9 +158,6 @@ namespace Anfitriao
                 return v;
             }).ToArray();
             nave.AllDoors = Enumerable.Range(0, 3).Select(i => Filho(nave.gameObject, "Door" + i).AddComponent<PlainDoor>()).ToArray<OpenableDoor>();
-            nave.Rooms.Add(new KeyValuePair<string, Rect>("Cafeteria", new Rect(-3, -2, 6, 4)));
-            nave.Rooms.Add(new KeyValuePair<string, Rect>("Electrical", new Rect(3, -2, 6, 4)));
-            nave.Rooms.Add(new KeyValuePair<string, Rect>("MedBay", new Rect(-9, -2, 6, 4)));
         }
 
         static void PassoDasCenas()
@@ -178,7 +175,7 @@ namespace Anfitriao
         float _fimEm = -1f;
         readonly Dictionary<int, List<(float T, Vector2 P)>> _pontos = new Dictionary<int, List<(float, Vector2)>>();
 
-        static PlayerControl Pc(string id) => PlayerControl.AllPlayerControls.FirstOrDefault(p => p.PlayerId == byte.Parse(id, CultureInfo.InvariantCulture));
+        static PlayerControl Pc(string id) => PlayerControl.AllPlayerControls.Itens.FirstOrDefault(p => p.PlayerId == byte.Parse(id, CultureInfo.InvariantCulture));
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         void Update()
@@ -210,7 +207,7 @@ namespace Anfitriao
         {
             foreach (var (id, pontos) in _pontos)
             {
-                var pc = PlayerControl.AllPlayerControls.FirstOrDefault(p => p.PlayerId == id);
+                var pc = PlayerControl.AllPlayerControls.Itens.FirstOrDefault(p => p.PlayerId == id);
                 if (pc == null || pc.inVent) continue;
                 Vector2 a = pontos[0].P;
                 for (int i = 0; i < pontos.Count; i++)
@@ -265,7 +262,7 @@ namespace Anfitriao
                     {
                         var ex = new GameObject("ExileController").AddComponent<ExileController>();
                         ex.Exiled = fora;
-                        var quem = PlayerControl.AllPlayerControls.FirstOrDefault(x => x.PlayerId == fora);
+                        var quem = PlayerControl.AllPlayerControls.Itens.FirstOrDefault(x => x.PlayerId == fora);
                         if (quem != null) quem.Data.IsDead = true;
                         Object.Destroy(ex.gameObject);
                     }

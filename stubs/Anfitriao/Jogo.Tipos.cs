@@ -97,7 +97,8 @@ public class IntroCutscene : MonoBehaviour { }
 public class SystemConsole : MonoBehaviour { public bool FreeplayOnly; }
 public class OpenableDoor : MonoBehaviour
 {
-    public bool Aberta = true; public int Sala;
+    internal bool Aberta = true;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetDoorway(bool open) => Aberta = open;
 }
 public class PlainDoor : OpenableDoor { public AudioClip CloseSound; public AudioClip OpenSound; }
@@ -135,7 +136,7 @@ public class NetworkedPlayerInfo : Il2CppSystem.Object
     public string PlayerName = "";
     public uint PlayerLevel;
     public bool IsDead, Disconnected;
-    public readonly List<U_TaskInfo> Tasks = new List<U_TaskInfo>();
+    public readonly Il2CppSystem.Collections.Generic.List<U_TaskInfo> Tasks = new Il2CppSystem.Collections.Generic.List<U_TaskInfo>();
     public int Sujo;
     // O nome que a tela mostra: o da roupa vestida.
     public string NomeNaTela => !string.IsNullOrEmpty(DefaultOutfit?.PlayerName) ? DefaultOutfit.PlayerName : PlayerName;
@@ -202,7 +203,6 @@ public class GameOptionsManager : Il2CppSystem.Object
 public class AspectPosition : Behaviour
 {
     public Camera parentCam;
-    public Vector3 DistanceFromEdge;
     public int Ajustes;
     public void AdjustPosition() => Ajustes++;
 }
@@ -224,7 +224,7 @@ public class U_GameMenu : Il2CppSystem.Object { public bool IsOpen; public void 
 public class U_HudChat : Il2CppSystem.Object
 {
     public bool IsOpenOrOpening; public U_FreeChatField freeChatField = new U_FreeChatField(); public Component chatButton;
-    public readonly List<string> Linhas = new List<string>();
+    internal readonly List<string> Linhas = new List<string>();
     public void Toggle() => IsOpenOrOpening = !IsOpenOrOpening;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddChat(PlayerControl sourcePlayer, string chatText) => Linhas.Add((sourcePlayer?.Data?.NomeNaTela ?? "?") + ": " + chatText);
@@ -259,11 +259,11 @@ public class HudManager : DestroyableSingleton<HudManager>
     public PassiveButton MapButton, MatchInfoButton;
     public TaskPanelBehaviour TaskPanel;
     public U_GameMenu GameMenu = new U_GameMenu();
-    public U_HudChat Chat = new U_HudChat();
+    public U_HudChat Chat { get; set; } = new U_HudChat();
     public U_Notifier Notifier = new U_Notifier();
     public AudioClip TaskCompleteSound;
     public Camera UICamera;
-    public U_FollowerCamera PlayerCam;
+    public U_FollowerCamera PlayerCam { get; set; }
     public GameObject SettingsButton;
     public bool HudAtivo = true;
     public readonly List<string> Avisos = new List<string>();
@@ -289,7 +289,7 @@ public class MeetingHud : MonoBehaviour
     public static MeetingHud Instance;
     public byte Caller = 255, ReportedBody = 255;
     public bool Emergency;
-    public readonly Dictionary<byte, byte> Votes = new Dictionary<byte, byte>();
+    internal readonly Dictionary<byte, byte> Votos = new Dictionary<byte, byte>();
     public byte Exiled = 255;
     public bool Tie, Concluded;
     public float TimeLeft = 60f;
@@ -305,7 +305,7 @@ public class MeetingHud : MonoBehaviour
     void OnDestroy() { if (Instance == this) Instance = null; }
     public const byte SKIP = 253;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CastVote(byte srcPlayerId, byte suspectPlayerId) => Votes[srcPlayerId] = suspectPlayerId;
+    public void CastVote(byte srcPlayerId, byte suspectPlayerId) => Votos[srcPlayerId] = suspectPlayerId;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Conclude(byte exiledPlayerId, bool tie) { Exiled = exiledPlayerId; Tie = tie; Concluded = true; }
     public void Close() => UnityEngine.Object.Destroy(gameObject);
@@ -323,9 +323,9 @@ public class MeetingHud : MonoBehaviour
             _painel.fontSize = 2f;
             _painel.rectTransform.sizeDelta = new Vector2(8f, 5f);
         }
-        string Nome(byte id) => id == SKIP ? "pulou" : PlayerControl.AllPlayerControls.FirstOrDefault(p => p.PlayerId == id)?.Data?.NomeNaTela ?? "?";
+        string Nome(byte id) => id == SKIP ? "pulou" : PlayerControl.AllPlayerControls.Itens.FirstOrDefault(p => p.PlayerId == id)?.Data?.NomeNaTela ?? "?";
         var linhas = new List<string> { "REUNIÃO — chamada por " + Nome(Caller) };
-        foreach (var v in Votes) linhas.Add(Nome(v.Key) + " votou em " + Nome(v.Value));
+        foreach (var v in Votos) linhas.Add(Nome(v.Key) + " votou em " + Nome(v.Value));
         if (Concluded) linhas.Add(Tie ? "EMPATE" : Exiled == 255 ? "NINGUÉM SAIU" : Nome(Exiled) + " foi ejetado");
         if (DestroyableSingleton<HudManager>.InstanceExists) linhas.AddRange(DestroyableSingleton<HudManager>.Instance.Chat.Linhas);
         _painel.text = string.Join("\n", linhas);
@@ -429,7 +429,15 @@ public class PlayerControl : MonoBehaviour
     void Awake() { if (!AllPlayerControls.Contains(this)) AllPlayerControls.Add(this); }
     void OnDestroy() { AllPlayerControls.Remove(this); if (LocalPlayer == this) LocalPlayer = null; }
     public Vector2 GetTruePosition() => (Vector2)transform.position;
-    public void RawSetColor(int a) { if (cosmetics != null) cosmetics.ColorId = a; }
+    // Como o material do jogador no jogo, a cor pinta o corpo.
+    static readonly Color[] CoresDoCorpo = { new Color32(198, 17, 17, 255), new Color32(19, 46, 210, 255), new Color32(17, 128, 45, 255),
+        new Color32(238, 84, 187, 255), new Color32(240, 125, 13, 255), new Color32(246, 246, 87, 255), new Color32(63, 71, 78, 255), new Color32(215, 225, 241, 255) };
+    public void RawSetColor(int a)
+    {
+        if (cosmetics == null) return;
+        cosmetics.ColorId = a;
+        if (cosmetics.currentBodySprite?.BodySprite != null) cosmetics.currentBodySprite.BodySprite.Tinta = CoresDoCorpo[((a % CoresDoCorpo.Length) + CoresDoCorpo.Length) % CoresDoCorpo.Length];
+    }
     public void RawSetHat(string a, int b) { if (cosmetics != null) cosmetics.HatId = a; }
     public void RawSetName(string a) { if (cosmetics?.nameText != null) cosmetics.nameText.text = a; }
     public void RawSetPet(string a, int b) { if (cosmetics != null) cosmetics.PetId = a; }
@@ -490,13 +498,11 @@ public class ShipStatus : MonoBehaviour
     public SpriteRenderer ShieldBorder;
     public int Comecou, Tiros, Escotilhas, Escudos;
     public Il2CppReferenceArray<Vent> AllVents = new Il2CppReferenceArray<Vent>(0);
-    public readonly List<string> ActiveSabotages = new List<string>();
-    public readonly List<KeyValuePair<string, Rect>> Rooms = new List<KeyValuePair<string, Rect>>();
-    public string RoomAt(Vector2 p) { foreach (var r in Rooms) if (r.Value.Contains(p)) return r.Key; return null; }
+    internal readonly List<string> Sabotados = new List<string>();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Sabotage(PlayerControl source, string system) { if (!ActiveSabotages.Contains(system)) ActiveSabotages.Add(system); }
+    public void Sabotage(PlayerControl source, string system) { if (!Sabotados.Contains(system)) Sabotados.Add(system); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Repair(string system) => ActiveSabotages.Remove(system);
+    public void Repair(string system) => Sabotados.Remove(system);
     void Awake() => Instance = this;
     void OnDestroy() { if (Instance == this) Instance = null; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -554,8 +560,6 @@ namespace AmongUs.GameOptions
         public void SetFloat(FloatOptionNames a, float b) => _floats[(int)a] = b;
         public int GetInt(Int32OptionNames a) => _ints.TryGetValue((int)a, out var v) ? v : throw new KeyNotFoundException(a.ToString());
         public bool TryGetInt(Int32OptionNames a, ref int b) { if (!_ints.TryGetValue((int)a, out var v)) return false; b = v; return true; }
-        public void SetInt(Int32OptionNames a, int b) => _ints[(int)a] = b;
-        public void SetBool(BoolOptionNames a, bool b) => _bools[(int)a] = b;
 
         public byte[] Gravar()
         {

@@ -24,8 +24,9 @@ namespace Anfitriao
 
         internal static void Anotar(string s) { Registro.Add(s); Console.WriteLine("[jogo] " + s); }
 
-        // O jogo liga: objetos que duram a sessão toda, a conta entrada, as fontes; depois o menu.
-        public static void Iniciar(string pastaDoJogo, string nomeDaConta = "Você", string tokenDaConta = "token-da-conta", bool android = false)
+        // O jogo liga: objetos que duram a sessão toda, a conta entrada (cada nome com o seu token), as
+        // fontes; depois o menu.
+        public static void Iniciar(string pastaDoJogo, string nomeDaConta = "Você", string tokenDaConta = null, bool android = false)
         {
             Paths.Definir(pastaDoJogo);
             if (android) Application.platform = RuntimePlatform.Android;
@@ -43,7 +44,7 @@ namespace Anfitriao
             Object.DontDestroyOnLoad(_raiz);
             _raiz.AddComponent<U_Controlador>();
             var cliente = _raiz.AddComponent<AmongUsClient>();
-            _raiz.AddComponent<EOSManager>().UserIDToken = tokenDaConta;
+            _raiz.AddComponent<EOSManager>().UserIDToken = tokenDaConta ?? "token-de-" + nomeDaConta;
             _raiz.AddComponent<ServerManager>();
             _raiz.AddComponent<TranslationController>();
             var papeis = _raiz.AddComponent<RoleManager>();

@@ -1,6 +1,7 @@
 // O laço de quadros do stand-in, e o estado que o anfitrião escreve (tela, entrada, cena).
 // Não vem de nenhum assembly do jogo: é a parte do motor que o exemplo e os testes dirigem.
 using System;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -324,7 +325,6 @@ namespace Anfitriao
         internal static bool BotaoSegurado(int b) => b >= 0 && b < 3 && _botoes[b];
         internal static bool BotaoDesceu(int b) => b >= 0 && b < 3 && _botoesDesceram[b];
         internal static bool BotaoSubiu(int b) => b >= 0 && b < 3 && _botoesSubiram[b];
-        public static bool TemPendente { get { lock (_fila) return _fila.Count > 0; } }
 
         // No começo do quadro os pedidos passam a valer, em ordem, até um que mexe de novo no que
         // este quadro já mexeu: apertar e soltar a mesma tecla viram dois quadros.
@@ -361,7 +361,11 @@ namespace Anfitriao
                 return _rt;
             }
         }
-        public static void Tamanho(int largura, int altura) { Screen.width = largura; Screen.height = altura; }
+        public static void Tamanho(int largura, int altura)
+        {
+            Screen.width = largura; Screen.height = altura;
+            Display.main.systemWidth = largura; Display.main.systemHeight = altura;
+        }
 
         // A câmera ligada que desenha a camada (a de maior profundidade).
         public static Camera CameraDe(int camada)
@@ -415,7 +419,6 @@ namespace Anfitriao
             if (r.xMax < 0 || r.yMax < 0 || r.xMin > Screen.width || r.yMin > Screen.height) return null;
             return r;
         }
-        public static void Dpi(float dpi) => Screen.dpi = dpi;
         public static void AreaSegura(Rect? r) => Screen.Seguro = r;
     }
 
@@ -460,7 +463,8 @@ namespace Anfitriao
         public static void Quadros(int n) { for (int i = 0; i < n; i++) Quadro(); }
 
         // O som do quadro: sem mixer, o que sai é silêncio; os filtros (OnAudioFilterRead) do objeto
-        // do AudioListener recebem, como na Unity, as amostras intercaladas em estéreo.
+        // do AudioListener recebem, como na Unity, as amostras intercaladas em estéreo (no array da
+        // interop, como um método injetado no IL2CPP as recebe).
         static void Som()
         {
             foreach (var ouvido in Cena.Todos<AudioListener>(false))
@@ -468,8 +472,8 @@ namespace Anfitriao
                 if (!ouvido || !ouvido.enabled) continue;
                 foreach (var c in ouvido.gameObject.Componentes.ToArray())
                 {
-                    var m = c is MonoBehaviour mb && mb.enabled ? c.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(float[]), typeof(int) }, null) : null;
-                    m?.Invoke(c, new object[] { new float[AudioSettings.outputSampleRate / 60 * 2], 2 });
+                    var m = c is MonoBehaviour mb && mb.enabled ? c.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Il2CppStructArray<float>), typeof(int) }, null) : null;
+                    m?.Invoke(c, new object[] { new Il2CppStructArray<float>(new float[AudioSettings.outputSampleRate / 60 * 2]), 2 });
                 }
             }
         }

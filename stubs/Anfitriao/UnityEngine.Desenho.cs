@@ -1,6 +1,7 @@
 // Stand-in de UnityEngine.CoreModule.dll e UnityEngine.ImageConversionModule.dll: câmeras, renderers,
-// sprites e texturas. Não há renderizador: o estado de desenho fica guardado como foi escrito, as
-// texturas têm pixels RGBA de verdade e uma câmera que renderiza pinta o alvo com a cor de fundo.
+// sprites e texturas. Não há renderizador de verdade: o estado de desenho fica guardado como foi
+// escrito, as texturas têm pixels RGBA de verdade e uma câmera que renderiza num alvo pinta a cor de
+// fundo e os sprites que vê, sem luz, máscara nem shader.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -68,12 +69,48 @@ namespace UnityEngine
             float y = c.y + ((s.y - AlturaAlvo * rect.y) / Math.Max(1f, AlturaPx) - 0.5f) * 2f * meiaAltura;
             return new Vector3(x, y, c.z + s.z);
         }
-        // Sem renderizador: o alvo é pintado com a cor de fundo.
+        // Um desenho simples no alvo: a cor de fundo e, por cima, os SpriteRenderers ligados que a
+        // câmera vê, de trás pra frente (camada de ordem, ordem, o mais longe primeiro): os pixels do
+        // sprite × a cor, sem luz, máscara nem shader.
         public void Render()
         {
             Renderizacoes++;
             var alvo = targetTexture;
-            if (alvo != null && clearFlags == CameraClearFlags.SolidColor) alvo.Pintar(backgroundColor);
+            if (alvo == null) return;
+            if (clearFlags == CameraClearFlags.SolidColor) alvo.Pintar(backgroundColor);
+            var vistos = Cena.Todos<SpriteRenderer>(false).Where(r => r.enabled && r.sprite != null && (cullingMask & (1 << r.gameObject.layer)) != 0)
+                .OrderBy(r => SortingLayer.GetLayerValueFromID(r.sortingLayerID)).ThenBy(r => r.sortingOrder).ThenByDescending(r => r.transform.position.z).ToList();
+            foreach (var r in vistos) Desenhar(alvo, r);
+        }
+
+        void Desenhar(RenderTexture alvo, SpriteRenderer r)
+        {
+            Bounds b = r.bounds;
+            Vector3 a = WorldToScreenPoint(b.min), z = WorldToScreenPoint(b.max);
+            if (z.x - a.x < 0.5f || z.y - a.y < 0.5f) return;
+            Sprite sp = r.sprite;
+            Texture2D tex = sp.texture;
+            Color cor = r.color * r.Tinta;
+            bool virado = r.flipX != (r.transform.lossyScale.x < 0);
+            int x0 = Math.Max(0, (int)Math.Round(a.x)), x1 = Math.Min(alvo.width, (int)Math.Round(z.x));
+            int y0 = Math.Max(0, (int)Math.Round(a.y)), y1 = Math.Min(alvo.height, (int)Math.Round(z.y));
+            for (int y = y0; y < y1; y++)
+            {
+                int ty = (int)Math.Clamp(sp.rect.y + (y + 0.5f - a.y) / (z.y - a.y) * sp.rect.height, 0, tex.height - 1);
+                for (int x = x0; x < x1; x++)
+                {
+                    float u = (x + 0.5f - a.x) / (z.x - a.x);
+                    int tx = (int)Math.Clamp(sp.rect.x + (virado ? 1f - u : u) * sp.rect.width, 0, tex.width - 1);
+                    Color32 t = tex.Pixel(ty * tex.width + tx);
+                    float al = t.a / 255f * cor.a;
+                    if (al <= 0f) continue;
+                    int i = y * alvo.width + x;
+                    Color32 d = alvo.Pixel(i);
+                    alvo.PorPixel(i, new Color32(
+                        (byte)Math.Round(t.r * cor.r * al + d.r * (1f - al)), (byte)Math.Round(t.g * cor.g * al + d.g * (1f - al)),
+                        (byte)Math.Round(t.b * cor.b * al + d.b * (1f - al)), (byte)Math.Round(255f * al + d.a * (1f - al))));
+                }
+            }
         }
     }
 
@@ -82,6 +119,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
+        // A cor que o material do jogo dá (a do jogador no corpo); o desenho multiplica por ela.
+        internal Color Tinta = Color.white;
         public Material material { get; set; } = new Material("Sprites-Default", "_Outline");
         public Material sharedMaterial => material;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -188,7 +227,6 @@ namespace UnityEngine
             for (int i = 0; i < c.Length; i++) c[i] = Pixel(i);
             return c;
         }
-        public Color GetPixel(int x, int y) => Pixel(y * width + x);
         internal Color32 Pixel(int i)
         {
             int o = i * Bpp;

@@ -35,7 +35,6 @@ namespace UnityEngine
         public override int GetHashCode() => Pointer.GetHashCode();
 
         public static void Destroy(Object obj) => Cena.Destruir(obj);
-        public static void DestroyImmediate(Object obj) => Cena.DestruirJa(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -138,7 +137,6 @@ namespace UnityEngine
         public MonoBehaviour(IntPtr ponteiro) : base(ponteiro) { }
         public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => Corrotinas.Comecar(this, routine?.Gerenciado);
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Corrotinas.Comecar(this, routine);
-        public void StopAllCoroutines() => Corrotinas.Parar(this);
     }
 
     public class Transform : Component
@@ -148,8 +146,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => _pai; set => SetParent(value, true); }
-        public int childCount => Filhos.Count;
-        public Transform GetChild(int i) => Filhos[i];
         internal Transform Raiz => _pai == null ? this : _pai.Raiz;
         public Vector3 lossyScale => _pai == null ? localScale : Vector3.Scale(_pai.lossyScale, localScale);
         public Vector3 position

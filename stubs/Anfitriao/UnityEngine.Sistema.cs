@@ -17,10 +17,8 @@ namespace UnityEngine
         public static float deltaTime => unscaledDeltaTime * timeScale;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
     }
 
-    public struct Resolution { public int width, height; }
 
     public static class Screen
     {
@@ -36,8 +34,9 @@ namespace UnityEngine
     public sealed class Display : Il2CppSystem.Object
     {
         public static Display main { get; } = new Display();
-        public int systemWidth => Screen.width;
-        public int systemHeight => Screen.height;
+        // O tamanho nativo da tela (Tela.Tamanho); SetResolution não muda.
+        public int systemWidth { get; internal set; } = 1920;
+        public int systemHeight { get; internal set; } = 1080;
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, Android = 11 }
@@ -46,7 +45,6 @@ namespace UnityEngine
     {
         public static RuntimePlatform platform { get; internal set; } = RuntimePlatform.LinuxPlayer;
         public static string persistentDataPath { get; internal set; } = "";
-        public static bool isMobilePlatform => platform == RuntimePlatform.Android;
         public static readonly List<string> UrlsAbertas = new List<string>();
         public static void OpenURL(string url) { lock (UrlsAbertas) UrlsAbertas.Add(url); Console.WriteLine("[anfitrião] abrir endereço: " + url); }
         public static void Quit() => Motor.PedirSaida();
@@ -83,7 +81,6 @@ namespace UnityEngine
         public static Touch GetTouch(int index) => Entrada.Toques[index];
         public static bool GetKey(KeyCode key) => Entrada.Segura(key);
         public static bool GetKeyDown(KeyCode key) => Entrada.Desceu(key);
-        public static bool GetKeyUp(KeyCode key) => Entrada.Subiu(key);
         public static bool GetMouseButton(int button) => Entrada.BotaoSegurado(button);
         public static bool GetMouseButtonDown(int button) => Entrada.BotaoDesceu(button);
         public static bool GetMouseButtonUp(int button) => Entrada.BotaoSubiu(button);
@@ -269,7 +266,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _ouvintes = new List<UnityAction>();
         public void AddListener(UnityAction call) => _ouvintes.Add(call);
-        public void RemoveAllListeners() => _ouvintes.Clear();
         public void Invoke() { foreach (var a in _ouvintes.ToArray()) a(); }
     }
 }

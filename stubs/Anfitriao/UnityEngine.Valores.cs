@@ -97,7 +97,6 @@ namespace UnityEngine
         Vector3 _centro, _meio;
         public Bounds(Vector3 center, Vector3 size) { _centro = center; _meio = size * 0.5f; }
         public Vector3 center { get => _centro; set => _centro = value; }
-        public Vector3 extents { get => _meio; set => _meio = value; }
         public Vector3 size { get => _meio * 2f; set => _meio = value * 0.5f; }
         public Vector3 min => _centro - _meio;
         public Vector3 max => _centro + _meio;
@@ -128,6 +127,7 @@ namespace UnityEngine
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
+        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static bool operator ==(Color x, Color y)
         {
             float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
@@ -161,7 +161,6 @@ namespace UnityEngine
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
         public static float Exp(float power) => (float)Math.Exp(power);
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Round(float f) => (float)Math.Round(f);
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
@@ -185,7 +184,6 @@ namespace UnityEngine
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static float MoveTowards(float atual, float alvo, float passo) => Math.Abs(alvo - atual) <= passo ? alvo : atual + Math.Sign(alvo - atual) * passo;
     }
 
     public static class Random

@@ -291,7 +291,7 @@ public sealed class Rotas
             var alvo = r?.Comentarios.First(cm => cm.Id == id);
             if (alvo == null) return Erro(404, "Não encontrado.");
             if (eu != alvo.Autor && !eu.Admin) return Erro(403, "Sem permissão.");
-            r.Comentarios.RemoveAll(cm => cm == alvo || cm.RespondeA == alvo.Id);
+            r.Comentarios.Remove(alvo);
             return Results.Json(new JsonObject { ["ok"] = true });
         });
 
