@@ -79,12 +79,9 @@ public static class Sessao
     public static void Comunidade()
     {
         Ligar();
-        lock (Log)
-        {
-            if (ServidorDaComunidade != null) return;
-            ServidorDaComunidade = global::Comunidade.Servidor.Montar(_porta, "Ana", CertificadoDaComunidade);
-            ServidorDaComunidade.StartAsync().GetAwaiter().GetResult();
-        }
+        if (ServidorDaComunidade != null) return;
+        ServidorDaComunidade = global::Comunidade.Servidor.Montar(_porta, "Ana", CertificadoDaComunidade);
+        ServidorDaComunidade.StartAsync().GetAwaiter().GetResult();
     }
 
     public static string PastaDoMod { get { Ligar(); return Path.Combine(Usuario, "BelreRen Replay"); } }

@@ -345,7 +345,8 @@ namespace Anfitriao
         }
     }
 
-    // A imagem da tela, para ReadPixels sem alvo e capturas: a cor de fundo da câmera principal.
+    // A imagem da tela, para ReadPixels sem alvo e capturas: a cor de fundo da câmera principal e o
+    // que as câmeras sem alvo desenham, da menor profundidade pra maior.
     public static class Tela
     {
         static RenderTexture _rt;
@@ -358,6 +359,7 @@ namespace Anfitriao
                 var fundo = cam != null ? cam.backgroundColor : Color.black;
                 fundo.a = 1f;
                 _rt.Pintar(fundo);
+                foreach (var c in Camera.allCameras.Where(c => c.targetTexture == null).OrderBy(c => c.depth)) c.DesenharSprites(_rt);
                 return _rt;
             }
         }

@@ -78,6 +78,12 @@ namespace UnityEngine
             var alvo = targetTexture;
             if (alvo == null) return;
             if (clearFlags == CameraClearFlags.SolidColor) alvo.Pintar(backgroundColor);
+            DesenharSprites(alvo);
+        }
+
+        // Sem alvo, a câmera desenha na tela (Tela.Atual), no tamanho dela.
+        internal void DesenharSprites(RenderTexture alvo)
+        {
             var vistos = Cena.Todos<SpriteRenderer>(false).Where(r => r.enabled && r.sprite != null && (cullingMask & (1 << r.gameObject.layer)) != 0)
                 .OrderBy(r => SortingLayer.GetLayerValueFromID(r.sortingLayerID)).ThenBy(r => r.sortingOrder).ThenByDescending(r => r.transform.position.z).ToList();
             foreach (var r in vistos) Desenhar(alvo, r);
