@@ -225,7 +225,7 @@ public class ComunidadeTestes
         { Content = new StringContent("{\"versao\":\"9.0.0\",\"notas\":\"mais rápido\",\"dll\":\"AAAA\"}", Encoding.UTF8, "application/json") };
         req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Comunidade.Sessao);
         _http.Send(req).EnsureSuccessStatusCode();
-        string saida = OutroAnfitriao("quadros 120\nclicar REPLAYS\nquadros 30\ntela\nclicar ATUALIZAR\nquadros 5\nsair\n");
+        string saida = OutroAnfitriao("segundos 5\nclicar REPLAYS\nquadros 30\ntela\nclicar ATUALIZAR\nquadros 5\nsair\n");
         Assert.Contains("Saiu a versão 9.0.0", saida);
         Assert.Contains("abrir endereço: " + Sessao.UrlDaComunidade + "/#atualizar", saida);
     }
