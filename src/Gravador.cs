@@ -142,8 +142,9 @@ public static class Gravador
     }
     static void DepoisDaSabotagem(PlayerControl source, string system)
     {
-        if (Gravando && system != null && !_sabotados.Contains(system)) _sabotados.Add(system);
-        if (Gravando) Linha("sabotagem", ",\"i\":" + (source != null ? source.PlayerId : -1) + ",\"sistema\":" + Txt(system ?? "") + ",\"fonte\":\"gancho\"");
+        if (!Gravando) return;
+        if (system != null && !_sabotados.Contains(system)) _sabotados.Add(system);
+        Linha("sabotagem", ",\"i\":" + (source != null ? source.PlayerId : -1) + ",\"sistema\":" + Txt(system ?? "") + ",\"fonte\":\"gancho\"");
     }
     static void DepoisDoFim(string reason, byte[] winners)
     {
