@@ -81,7 +81,6 @@ static class Programa
                     && float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)) Clicar(x, y);
                 else ClicarNoTexto(resto.Trim('"'));
                 break;
-            case "editor": ClicarNoEditor(resto.Trim('"')); break;
             case "arrastar":
                 // Aperta em (X1,Y1), leva o mouse até (X2,Y2) em 10 quadros e solta.
                 Entrada.MoverMouseDeCima(Num(p[0]), Num(p[1])); Motor.Quadro();
@@ -128,19 +127,6 @@ static class Programa
         Entrada.ApertarBotao(0);
         Entrada.SoltarBotao(0);
         Motor.Quadros(3);
-    }
-
-    // O editor de vídeo encolhe a câmera principal pro quadro do vídeo e a camada dele vai junto: o
-    // texto visto ali volta pra posição na tela inteira, onde o editor lê o clique.
-    static void ClicarNoEditor(string texto)
-    {
-        var alvo = Tela.Descrever().LastOrDefault(t => t.Tipo == "texto" && string.Equals(t.Texto.Trim(), texto, StringComparison.OrdinalIgnoreCase));
-        if (alvo == null) { Console.WriteLine("[anfitrião] nenhum texto visível com \"" + texto + "\""); return; }
-        var cam = Camera.main;
-        var m = cam.ScreenToWorldPoint(new Vector3(alvo.Retangulo.center.x, Screen.height - alvo.Retangulo.center.y, 0)) - cam.transform.position;
-        float k = Screen.height / (2f * cam.orthographicSize);
-        Console.WriteLine($"[anfitrião] clicando no editor em \"{alvo.Texto}\"");
-        Clicar(Screen.width / 2f + m.x * k, Screen.height / 2f - m.y * k);
     }
 
     static void ClicarNoTexto(string texto)

@@ -25,7 +25,8 @@ public static class TelaEditor
     private static float _agulha;
     private static float _kT;
     private sealed class Ferr { public Botao B; public Icone I; public Rotulo T; }
-    private static readonly Camada _c = new Camada("editor", 870, false) { NascerEmOrdem = true };
+    // Na câmera própria: a câmera principal encolhe pro quadro do vídeo, e o editor cobre a tela inteira em volta dele.
+    private static readonly Camada _c = new Camada("editor", 870, true) { NascerEmOrdem = true };
 
     private static readonly float[] VELOCIDADES = { 0.25f, 0.5f, 1f, 1.5f, 2f, 4f };
     private static readonly Caixa[] _clipe = new Caixa[40];
@@ -121,7 +122,7 @@ public static class TelaEditor
         return f;
     }
 
-    public static void Esquecer() { if (Aberto) Sair(false); _c.Destruir(); }
+    public static void Esquecer() { if (Aberto) Sair(false); _c.Mostrar(false); _c.Destruir(); }
 
     private static void Criar()
     {
@@ -1335,6 +1336,8 @@ public static class TelaEditor
         if (!_c.Preparar()) return;
         _c.NascerSePendente();
         _c.Mostrar(true);
+        // Transparente: o jogo aparece no quadro (a tela de carregamento, enquanto visível, decide).
+        if (!Carregando.Visivel) Ui.CameraPropriaOpaca(false);
         if (_exportando)
         {
             // O fecho do ffmpeg é lento no celular: avisa que o vídeo está sendo salvo.

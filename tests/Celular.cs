@@ -124,7 +124,7 @@ public class Celular
     {
         string pasta = ComAPartida();
         string s = Anfitriao(pasta, "--android", "clicar REPLAYS\nsegundos 2\nclicar Tripulante\nquadros 20\nclicar ASSISTIR\nsegundos 1\n"
-            + "clicar ASSISTIR\nsegundos 6\nclicar EDITAR\nsegundos 1\neditor EXPORTAR\nsegundos 38\ntela\neditor COMPARTILHAR\nquadros 5\nsair\n");
+            + "clicar ASSISTIR\nsegundos 6\nclicar EDITAR\nsegundos 1\nclicar EXPORTAR\nsegundos 38\ntela\nclicar COMPARTILHAR\nquadros 5\nsair\n");
         // A etapa Salvo do exportar: o editor mostra VÍDEO SALVO com o recado do app.
         Assert.Contains("texto \"VÍDEO SALVO\"", s);
         Assert.Contains("Salvo em Filmes/BelreRen Replay/replay editado.mp4", s);

@@ -159,36 +159,36 @@ public class Salvamento
         Sessao.Clicar("EDITAR");
         Assert.True(TelaEditor.Aberto);
         Motor.Quadros(3);
-        Sessao.ClicarNoEditor("DIVIDIR");
+        Sessao.Clicar("DIVIDIR");
         Assert.Equal(2, Projeto().Clipes.Count);
-        Sessao.ClicarNoEditor("APAGAR");
+        Sessao.Clicar("APAGAR");
         Assert.Single(Projeto().Clipes);
         // DESFAZER é o ícone à esquerda do REFAZER, no alto à direita.
         float u = Camada.H / 720f;
         Sessao.Clicar(Camada.W - 80f * u - 264f * u + 38f * u, 4f * u + 24f * u);
         Assert.Equal(2, Projeto().Clipes.Count);
 
-        Sessao.ClicarNoEditor("VELOCIDADE");
-        Sessao.ClicarNoEditor("2x");
+        Sessao.Clicar("VELOCIDADE");
+        Sessao.Clicar("2x");
         Assert.Contains(Projeto().Clipes, c => c.Vel == 2f);
-        Sessao.ClicarNoEditor("PRONTO");
+        Sessao.Clicar("PRONTO");
 
-        Sessao.ClicarNoEditor("MARCAR");
+        Sessao.Clicar("MARCAR");
         Assert.Contains(Projeto().Clipes, c => c.Chaves.Count == 1);
 
-        Sessao.ClicarNoEditor("MAIS");
-        Sessao.ClicarNoEditor("CAPA");
+        Sessao.Clicar("MAIS");
+        Sessao.Clicar("CAPA");
         Assert.True(Sessao.Esperar(() => Directory.GetFiles(Path.Combine(Sessao.PastaDoMod, "edicoes"), "*.png").Length == 1));
         // A qualidade anda em frações do tamanho nativo da tela, e ATUAL volta ao de antes.
-        foreach (var q in new[] { "ATUAL", "BAIXA", "MÉDIA", "ALTA" }) Sessao.ClicarNoEditor(q);
+        foreach (var q in new[] { "ATUAL", "BAIXA", "MÉDIA", "ALTA" }) Sessao.Clicar(q);
         Assert.True(Sessao.NoLog("[editor] qualidade MÉDIA: 1536x864"));
         Assert.True(Sessao.NoLog("[editor] qualidade ALTA: 1920x1080"));
         Assert.Equal(1920, Screen.width);
-        Sessao.ClicarNoEditor("SEM NOME");
-        Sessao.ClicarNoEditor("Nome do replay");
+        Sessao.Clicar("SEM NOME");
+        Sessao.Clicar("Nome do replay");
         Anfitriao.Entrada.Digitar("Fuga de Bruno");
         Motor.Quadro();
-        Sessao.ClicarNoEditor("SALVAR");
+        Sessao.Clicar("SALVAR");
         Assert.Equal("Fuga de Bruno", Projeto().Nome);
 
         // Fechado e aberto de novo, está como ficou.

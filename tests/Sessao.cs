@@ -105,17 +105,6 @@ public static class Sessao
         Motor.Quadros(3);
     }
 
-    // O editor encolhe a câmera principal pro quadro do vídeo, e a camada dele vai junto: o texto
-    // visto ali volta pras coordenadas da tela inteira, onde o editor confere os cliques.
-    public static void ClicarNoEditor(string texto)
-    {
-        var r = Textos().Last(p => p.Texto.Trim() == texto).Retangulo;
-        var cam = Camera.main;
-        var m = cam.ScreenToWorldPoint(new Vector3(r.center.x, Screen.height - r.center.y, 0)) - cam.transform.position;
-        float porUnidade = Camada.H / (2f * cam.orthographicSize);
-        Clicar((Camada.W / 2f + m.x * porUnidade) / Camada.W * Screen.width, (Camada.H / 2f - m.y * porUnidade) / Camada.H * Screen.height);
-    }
-
     // Aperta em (x1,y1), leva o mouse até (x2,y2) em 10 quadros e solta.
     public static void Arrastar(float x1, float y1, float x2, float y2)
     {

@@ -77,17 +77,17 @@ public class Video : IDisposable
         Sessao.Tecla(KeyCode.Space);
         Sessao.Clicar("EDITAR");
         // O Esc no meio cancela o exportar e não deixa o menu do jogo aberto.
-        Sessao.ClicarNoEditor("EXPORTAR");
+        Sessao.Clicar("EXPORTAR");
         Motor.Quadros(30);
         Sessao.Tecla(KeyCode.Escape);
         Assert.True(Sessao.Esperar(() => Sessao.NoLog("[editor] exportar: Exportação cancelada.")));
         Assert.False(Tocador.MenuDoJogoAberto());
-        Sessao.ClicarNoEditor("EXPORTAR");
+        Sessao.Clicar("EXPORTAR");
         Assert.True(Sessao.Esperar(() => Sessao.Mostra("VÍDEO SALVO"), 120));
         var mp4 = Directory.GetFiles(PastaVideos).Single();
         Assert.InRange(Duracao(mp4), 32.5, 33.5);
         if (File.Exists(Sessao.RegistroDoExplorador)) File.Delete(Sessao.RegistroDoExplorador);
-        Sessao.ClicarNoEditor("ABRIR PASTA");
+        Sessao.Clicar("ABRIR PASTA");
         Assert.True(Sessao.Esperar(() => File.Exists(Sessao.RegistroDoExplorador) && File.ReadAllText(Sessao.RegistroDoExplorador).Length > 0));
         Assert.Contains(mp4, File.ReadAllText(Sessao.RegistroDoExplorador));
         // O ícone de voltar, no alto à esquerda, fecha o editor.
