@@ -40,9 +40,15 @@ public class Bonecos
             return t.GetPixels32();
         });
         Assert.All(nomes, n => Assert.Contains(fotos[n], p => p.a == 255));
-        Assert.NotEqual(fotos["Ana"].Select(p => (p.r, p.g, p.b, p.a)), fotos["Céu"].Select(p => (p.r, p.g, p.b, p.a)));
         using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(Pasta, "bonecos.json")));
         var bonecos = doc.RootElement.GetProperty("bonecos").EnumerateArray().ToList();
+        // O corpo tem a cor que o bonecos.json diz (Bruno 2 Verde Escuro, Fábio 10 Ciano).
+        Assert.All(bonecos, b => Assert.Contains(fotos[b.GetProperty("nome").GetString()], p => $"#{p.r:X2}{p.g:X2}{p.b:X2}" == b.GetProperty("corHex").GetString()));
+        // O pet de Bruno sai na foto e na peça dele.
+        var bruno = bonecos.Single(b => b.GetProperty("nome").GetString() == "Bruno");
+        Assert.True(bruno.GetProperty("comPet").GetBoolean());
+        Assert.True(File.Exists(Path.Combine(Pasta, bruno.GetProperty("petFoto").GetProperty("arquivo").GetString())));
+        Assert.False(Sessao.NoLog("sem a peça pet"));
         Assert.Equal(nomes, bonecos.Select(b => b.GetProperty("nome").GetString()).OrderBy(n => n));
         var ana = bonecos.Single(b => b.GetProperty("nome").GetString() == "Ana");
         Assert.Equal("hat_bone", ana.GetProperty("chapeu").GetString());

@@ -38,6 +38,9 @@ public class Celular
         Assert.Contains("texto \"1 partida achada\"", s);
         Assert.Contains("Diagnóstico copiado", s);
         Assert.Contains("sentinela: " + Path.Combine(pasta, "dados"), s);
+        // A densidade de um celular: os controles saem do tamanho de um dedo.
+        Assert.Contains("toque: dpi usado 420", s);
+        Assert.Contains("alvo 48 dp = 77 px", s);
 
         string pc = Anfitriao(NovaPasta(), "--simular", "clicar REPLAYS\nsegundos 2\ntela\nsair\n");
         Assert.Contains("celular SIM", pc);
@@ -54,7 +57,8 @@ public class Celular
         string s = Anfitriao(pasta, "--android", "partida " + Roteiro + "\nsegundos 3\n");
         Assert.Contains("Gravador DESLIGADO (2 quedas seguidas gravando)", s);
         Assert.Contains("gravador não instalado: o jogo fechou duas vezes seguidas", s);
-        s = Anfitriao(pasta, "--android", "clicar REPLAYS\nsegundos 2\nclicar RELIGAR GRAVADOR\nsegundos 1\nsair\n");
+        // A lateral do celular não tem lugar pro RELIGAR GRAVADOR: o DIAGNÓSTICO tem o RELIGAR TUDO.
+        s = Anfitriao(pasta, "--android", "clicar REPLAYS\nsegundos 2\nclicar DIAGNÓSTICO\nquadros 10\nclicar RELIGAR TUDO\nsegundos 1\nsair\n");
         Assert.Contains("RELIGAR gravador: ligado", s);
         Assert.Contains("Gravador = true", File.ReadAllText(Path.Combine(pasta, "BepInEx", "config", "com.belreren.replay.cfg")));
     }

@@ -141,17 +141,8 @@ public class Replay
         Assert.True(Sessao.Mostra("Impostor · impostor"));
         Assert.True(Sessao.Mostra("Kill:"));
         Assert.True(Sessao.Mostra("QUEM VIU"));
-        // Uma parede da nave entre o corpo e quem estava perto: essa pessoa não viu.
-        var kill = Tocador.G.Atos.First(a => a.Tipo == TipoAto.Kill);
-        var visao = Testemunhas.QuemViu(Tocador.G, kill);
-        var perto = visao.Viram.First();
-        var parede = new GameObject("parede") { layer = LayerMask.NameToLayer("Ship") };
-        parede.transform.position = new Vector3(visao.X - perto.DX / 2f, visao.Y - perto.DY / 2f, 0f);
-        parede.AddComponent<Collider2D>().Tamanho = new Vector2(0.2f, 0.2f);
-        visao = Testemunhas.QuemViu(Tocador.G, kill);
-        UnityEngine.Object.Destroy(parede);
-        Assert.DoesNotContain(visao.Viram, t => t.Id == perto.Id);
-        Assert.Contains(visao.AtrasDaParede, t => t.Id == perto.Id);
+        // Dani estava atrás de uma parede da nave (exemplo/partida.txt): não viu.
+        Assert.True(Sessao.Mostra("QUEM VIU a kill em Céu 0:05: Ana, Fábio*  · atrás da parede: Dani"));
 
         Sessao.Clicar("SEGUIR");
         Motor.Quadros(60);

@@ -56,6 +56,8 @@ namespace Anfitriao
         {
             PastaDownloads = Path.Combine(pastaDosDados, "Download");
             PastaFilmes = Path.Combine(pastaDosDados, "Movies", "BelreRen Replay");
+            // A densidade da tela de um celular, não a do computador.
+            Screen.dpi = 420f;
         }
 
         IntPtr Id(object o)

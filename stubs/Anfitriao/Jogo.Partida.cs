@@ -147,7 +147,8 @@ namespace Anfitriao
             Anotar("partida " + (r.Local ? "local" : "online") + " no mapa " + r.Mapa + " com " + r.Jogadores.Count + " jogadores");
         });
 
-        // Os dutos e as portas da nave (os mesmos em todo mapa do stand-in).
+        // Os dutos, as portas e as paredes da nave (os mesmos em todo mapa do stand-in). As paredes
+        // são caixas na camada Ship: de (-3,-1) a (-1,-1), de (-5,0) a (-5,3) e de (1,4) a (4,4).
         static void MontarPortasEDutos()
         {
             var nave = ShipStatus.Instance;
@@ -158,6 +159,14 @@ namespace Anfitriao
                 return v;
             }).ToArray();
             nave.AllDoors = Enumerable.Range(0, 3).Select(i => Filho(nave.gameObject, "Door" + i).AddComponent<PlainDoor>()).ToArray<OpenableDoor>();
+            var paredes = new[] { (new Vector3(-2, -1), new Vector2(2, 0.2f)), (new Vector3(-5, 1.5f), new Vector2(0.2f, 3)), (new Vector3(2.5f, 4), new Vector2(3, 0.2f)) };
+            for (int i = 0; i < paredes.Length; i++)
+            {
+                var parede = Filho(nave.gameObject, "Wall" + i);
+                parede.layer = LayerMask.NameToLayer("Ship");
+                parede.transform.position = paredes[i].Item1;
+                parede.AddComponent<Collider2D>().Tamanho = paredes[i].Item2;
+            }
         }
 
         static void PassoDasCenas()

@@ -88,7 +88,17 @@ public class CosmeticsLayer : MonoBehaviour
     public void TogglePet(bool a) { PetVisivel = a; if (currentPet != null) currentPet.gameObject.SetActive(a); }
 }
 
-public class PetBehaviour : MonoBehaviour { public Il2CppReferenceArray<SpriteRenderer> shadows = new Il2CppReferenceArray<SpriteRenderer>(0); }
+// O pet: um objeto à parte (Jogo.NovoPet) que anda ao lado do dono e some com ele.
+public class PetBehaviour : MonoBehaviour
+{
+    public Il2CppReferenceArray<SpriteRenderer> shadows = new Il2CppReferenceArray<SpriteRenderer>(0);
+    internal PlayerControl Dono;
+    void LateUpdate()
+    {
+        if (Dono == null) { Destroy(gameObject); return; }
+        transform.position = Dono.transform.position + Jogo.AoLadoDoDono;
+    }
+}
 public class DeadBody : MonoBehaviour { public byte ParentId; }
 public class Vent : MonoBehaviour { public int Id; }
 public class ViperDeadBody : DeadBody { public AudioClip acidSplashSFX; }
@@ -431,7 +441,10 @@ public class PlayerControl : MonoBehaviour
     public Vector2 GetTruePosition() => (Vector2)transform.position;
     // Como o material do jogador no jogo, a cor pinta o corpo.
     static readonly Color[] CoresDoCorpo = { new Color32(198, 17, 17, 255), new Color32(19, 46, 210, 255), new Color32(17, 128, 45, 255),
-        new Color32(238, 84, 187, 255), new Color32(240, 125, 13, 255), new Color32(246, 246, 87, 255), new Color32(63, 71, 78, 255), new Color32(215, 225, 241, 255) };
+        new Color32(238, 84, 187, 255), new Color32(240, 125, 13, 255), new Color32(246, 246, 87, 255), new Color32(63, 71, 78, 255), new Color32(215, 225, 241, 255),
+        new Color32(107, 47, 188, 255), new Color32(113, 73, 30, 255), new Color32(56, 255, 221, 255), new Color32(80, 240, 57, 255),
+        new Color32(95, 29, 46, 255), new Color32(236, 192, 211, 255), new Color32(240, 231, 168, 255), new Color32(117, 133, 147, 255),
+        new Color32(145, 136, 119, 255), new Color32(215, 100, 100, 255) };
     public void RawSetColor(int a)
     {
         if (cosmetics == null) return;
@@ -440,7 +453,14 @@ public class PlayerControl : MonoBehaviour
     }
     public void RawSetHat(string a, int b) { if (cosmetics != null) cosmetics.HatId = a; }
     public void RawSetName(string a) { if (cosmetics?.nameText != null) cosmetics.nameText.text = a; }
-    public void RawSetPet(string a, int b) { if (cosmetics != null) cosmetics.PetId = a; }
+    // Como no jogo, um pet que não é o vazio nasce ao lado do jogador; o vazio tira o que havia.
+    public void RawSetPet(string a, int b)
+    {
+        if (cosmetics == null) return;
+        cosmetics.PetId = a;
+        if (cosmetics.currentPet != null) Destroy(cosmetics.currentPet.gameObject);
+        cosmetics.currentPet = string.IsNullOrEmpty(a) || a == CosmeticsLayer.EMPTY_PET_ID ? null : Jogo.NovoPet(this);
+    }
     public void RawSetSkin(string a, int b) { if (cosmetics != null) cosmetics.SkinId = a; }
     public void RawSetVisor(string a, int b) { if (cosmetics != null) cosmetics.VisorId = a; }
     public void SetColor(int a) { RawSetColor(a); if (Data != null) Data.DefaultOutfit.ColorId = a; }

@@ -278,6 +278,25 @@ namespace Anfitriao
             return pc;
         }
 
+        // O pet: o desenho e a sombra embaixo dele, na camada dos jogadores, ao lado do dono.
+        internal static readonly Vector3 AoLadoDoDono = new Vector3(0.5f, -0.25f, 0f);
+        internal static PetBehaviour NovoPet(PlayerControl dono)
+        {
+            var go = new GameObject("Pet") { layer = dono.gameObject.layer };
+            go.transform.position = dono.transform.position + AoLadoDoDono;
+            var pet = go.AddComponent<PetBehaviour>();
+            pet.Dono = dono;
+            var desenho = Filho(go, "Sprite").AddComponent<SpriteRenderer>();
+            desenho.sprite = SpriteLisa(); desenho.drawMode = SpriteDrawMode.Sliced; desenho.size = new Vector2(0.3f, 0.3f);
+            desenho.color = new Color(0.85f, 0.8f, 0.7f, 1f);
+            var sombra = Filho(go, "Shadow").AddComponent<SpriteRenderer>();
+            sombra.sprite = SpriteLisa(); sombra.drawMode = SpriteDrawMode.Sliced; sombra.size = new Vector2(0.3f, 0.08f);
+            sombra.transform.localPosition = new Vector3(0f, -0.17f, 0.001f);
+            sombra.color = new Color(0f, 0f, 0f, 0.4f);
+            pet.shadows = new[] { sombra };
+            return pet;
+        }
+
         // ---- peças ----
 
         static Camera CriarCamera(Vector3 onde, float tamanho, string nome = "Main Camera", bool principal = true)
