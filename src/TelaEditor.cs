@@ -501,6 +501,7 @@ public static class TelaEditor
         Tocar();
         if (_assistindo)
         {
+            if (Entrada.Voltar) Controle.EscDoReplay("editor: Esc saiu do assistir");
             if (Entrada.Voltar || _voltar.B.Clicou()) { Fechar(); return; }
             if (_play.B.Clicou() || Entrada.Tecla(KeyCode.Space))
             {
@@ -513,6 +514,8 @@ public static class TelaEditor
         if (Entrada.Voltar)
         {
             // Back closes the innermost open layer first, and only then the editor.
+            // O mesmo Esc abriu o menu do jogo: ele fecha, como nas outras telas do replay.
+            Controle.EscDoReplay("editor: Esc fechou " + (_salvando || _painelCamera || _painelVel || _grafico || _painelMais ? "o painel" : "o editor"));
             if (_salvando) { _salvando = false; return; }
             if (_painelCamera) { _painelCamera = false; return; }
             if (_painelVel) { _painelVel = false; return; }
@@ -830,6 +833,7 @@ public static class TelaEditor
 
     private static void UpdateVideoPronto()
     {
+        if (Entrada.Voltar) Controle.EscDoReplay("editor: Esc fechou o VÍDEO SALVO");
         if (Entrada.Voltar || _mCancelar.Clicou()) { _videoPronto = false; return; }
         if (_mSalvar.Clicou())                      // compartilhar no Android, abrir a galeria no PC
         {

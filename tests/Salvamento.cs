@@ -197,7 +197,10 @@ public class Salvamento
         Sessao.Clicar("EDITAR");
         Motor.Quadros(3);
         Assert.True(Sessao.Mostra("Fuga de Bruno"));
-        Sessao.Clicar(80f * u + 38f * u, 4f * u + 24f * u);
+        // O Esc que fecha o editor não deixa o menu do jogo aberto.
+        Sessao.Tecla(KeyCode.Escape);
+        Assert.False(TelaEditor.Aberto);
+        Assert.False(Tocador.MenuDoJogoAberto());
         Sessao.SairDoReplay();
     }
 }

@@ -82,6 +82,10 @@ public class Video : IDisposable
         Sessao.Tecla(KeyCode.Escape);
         Assert.True(Sessao.Esperar(() => Sessao.NoLog("[editor] exportar: Exportação cancelada.")));
         Assert.False(Tocador.MenuDoJogoAberto());
+        // Nem o Esc que fecha um painel do editor.
+        Sessao.Clicar("SEM NOME");
+        Sessao.Tecla(KeyCode.Escape);
+        Assert.True(Sessao.NoLog("Esc era do replay (editor: Esc fechou o painel)"));
         Sessao.Clicar("EXPORTAR");
         Assert.True(Sessao.Esperar(() => Sessao.Mostra("VÍDEO SALVO"), 120));
         var mp4 = Directory.GetFiles(PastaVideos).Single();
