@@ -4873,6 +4873,7 @@ namespace PribeTia
             {
                 return _viuTxt;
             }
+            if (ator.Id != _viuDe) _viuKill = null;      // a mesma kill se lê de outro jeito no cartão do outro
             _viuDe = ator.Id;
             _viuAte = agora + 0.5f;
             Ato kill = null;

@@ -143,6 +143,12 @@ public class Replay
         Assert.True(Sessao.Mostra("QUEM VIU"));
         // Dani estava atrás de uma parede da nave (exemplo/partida.txt): não viu.
         Assert.True(Sessao.Mostra("QUEM VIU a kill em Céu 0:05: Ana, Fábio*  · atrás da parede: Dani"));
+        // A mesma kill no cartão de Céu é a morte dela, e o de Bruno volta a ser a kill.
+        var ceu = Sessao.Textos().First(p => p.Texto == "Céu").Retangulo;
+        Sessao.Clicar(ceu.center.x, ceu.center.y);
+        Assert.True(Sessao.Mostra("QUEM VIU a morte (Bruno) 0:05: Ana, Fábio*  · atrás da parede: Dani"));
+        Sessao.Clicar(linha.center.x, linha.center.y);
+        Assert.True(Sessao.Mostra("QUEM VIU a kill em Céu 0:05"));
 
         Sessao.Clicar("SEGUIR");
         Motor.Quadros(60);
