@@ -111,7 +111,7 @@ public static class Carregando
         if (!Visivel) return;
         Visivel = false; _prontoEm = -1f; _sumindoDesde = -1f;
         _c.Mostrar(false);
-        Ui.CameraPropriaOpaca(true);
+        Ui.CameraPropriaOpaca(false);
         // Visivel is already false here, so a failure to release the menu still leaves the overlay
         // hidden.
         try { TelaLista.SoltarMenu(); } catch { }
