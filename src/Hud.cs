@@ -284,14 +284,18 @@ public static class ConfigDaInterface
             if (System.IO.File.Exists(arq))
                 try
                 {
-                    // If the existing file is not a readable JSON object, this catch leaves raiz
-                    // empty, so the file is rewritten holding only tamanhoInterface.
+                    // If the existing file cannot be read or parsed, this catch leaves the file
+                    // untouched and the new size holds only for this session.
                     using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(arq));
                     if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
                         foreach (var p in doc.RootElement.EnumerateObject())
                             raiz[p.Name] = p.Value.Clone();
                 }
-                catch { }
+                catch (System.Exception ex)
+                {
+                    Plugin.Registro.LogWarning("[replay] interface: não gravei o tamanho (" + ex.Message + ") — vale só nesta sessão");
+                    return;
+                }
             raiz["tamanhoInterface"] = NOMES[t];
             // The full text goes to a .tmp file first, so config.json is only overwritten once
             // serialization has finished.

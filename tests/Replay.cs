@@ -190,6 +190,17 @@ public class Replay
         Assert.Equal("CAPTURA LIMPA  ·  H mostra tudo de novo", Sessao.Textos().Single().Texto);
         Sessao.Tecla(KeyCode.H);
         Assert.True(Sessao.Mostra("JOGADORES"));
+
+        // O TAMANHO DA INTERFACE grava só o campo dele: um config.json que não se lê fica como está.
+        string cfg = Path.Combine(Sessao.PastaDoMod, "config.json");
+        const string meu = "{\n  // escrito à mão\n  \"tamanhoInterface\": \"M\",\n  \"tema\": \"escuro\"\n}\n";
+        File.WriteAllText(cfg, meu);
+        Sessao.BotaoReplay();
+        Sessao.Clicar("G");
+        Assert.Equal(2, ConfigDaInterface.Tamanho);
+        Assert.Equal(meu, File.ReadAllText(cfg));
+        Sessao.Clicar("M");
+        File.Delete(cfg);
         Sessao.SairDoReplay();
     }
 
