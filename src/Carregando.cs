@@ -25,7 +25,7 @@ public static class Carregando
     private static Rotulo _titulo, _sub, _det;
     private static readonly Rotulo[] _etapaTxt = new Rotulo[3];
     private static Rotulo _pct, _dica, _esc;
-    /// <summary>Cancelar — no PC isto é o Esc; no celular o Esc não existe, então é um botão (agt-91).</summary>
+    /// <summary>Cancelar — no PC isto é o Esc; no celular o Esc não existe, então é um botão.</summary>
     private static Botao _cancelar;
     private static int _pctNum = -1;
     private static string _pctTxt;
@@ -72,7 +72,7 @@ public static class Carregando
         Plugin.Registro.LogInfo("[replay] carregando: começou (" + _rotulo + ")");
     }
 
-    /// <summary>Passa pra etapa seguinte. Destas marcas sai a medição do mod (agt-40).</summary>
+    /// <summary>Passa pra etapa seguinte. Destas marcas sai a medição do mod.</summary>
     public static void IrPara(Etapa e, string mapa = null)
     {
         var agora = Time.unscaledTime;
