@@ -1236,7 +1236,7 @@ public static class Comunidade
             w.WriteNumber("mapId", s.MapId);
             // Duration is sent as whole seconds, rounded, and never below 1. Example: 0.3 s → 1,
             // 12.6 s → 13.
-            w.WriteNumber("duracao", (int)Math.Max(1d, Math.Round((double)s.Duracao)));
+            w.WriteNumber("duracao", (int)Math.Max(1d, Math.Round(s.Duracao)));
             w.WriteBoolean("nomesVermelhos", s.NomesVermelhos);
             w.WriteBoolean("anonimizado", anonimizado);
             if (jogadores != null && jogadores.Count > 0)

@@ -1592,12 +1592,12 @@ public static class ExportaBonecos
                 Arquivo = "pecas/" + arqPet,
                 Largura = q.Largura,
                 Altura = q.Altura,
-                PxPorUnidade = (float)Math.Round((double)escala, 2),
+                PxPorUnidade = (float)Math.Round(escala, 2),
                 PeX = q.Largura / 2f,
-                PeY = (float)Math.Round((double)q.PeY, 1),
+                PeY = (float)Math.Round(q.PeY, 1),
                 Espelhado = espelhado,
-                DxDoDono = (float)Math.Round((double)((petX - p.CorpoX) * escala * (espelhado ? -1f : 1f)), 1),
-                DyDoDono = (float)Math.Round((double)(-(petBaixo - p.CorpoBaixo) * escala), 1)
+                DxDoDono = (float)Math.Round((petX - p.CorpoX) * escala * (espelhado ? -1f : 1f), 1),
+                DyDoDono = (float)Math.Round(-(petBaixo - p.CorpoBaixo) * escala, 1)
             };
             _emAndamento.Add(Task.Run(() => Fundo(p, Etapa.Pet, res =>
             {
@@ -1653,9 +1653,9 @@ public static class ExportaBonecos
             Espelhado = espelhado,
             Largura = q.Largura,
             Altura = q.Altura,
-            PxPorUnidade = (float)Math.Round((double)q.PxPorUnidade, 2),
+            PxPorUnidade = (float)Math.Round(q.PxPorUnidade, 2),
             PeX = q.Largura / 2f,
-            PeY = (float)Math.Round((double)q.PeY, 1),
+            PeY = (float)Math.Round(q.PeY, 1),
             Partida = FotoDeBoneco.PartidaDoId(_g != null ? _g.Id : null),
             FotografadoEm = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture),
             Relaxado = p.Relaxado,
@@ -1715,9 +1715,9 @@ public static class ExportaBonecos
             Arquivo = arquivo,
             Largura = q.Largura,
             Altura = q.Altura,
-            PxPorUnidade = (float)Math.Round((double)q.PxPorUnidade, 2),
+            PxPorUnidade = (float)Math.Round(q.PxPorUnidade, 2),
             PeX = q.Largura / 2f,
-            PeY = (float)Math.Round((double)q.PeY, 1),
+            PeY = (float)Math.Round(q.PeY, 1),
             Espelhado = espelhado
         };
     }

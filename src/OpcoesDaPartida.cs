@@ -44,7 +44,7 @@ public static partial class OpcoesDaPartida
         // Harmony patch on every Aplicar.
         if (_ganchoDeSaida) return;
         _ganchoDeSaida = true;
-        try { Recursos.ComSentinela("opcoes", (Action)InstalarGanchoDeSaidaAgora); }
+        try { Recursos.ComSentinela("opcoes", InstalarGanchoDeSaidaAgora); }
         catch (Exception e)
         {
             Plugin.Registro.LogWarning("[replay] opções da partida, gancho de saída: " + e.Message);
