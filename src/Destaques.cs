@@ -483,13 +483,13 @@ public static class Destaques
                 if (!g.Coluna.TryGetValue(k.A, out int col)) continue;
                 int q = g.Quadro(k.T);
                 // já estava no duto na hora da kill
-                if (q >= 0 && g.F[q, col] != 255 && (g.F[q, col] & 2) != 0) continue;
+                if (q >= 0 && g.F[q, col] != Gravacao.AUSENTE && (g.F[q, col] & Gravacao.F_DUTO) != 0) continue;
                 // The scan starts at the frame after the kill, or at frame 0 when the kill is
                 // before the first frame.
                 for (int i = q + 1; i >= 0 && i < g.T.Length && g.T[i] <= k.T + JANELA_DUTO; i++)
                 {
                     byte f = g.F[i, col];
-                    if (f != 255 && (f & 2) != 0) { entrou = g.T[i]; break; }
+                    if (f != Gravacao.AUSENTE && (f & Gravacao.F_DUTO) != 0) { entrou = g.T[i]; break; }
                 }
             }
             if (float.IsNaN(entrou)) continue;
@@ -561,7 +561,7 @@ public static class Destaques
                 int q = g.Quadro(k.T);
                 // Bit 16 with a target other than the killer means the killer wore someone else's
                 // face in that frame.
-                if (q >= 0 && g.F[q, col] != 255 && (g.F[q, col] & 16) != 0 && g.Alvo[q, col] >= 0 && g.Alvo[q, col] != k.A)
+                if (q >= 0 && g.F[q, col] != Gravacao.AUSENTE && (g.F[q, col] & Gravacao.F_TRANSFORMADO) != 0 && g.Alvo[q, col] >= 0 && g.Alvo[q, col] != k.A)
                     memo = g.Alvo[q, col];
             }
 

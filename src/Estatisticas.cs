@@ -124,7 +124,7 @@ public static class Estatisticas
         // branch is skipped.
         int j = Math.Min(i + 1, n - 1);
         byte fa = g.F[i, c], fb = g.F[j, c];
-        bool aA = fa != 255, aB = fb != 255;
+        bool aA = fa != Gravacao.AUSENTE, aB = fb != Gravacao.AUSENTE;
         // A frame more than 3 s away from t is treated as absent, so a gap in the recording is not
         // bridged.
         if (aA && t - g.T[i] > 3f) aA = false; // buraco na gravação
@@ -141,7 +141,7 @@ public static class Estatisticas
             // A jump over 3 units (squared distance over 9) or the vent flag (value 2) in either
             // frame snaps to the nearer frame in time, with that frame's flags. Example: u = 0.4
             // picks frame i.
-            if (ddx * ddx + ddy * ddy > 3f * 3f || ((fa | fb) & 2) != 0)
+            if (ddx * ddx + ddy * ddy > 3f * 3f || ((fa | fb) & Gravacao.F_DUTO) != 0)
             {
                 // Grande deslocamento ou no duto: snap ao mais próximo.
                 x = u < .5f ? ax : bx;
@@ -254,12 +254,12 @@ public static class Estatisticas
             for (int q = 0; q < n; q++)
             {
                 byte fl = g.F[q, i];
-                if (fl == 255) continue;
+                if (fl == Gravacao.AUSENTE) continue;
                 if (first < 0) first = q;
                 last = q;
                 // The death flag (value 4) is ignored for legacy recordings; their deaths come
                 // only from acts or disconnects.
-                if (death < 0 && !g.Legado && (fl & 4) != 0) death = q;
+                if (death < 0 && !g.Legado && (fl & Gravacao.F_MORTO) != 0) death = q;
             }
             // A player never seen in any frame gets no entry, so Jogador returns null for that id
             // everywhere below.
@@ -427,8 +427,8 @@ public static class Estatisticas
             for (int q = 0; q < n; q++)
             {
                 byte fl = g.F[q, i];
-                if (fl == 255) continue;
-                bool isD = (fl & 2) != 0;
+                if (fl == Gravacao.AUSENTE) continue;
+                bool isD = (fl & Gravacao.F_DUTO) != 0;
                 if (isD && !prevND) j.Dutos++;
                 prevND = isD;
             }

@@ -432,7 +432,7 @@ public sealed class Gravacao
                                 v[1] = v[1] >= 0.5f ? 1f : 0f;
                                 v[2] = Math.Clamp(v[2], -500f, 500f);
                                 v[3] = Math.Clamp(v[3], -500f, 500f);
-                                v[4] = Math.Clamp(v[4], 2.2f, 24f);
+                                v[4] = Math.Clamp(v[4], ZOOM_MIN, ZOOM_MAX);
                                 v[5] = Math.Clamp(v[5], -1f, 254f);
                                 v[6] = Math.Clamp(v[6], -1f, 254f);
                                 g.Camera.Add(v);
@@ -1099,7 +1099,7 @@ public sealed class Gravacao
         for (int i = 0; i < n; i++)
         {
             g.T[i] = quadros[i].T;
-            for (int j = 0; j < c; j++) { g.F[i, j] = 255; g.Alvo[i, j] = -1; }
+            for (int j = 0; j < c; j++) { g.F[i, j] = AUSENTE; g.Alvo[i, j] = -1; }
             foreach (int[] p in quadros[i].Q)
             {
                 int j = g.Coluna[p[0]];
@@ -1132,7 +1132,7 @@ public sealed class Gravacao
             byte flags = g.F[q, coluna];
             // An absent victim keeps the kill. So does a victim flagged dead, outside legacy
             // files. Legacy frames only ever carry the duct bit, so in them only absence keeps it.
-            if (flags == 255 || (!g.Legado && (flags & F_MORTO) != 0)) continue;
+            if (flags == AUSENTE || (!g.Legado && (flags & F_MORTO) != 0)) continue;
             g.Atos.RemoveAt(i);
             tirados++;
         }
@@ -1258,7 +1258,7 @@ public sealed class Gravacao
         foreach (var kv in Tarefas)
         {
             if (!Gente.TryGetValue(kv.Key, out Pessoa p) || p.Imp) continue;
-            if (q < 0 || !Coluna.TryGetValue(kv.Key, out int coluna) || F[q, coluna] == 255) continue;
+            if (q < 0 || !Coluna.TryGetValue(kv.Key, out int coluna) || F[q, coluna] == AUSENTE) continue;
             int[][] d = null;
             foreach (var kv2 in kv.Value) { if (kv2.Key > t) break; d = kv2.Value; }
             if (d == null) continue;
@@ -1381,7 +1381,7 @@ public sealed class Gravacao
         ChaveDeCamera c = CameraDirigida[0];
         if (c == null) return;
         Camera.Add(new float[] { c.T, c.Modo == 1 ? 1f : 0f,
-            c.X, c.Y, Math.Clamp(c.Zoom, 2.2f, 24f),
+            c.X, c.Y, Math.Clamp(c.Zoom, ZOOM_MIN, ZOOM_MAX),
             c.Modo == 1 ? c.Alvo : -1f, -1f, c.Hud ? 1f : 0f });
         CameraSintetica = true;
         CameraAssada = false;
@@ -1398,20 +1398,20 @@ public sealed class Gravacao
         if (T.Length == 0 || !Coluna.TryGetValue(id, out int c)) return false;
         int i = Quadro(t);
         if (i < 0) return false;
-        if (F[i, c] == 255)
+        if (F[i, c] == AUSENTE)
         {
             int outro = -1;
             for (int d = 1; d <= 10 && outro < 0; d++)
             {
-                if (i - d >= 0 && F[i - d, c] != 255 && Math.Abs(T[i - d] - t) <= 1f) outro = i - d;
-                else if (i + d < T.Length && F[i + d, c] != 255 && Math.Abs(T[i + d] - t) <= 1f) outro = i + d;
+                if (i - d >= 0 && F[i - d, c] != AUSENTE && Math.Abs(T[i - d] - t) <= 1f) outro = i - d;
+                else if (i + d < T.Length && F[i + d, c] != AUSENTE && Math.Abs(T[i + d] - t) <= 1f) outro = i + d;
             }
             if (outro < 0) return false;
             x = X[outro, c]; y = Y[outro, c];
             return true;
         }
         x = X[i, c]; y = Y[i, c];
-        if (i + 1 < T.Length && F[i + 1, c] != 255 && T[i + 1] > T[i] && t > T[i])
+        if (i + 1 < T.Length && F[i + 1, c] != AUSENTE && T[i + 1] > T[i] && t > T[i])
         {
             float x2 = X[i + 1, c], y2 = Y[i + 1, c];
             // Interpolation is used only for moves of at most 3 units (3² = 9); longer jumps snap

@@ -714,11 +714,11 @@ namespace PribeTia
                     int coluna;
                     // A player with no column in the frame table counts as absent, the same as the
                     // 255 flag.
-                    byte flags = 255; // 255: fora do quadro
+                    byte flags = Gravacao.AUSENTE; // 255: fora do quadro
                     if (G.Coluna.TryGetValue(id, out coluna))
                         flags = G.F[q, coluna];
 
-                    if (flags == 255)
+                    if (flags == Gravacao.AUSENTE)
                     {
                         e.Presente[s] = false;
                     }

@@ -68,7 +68,7 @@ public static class LinhaECamera
             for (int j = 0; j < jogadores; j++)
             {
                 // Entries with F equal to 255 are skipped.
-                if (g.F[q, j] == 255) continue;
+                if (g.F[q, j] == Gravacao.AUSENTE) continue;
                 float x = g.X[q, j];
                 float y = g.Y[q, j];
                 if (float.IsFinite(x) && float.IsFinite(y))

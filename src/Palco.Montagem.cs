@@ -260,7 +260,7 @@ public static partial class Palco
         if (col < 0) { return Vector2.zero; }           // sem coluna na gravação: nasce no ponto zero
         for (int t = 0; t < g.T.Length; t++)
         {
-            if (g.F[t, col] == 255) { continue; }
+            if (g.F[t, col] == Gravacao.AUSENTE) { continue; }
             return new Vector2(g.X[t, col], g.Y[t, col]);
         }
         return Vector2.zero;

@@ -89,7 +89,7 @@ public static class RevelacaoGravada
                     byte fI = g.F[f, s], fA = g.F[k, s];
                     // Slots marked 255 in either frame, or with bit 4 set now, are not counted as
                     // present.
-                    if (fI == 255 || fA == 255 || (fA & 4) != 0) continue;
+                    if (fI == Gravacao.AUSENTE || fA == Gravacao.AUSENTE || (fA & Gravacao.F_MORTO) != 0) continue;
                     p++;
                     double dx = g.X[k, s] - g.X[f, s], dy = g.Y[k, s] - g.Y[f, s];
                     double d = Math.Sqrt(dx * dx + dy * dy), d2 = d / dt;

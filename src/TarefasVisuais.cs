@@ -313,10 +313,10 @@ namespace PribeTia
             byte estado = g.F[k, col];
             // A 255 state in the column is treated as the player not being on the map at that
             // frame.
-            if (estado == 255) return false;
+            if (estado == Gravacao.AUSENTE) return false;
             // In Legado recordings bit 4 is not read as death, so only the 255 state cuts the
             // count.
-            return g.Legado || (estado & 4) == 0;                  // jogador morto não conta
+            return g.Legado || (estado & Gravacao.F_MORTO) == 0;                  // jogador morto não conta
         }
 
         /// <summary>Na conclusão no instante <paramref name="t"/>, o jogador estava MORTO? Procura o
@@ -329,7 +329,7 @@ namespace PribeTia
             int k = g.Quadro(t);
             if (k < 0) return false;
             byte estado = g.F[k, col];
-            return estado != 255 && (estado & 4) != 0;      // bit de valor 4 = morto
+            return estado != Gravacao.AUSENTE && (estado & Gravacao.F_MORTO) != 0;      // bit de valor 4 = morto
         }
 
         public static List<Reuniao> Reunioes(Gravacao g)

@@ -3124,7 +3124,7 @@ namespace PribeTia
                 for (int q = 0; q < g.T.Length; q++)
                 {
                     byte f = g.F[q, col.Value];
-                    bool noDuto = f != 255 && (f & 2) != 0;
+                    bool noDuto = f != Gravacao.AUSENTE && (f & Gravacao.F_DUTO) != 0;
                     if (noDuto && desde < 0f)
                     {
                         desde = g.T[q];
@@ -3255,7 +3255,7 @@ namespace PribeTia
                 for (int q = 0; q < g.T.Length; q++)
                 {
                     byte f = g.F[q, col.Value];
-                    bool invisivel = f != 255 && (f & 8) != 0;
+                    bool invisivel = f != Gravacao.AUSENTE && (f & Gravacao.F_INVISIVEL) != 0;
                     if (invisivel && desde < 0f)
                     {
                         desde = g.T[q];

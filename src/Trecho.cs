@@ -520,7 +520,7 @@ public static class Trecho
             foreach (var r in coluna)
             {
                 byte f = g.F[i, r.Value];
-                if (f == 255) continue;                            // sem corpo no frame
+                if (f == Gravacao.AUSENTE) continue;                            // sem corpo no frame
                 if (!prim) o.Append(',');
                 prim = false;
                 o.Append('[').Append(r.Key).Append(',')
