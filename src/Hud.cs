@@ -282,20 +282,14 @@ public static class ConfigDaInterface
             // Atualiza SÓ o campo: preserva o resto do arquivo.
             var raiz = new System.Collections.Generic.Dictionary<string, object>();
             if (System.IO.File.Exists(arq))
-                try
-                {
-                    // If the existing file cannot be read or parsed, this catch leaves the file
-                    // untouched and the new size holds only for this session.
-                    using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(arq));
-                    if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
-                        foreach (var p in doc.RootElement.EnumerateObject())
-                            raiz[p.Name] = p.Value.Clone();
-                }
-                catch (System.Exception ex)
-                {
-                    Plugin.Registro.LogWarning("[replay] interface: não gravei o tamanho (" + ex.Message + ") — vale só nesta sessão");
-                    return;
-                }
+            {
+                // If the existing file cannot be read or parsed, the catch below leaves the file
+                // untouched and the new size holds only for this session.
+                using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(arq));
+                if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
+                    foreach (var p in doc.RootElement.EnumerateObject())
+                        raiz[p.Name] = p.Value.Clone();
+            }
             raiz["tamanhoInterface"] = NOMES[t];
             // The full text goes to a .tmp file first, so config.json is only overwritten once
             // serialization has finished.
