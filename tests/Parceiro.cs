@@ -107,6 +107,8 @@ public class Parceiro
         {
             TelaLista.AbrirNaOficina();
             Assert.Equal("Polus", aberto);
+            // A lista aberta mostra antes o recado que guardava de outra hora.
+            Motor.Quadros(3);
             TelaLista.OpcoesDaOficina = () => new List<KeyValuePair<string, Action>>();
             TelaLista.AbrirNaOficina();
             Motor.Quadros(3);
