@@ -32,13 +32,14 @@ public static class LinkDoReplay
         if (string.IsNullOrWhiteSpace(texto) || texto.Length > 500 || string.IsNullOrWhiteSpace(servidor)) return null;
         string host;
         // The server must be an absolute URI. A bare host makes the constructor throw, and that
-        // returns null. The port, when the address has one, is part of what Montar wrote.
-        try { host = new System.Uri(servidor.Trim()).Authority; }
+        // returns null. The port and the path, when the address has them, are part of what Montar
+        // wrote.
+        try { var u = new System.Uri(servidor.Trim()); host = u.Authority + u.AbsolutePath.TrimEnd('/'); }
         catch { return null; }
         if (string.IsNullOrEmpty(host)) return null;
         var prefixo = host + "/r/";
-        // Only the host is matched, ignoring case, so the text may use another scheme or none at
-        // all.
+        // Only the host and path are matched, ignoring case, so the text may use another scheme or
+        // none at all.
         var i = texto.IndexOf(prefixo, System.StringComparison.OrdinalIgnoreCase);
         if (i < 0) return null;
         if (i > 0 && (char.IsLetterOrDigit(texto[i - 1]) || texto[i - 1] == '-' || texto[i - 1] == '.')) return null;

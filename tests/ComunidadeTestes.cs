@@ -264,6 +264,8 @@ public class ComunidadeTestes
         Assert.Equal("abcdefghijkl", LinkDoReplay.IdDe("veja HTTPS://LOCALHOST:5443/r/abcdefghijkl!", "https://localhost:5443"));
         Assert.Null(LinkDoReplay.IdDe("https://localhost:5443/r/abcdefghijklm", "https://localhost:5443"));
         Assert.Null(LinkDoReplay.IdDe("https://xlocalhost:5443/r/abcdefghijkl", "https://localhost:5443"));
+        // Um servidor com caminho: o link que Montar faz dele volta ao id.
+        Assert.Equal("abcdefghijkl", LinkDoReplay.IdDe(LinkDoReplay.Montar("https://localhost:5443/base/", "abcdefghijkl"), "https://localhost:5443/base/"));
 
         // A fila dos vídeos guarda cinco; o sexto volta 2 (cheia), e um repetido não entra de novo.
         var ids = Enumerable.Range(0, 6).Select(i =>
